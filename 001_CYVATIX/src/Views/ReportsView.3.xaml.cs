@@ -1,0 +1,264 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using CYVATIX.Services;
+using CYVATIX.Data;
+using CYVATIX.Models;
+using Microsoft.EntityFrameworkCore;
+
+namespace CYVATIX.Views;
+
+public partial class ReportsView : UserControl
+{
+    private void LoadReport()
+    {
+        // The version is bumped on every attempt, including one that stops at the date check.
+        reportFilterVersion++;
+        try
+        {
+            using var db = new AppDbContext();
+            var (start, end) = GetReportWindow();
+            var bitisTakvimTarihi = (EndDate.SelectedDate ?? DateTime.Today).Date;
+            // In session scope the window comes from the session, so the calendar end date is not
+            // checked.
+            if (!scopedSessionStart.HasValue && bitisTakvimTarihi < start)
+            {
+                MessageBox.Show("Bitiş tarihi başlangıç tarihinden küçük olamaz.", "CYVATIX");
+                return;
+            }
+            PeriodText.Text = !scopedSessionStart.HasValue
+                ? start.Date == bitisTakvimTarihi
+                    ? $"TAKVİM GÜNÜ RAPORU • {start:dd.MM.yyyy} (00:00-24:00)"
+                    : $"TAKVİM TARİH RAPORU • {start:dd.MM.yyyy} - {bitisTakvimTarihi:dd.MM.yyyy}"
+                : $"GÜN SONU DÖNEMİ • {start:dd.MM.yyyy HH:mm:ss} - {end.AddTicks(-1):dd.MM.yyyy HH:mm:ss}";
+            PeriodDifferenceText.Text = !scopedSessionStart.HasValue
+                ? "Takvim tarihi bazlı rapor; Gün İşlemleri'ndeki aktif çalışma dönemi farklı saatlerde başlayabilir."
+                : "Gün İşlemleri ile aynı gün başı/gün sonu zaman aralığı kullanılıyor.";
+            var channel = (ChannelFilter.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Tüm Kanallar";
+            var orders = db.RestaurantOrders.ToList();
+            var channelOrderIds = channel == "Tüm Kanallar"
+                ? orders.Select(o => o.RestaurantOrderId).ToHashSet()
+                : orders.Where(o => MatchesChannelFilter(o, channel)).Select(o => o.RestaurantOrderId).ToHashSet();
+
+            // Sales are pulled into memory before the date test because the window is checked on
+            // ClosedAt, falling back to Date when a sale was never closed. The window is
+            // half-open, so a sale stamped exactly at end belongs to the next window. Under a
+            // channel filter, sales with no OrderId are always dropped.
+            var allSales = db.Sales.Where(x => x.IsPaid)
+                .ToList()
+                .Where(x => (x.ClosedAt ?? x.Date) >= start && (x.ClosedAt ?? x.Date) < end)
+                .Where(x => channel == "Tüm Kanallar" || (x.OrderId is int saleOrderId && channelOrderIds.Contains(saleOrderId)))
+                .OrderByDescending(x => x.ClosedAt ?? x.Date)
+                .ToList();
+            var orderMap = orders.Where(o => allSales.Any(s => s.OrderId == o.RestaurantOrderId))
+                .ToDictionary(o => o.RestaurantOrderId, o => o);
+
+            var rows = allSales.Select(s =>
+            {
+                var customerName = GetSaleCustomerName(s, orderMap);
+                var orderType = GetSaleOrderType(s, orderMap);
+                var channelDisplay = GetOrderChannelDisplay(s, orderMap);
+                var discount = s.TryGetRestaurantDiscount(out var d) ? $"{d.Value.Rate:N0}% / {d.Value.Amount:N2} TL" : "Yok";
+                return new SaleRow
+                    {
+                        Id = s.SaleId,
+                        Adisyon = s.OrderId?.ToString() ?? "-",
+                        Tarih = s.ClosedAt ?? s.Date,
+                        Musteri = customerName,
+                        MusteriInfo = string.IsNullOrWhiteSpace(customerName) ? "-" : customerName,
+                        TurType = orderType,
+                        Kanal = channelDisplay,
+                        Iskonto = discount,
+                        IskontoBilgi = discount,
+                        Iptal = s.Cancelled ? "Evet" : "Hayır",
+                        Tutar = (s.Method == "Pos" ? s.GetPosTotal() : s.Total) + s.VatAmount,
+                        Odeme = s.Method,
+                        Personel = string.IsNullOrWhiteSpace(s.Staff) ? "-" : s.Staff,
+                        PersonelBilgi = string.IsNullOrWhiteSpace(s.Staff) ? (string.IsNullOrWhiteSpace(s.Waiter) ? "-" : s.Waiter) : s.Staff,
+                        Garson = string.IsNullOrWhiteSpace(s.Waiter) ? "-" : s.Waiter
+                    };
+            }).ToList();
+            ReportGrid.ItemsSource = rows;
+
+            var paidSaleIds = allSales.Select(s => s.SaleId).ToHashSet();
+            var paidSalesForTotals = paidSaleIds;
+            // Passing null means no sale or order restriction, so the all-channels total is not
+            // limited to the sales listed above.
+            var paymentSummary = PaymentSummaryService.Calculate(
+                db,
+                start,
+                end,
+                channel == "Tüm Kanallar" ? null : paidSalesForTotals,
+                channel == "Tüm Kanallar" ? null : channelOrderIds);
+            var cash = paymentSummary.Cash;
+            var card = paymentSummary.Card;
+            var meal = paymentSummary.MealVoucher;
+
+            var paid = paymentSummary.Total;
+
+            // The session comparison runs only for a single calendar day across all channels. A
+            // session-scoped report already uses the session's own bounds.
+            if (!scopedSessionStart.HasValue && start.Date == bitisTakvimTarihi && channel == "Tüm Kanallar")
+            {
+                // Descending on IsOpen puts an open session first, and among equals the latest
+                // start wins.
+                var activeSession = db.DaySessions
+                    .Where(x => x.StartedAt >= start && x.StartedAt < end)
+                    .OrderByDescending(x => x.IsOpen)
+                    .ThenByDescending(x => x.StartedAt)
+                    .FirstOrDefault();
+                if (activeSession != null)
+                {
+                    var sessionEnd = activeSession.EndedAt ?? DateTime.Now;
+                    // Calculate treats its end as exclusive, so one tick is added to keep records
+                    // stamped exactly at sessionEnd. With EndedAt 23:10:00, a payment at 23:10:00
+                    // is still counted.
+                    var sessionSales = PaymentSummaryService.Calculate(
+                        db,
+                        activeSession.StartedAt,
+                        sessionEnd.AddTicks(1),
+                        null,
+                        null);
+                    var difference = paid - sessionSales.Total;
+                    var afterSessionStart = sessionEnd.AddTicks(1);
+                    var directBeforeStart = CashTransactionSummaryService.Direct(db, start, activeSession.StartedAt);
+                    // For a session that is still open, this range starts one tick after the
+                    // current time.
+                    var directAfterSessionSameDay = CashTransactionSummaryService.Direct(db, afterSessionStart, end);
+                    // This window is non-empty only when the session runs past the calendar day's
+                    // end, which gives the part carried into the next day.
+                    var directNextDay = CashTransactionSummaryService.Direct(db, end, afterSessionStart);
+                    PeriodDifferenceText.Text = $"Gün İşlemleri dönemi: {activeSession.StartedAt:dd.MM.yyyy HH:mm:ss} - {sessionEnd:dd.MM.yyyy HH:mm:ss}. " +
+                        $"Dönem tahsilatı {sessionSales.Total:N2} ₺; fark {difference:N2} ₺. " +
+                        $"Gün başından önce {directBeforeStart:N2} ₺; dönem kapandıktan sonra aynı tarihte {directAfterSessionSameDay:N2} ₺; " +
+                        $"ertesi güne taşan dönem {directNextDay:N2} ₺. " +
+                        "Aynı tutarı karşılaştırmak için 'AKTİF GÜN DÖNEMİNİ RAPORLA' veya geçmiş gün sonu satırını seçin.";
+                }
+            }
+
+            var closedOrderIds = orders
+                .Where(o => o.IsClosed)
+                .Select(o => o.RestaurantOrderId).ToHashSet();
+            // These payments are only counted and warned about, never added to paid. With all
+            // channels selected, channelOrderIds holds every order, so this filter keeps
+            // everything.
+            var payments = db.RestaurantOrderPayments.Where(x => x.PaymentDate >= start && x.PaymentDate < end).ToList()
+                .Where(x => closedOrderIds.Contains(x.RestaurantOrderId) && channelOrderIds.Contains(x.RestaurantOrderId))
+                .ToList();
+            if (payments.Count > 0)
+            {
+                PeriodDifferenceText.Text += $"  DİKKAT: {payments.Count} kapanmış adisyonda geçici ödeme kaydı var " +
+                    $"({payments.Sum(x => x.Amount):N2} ₺); çift sayımı önlemek için toplama eklenmedi. " +
+                    "Bu kayıtlar kaynak veritabanında ayrıca incelenmeli.";
+            }
+            var receivables = BuildReceivables(db);
+            // Unlike Calculate, the discount total always receives the shown sale set, even when
+            // all channels are selected.
+            decimal discounts = RestaurantDiscountService.ReportTotal(db, start, end, paidSalesForTotals);
+            var remaining = receivables.Sum(r => r.Remaining);
+            lastReportedPaidTotal = paid; RefreshOpenBalance(db, paid);
+            TotalSalesText.Text = $"{paid:N2} ₺";
+            DiscountTotalText.Text = $"İskonto: {discounts:N2} ₺";
+            CashTotalText.Text = $"{cash:N2} ₺";
+            CardTotalText.Text = $"{card:N2} ₺";
+            OpenAccountText.Text = $"{meal:N2} ₺";
+            SaleCountText.Text = paidSaleIds.Count.ToString();
+            // Orders are counted by OrderDate across every channel, because orders is not
+            // channel-filtered.
+            OrderCountText.Text = orders.Count(o => o.OrderDate >= start && o.OrderDate < end).ToString();
+
+            LoadProductReport(db, allSales, paid);
+            LoadProfitReport(db, allSales);
+            LoadComplimentaryReport(db, start, end);
+            LoadPartialIncomeReport(db, start, end);
+            LoadCategoryReport(db, allSales);
+            LoadCourierReport(db, allSales, orders, start, end);
+            LoadStaffReport(allSales, orders);
+            LoadStockReport(db, allSales);
+            LoadOnlinePlatformReports(db, start, end);
+            ReceivableGrid.ItemsSource = receivables;
+
+            var returnRows = db.RestaurantReturnRecords.Where(x => x.Date >= start && x.Date < end).OrderByDescending(x => x.Date).ToList();
+            ReturnReportGrid.ItemsSource = returnRows;
+            ReturnCountText.Text = returnRows.Count.ToString();
+            ReturnTotalText.Text = $"{returnRows.Sum(x => x.Amount):N2} ₺";
+            ReceivableTotalText.Text = $"{remaining:N2} ₺";
+
+            // Entries in the "indirim" category are left out here, so discounts never show up as
+            // extra income or expense.
+            var cashDaily = db.CashTransactions.Where(x => x.Date >= start && x.Date < end).ToList()
+                .Where(x => !x.Category.Equals("indirim", StringComparison.OrdinalIgnoreCase))
+                .ToList();
+
+            _extraIncome = cashDaily.Where(t => !t.Category.Equals("indirim", StringComparison.OrdinalIgnoreCase) && t.TransactionType == CashTransactionType.Income).Sum(t => t.Amount);
+            _extraExpense = cashDaily.Where(t => t.TransactionType == CashTransactionType.Expense).Sum(t => t.Amount);
+            // Net General = Total sales + extra income - extra expenses
+
+            _refundTotal = returnRows.Sum(r => r.Amount);
+
+            // For example, paid 1,000 + income 200 − expense 50 gives 1,150.
+            _netGeneral = paid + _extraIncome - _extraExpense;
+            _netCash = paymentSummary.Cash + cashDaily.Where(t => t.TransactionType == CashTransactionType.Income && !t.Category.Equals("indirim", StringComparison.OrdinalIgnoreCase)).Sum(t => t.Amount) - cashDaily.Where(t => t.TransactionType == CashTransactionType.Expense).Sum(t => t.Amount);
+
+            NetGeneralText.Text = $"{_netGeneral:N2} TL";
+            NetReportSalesText.Text = $"{paid:N2} TL";
+            NetCashText.Text = $"{_refundTotal:N2} ₺";
+            ExtraIncomeText.Text = $"{_extraIncome:N2} ₺";
+            ExtraExpenseText.Text = $"{_extraExpense:N2} ₺";
+            _cashDetails = cashDaily.OrderBy(x => x.Date).Select(x =>
+                ("", $"{(x.TransactionType == CashTransactionType.Income ? "+" : "-")} {x.Amount:N2}")).ToList();
+
+            // Last 30 days for Gün Sonu
+            var today = DateTime.Today;
+            // Today minus 29 days through today makes 30 days, and dayEnd is exclusive at
+            // tomorrow's midnight.
+            var thirtyDayStart = today.AddDays(-29);
+            var dayStart = dayEndCustomDateRange ? start : thirtyDayStart;
+            var dayEnd = dayEndCustomDateRange ? end : today.AddDays(1);
+            // Closed sessions are matched by their end time and open ones by their start time.
+            var sessions = db.DaySessions
+                .Where(x => (x.EndedAt != null && x.EndedAt.Value >= dayStart && x.EndedAt.Value < dayEnd)
+                         || (x.IsOpen && x.StartedAt >= dayStart && x.StartedAt < dayEnd))
+                .OrderByDescending(x => x.StartedAt).ToList();
+            DayEndReportGrid.ItemsSource = sessions.Select(s =>
+            {
+                var disp = CalculateDayEndSessionNetCash(db, s);
+                // A single figure is shown when in equals out, otherwise both are shown.
+                var cashStr = disp.CashIn == disp.CashOut
+                    ? disp.CashIn.ToString("N2")
+                    : $"+{disp.CashIn:N2}|-{disp.CashOut:N2}";
+                var cardStr = disp.CardIn == disp.CardOut
+                    ? disp.CardIn.ToString("N2")
+                    : $"+{disp.CardIn:N2}|-{disp.CardOut:N2}";
+                var extraStr = disp.ExtraIn == disp.ExtraOut
+                    ? disp.ExtraIn.ToString("N2")
+                    : $"+{disp.ExtraIn:N2}|-{disp.ExtraOut:N2}";
+
+                return new DayEndSessionReportRow
+                {
+                    SessionId = s.DaySessionId,
+                    Baslangic = s.StartedAt,
+                    Bitis = s.EndedAt,
+                    Durum = s.EndedAt == null ? "Aktif" : "Kapandı",
+                    NakitGelir = disp.CashIn,
+                    NakitGider = disp.CashOut,
+                    KartGelir = disp.CardIn,
+                    KartGider = disp.CardOut,
+                    Ekstra = disp.ExtraIn,
+                    EkstraGider = disp.ExtraOut,
+                    CashDisplay = cashStr,
+                    CardDisplay = cardStr,
+                    ExtraDisplay = extraStr,
+                    Not = string.IsNullOrWhiteSpace(s.Notes) ? "Seçersen kapanan gunu tekrar goruntuleyebilirsin." : s.Notes
+                };
+            }).ToList();
+        }
+        catch (Exception ex)
+        {
+            // Controls filled before a failure keep their new values, so a failed load can leave a
+            // partly updated screen.
+            MessageBox.Show("Rapor yüklenirken hata oluştu:\n" + ex.Message, "CYVATIX", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+}
