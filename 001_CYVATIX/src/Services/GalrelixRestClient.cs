@@ -134,7 +134,7 @@ public static class GalrelixRestClient
         var payload = response.Content.ReadFromJsonAsync<RestSyncPayload>(RestJson.Options).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("ANA KASA boş veri gönderdi.");
 
-        using var db = new AppDbContext(DatabaseSettingsService.LocalClientMirrorConnectionString(), track: false, syncMirrorClient: true);
+        using var db = new AppDbContext(DatabaseSettingsService.LocalClientMirrorConnectionString(), false, skipSeed: true);
         using var transaction = db.Database.BeginTransaction();
 
         // Clear in FK-safe order: children first, parents last

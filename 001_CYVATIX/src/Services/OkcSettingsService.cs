@@ -197,12 +197,12 @@ public static class OkcSettingsService
     {
         using var db = new AppDbContext();
         // Null when the product is missing or has no VAT.
-        return db.Products.Where(x => x.Id == id).Select(x => x.VatRate).FirstOrDefault();
+        return db.Products.Where(x => x.Id == id).Select(x => (decimal?)x.VatRate).FirstOrDefault();
     }
     public static decimal GetRequiredProductVat(int id)
     {
         using var db = new AppDbContext();
-        var vat = db.Products.Where(x => x.Id == id).Select(x => x.VatRate).FirstOrDefault();
+        var vat = db.Products.Where(x => x.Id == id).Select(x => (decimal?)x.VatRate).FirstOrDefault();
         // Satış fişine KDV geçmek zorunda olan bu yolda, KDV kaydı bulunmazsa
         // işlem sessizce devam edilmez.
         if (!vat.HasValue) throw new InvalidOperationException($"Ürün #{id} için gerçek KDV kaydı bulunamadı. Satış gönderilmedi.");

@@ -1,0 +1,33 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace CYVATIX.Services;
+
+/// <summary>
+/// Reversible password store for Users.PasswordCipher: AES-GCM with a random key kept in the
+/// profile folder (vault.key), so it works the same on every platform.
+/// </summary>
+public static class PasswordVaultService
+{
+    private static string KeyFile => Path.Combine(TestModeService.ProfileFolder, "vault.key");
+
+    public static string Encrypt(string plain)
+    {
+        var nonce = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
+        var data = Encoding.UTF8.GetBytes(plain ?? "");
+        var cipher = new byte[data.Length];
+        var tag = new byte[AesGcm.TagByteSizes.MaxSize];
+        using (var aes = new AesGcm(LoadKey(), tag.Length))
+            aes.Encrypt(nonce, data, cipher, tag);
+        return Convert.ToBase64String(nonce.Concat(tag).Concat(cipher).ToArray());
+    }
+
+    private static byte[] LoadKey()
+    {
+        if (File.Exists(KeyFile)) return Convert.FromBase64String(File.ReadAllText(KeyFile).Trim());
+        var key = RandomNumberGenerator.GetBytes(32);
+        Directory.CreateDirectory(TestModeService.ProfileFolder);
+        File.WriteAllText(KeyFile, Convert.ToBase64String(key));
+        return key;
+    }
+}
