@@ -30,6 +30,7 @@ public sealed class DatabaseSettings
     public string ActiveClientIdKasa4 { get; set; } = "";
     public string ActiveClientIdKasa5 { get; set; } = "";
     public string ActiveClientIdKasa6 { get; set; } = "";
+    public string ClientSessionId { get; set; } = "";
 
     /// <summary>
     /// Terminal names are matched case-insensitively. KASA-2 falls back to the shared PairingCode

@@ -236,7 +236,7 @@ namespace CYVATIX.Views
             // Ignored while a registration is being saved.
             if (_saving) return;
 
-            var win = new ExistingLicenseWindow(isClientSetup: false)
+            var win = new ExistingLicenseWindow(managementSwitch: false)
             {
                 Owner = this
             };
@@ -263,7 +263,7 @@ namespace CYVATIX.Views
             // Ignored while a registration is being saved.
             if (_saving) return;
 
-            var win = new ExistingLicenseWindow(isClientSetup: false)
+            var win = new ExistingLicenseWindow(managementSwitch: false)
             {
                 Owner = this
             };

@@ -54,7 +54,7 @@ public partial class FirstSetupChoiceWindow : Window
             (!string.Equals(databaseSettings.Role, "Main", StringComparison.OrdinalIgnoreCase) ||
              !DatabaseSettingsService.IsNetwork))
         {
-            Open(new NetworkSettingsWindow(firstSetup: false));
+            Open(new NetworkSettingsWindow(forceClient: false));
             return;
         }
 
@@ -82,7 +82,7 @@ public partial class FirstSetupChoiceWindow : Window
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
 
-                Open(new NetworkSettingsWindow(firstSetup: false));
+                Open(new NetworkSettingsWindow(forceClient: false));
                 return;
             }
         }
@@ -96,7 +96,7 @@ public partial class FirstSetupChoiceWindow : Window
         // the app start above.
         Window next = registration is null
             ? new CustomerRegistrationWindow()
-            : new LoginWindow(startMaximized: false);
+            : new LoginWindow(showDemoLoginButton: false);
 
         Open(next);
     }

@@ -48,7 +48,7 @@ namespace CYVATIX.Views
                             $"ANA KASA IP         : {settings.Server}\n" +
                             $"REST PORT           : {settings.ServicePort}\n" +
                             $"REST DURUM          : {(restOk ? "BAĞLI / ÇALIŞIYOR" : "BAĞLANTI YOK")}\n" +
-                            $"VERİTABANI SAĞLIK   : {(health.Ok ? "OK" : "HATA")} - {health.Message}\n" +
+                            $"VERİTABANI SAĞLIK   : {(health.ok ? "OK" : "HATA")} - {health.message}\n" +
                             $"VERİTABANI          : {(string.Equals(settings.Role, "Client", StringComparison.OrdinalIgnoreCase) ? DatabaseSettingsService.LocalClientMirrorConnectionString() : DatabaseSettingsService.LocalSqliteConnectionString())}\n" +
                             $"C:\\GALRELIX YEDEK            : {BackupService.BackupFolder}\n" +
                             $"BELGELER YEDEK      : {BackupService.DocumentsBackupFolder}\n" +
