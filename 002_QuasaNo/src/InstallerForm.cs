@@ -251,7 +251,7 @@ public sealed class InstallerForm : Form
                 var full=Path.GetFullPath(file); if(!full.StartsWith(root,StringComparison.OrdinalIgnoreCase)) continue;
                 // The recovery script is left out of the snapshot so a restore cannot overwrite
                 // the script that is running it.
-                var rel=full[root.Length..]; if(rel.Equals("ACIL KURTARMA.cmd",StringComparison.OrdinalIgnoreCase)) continue;
+                var rel=full.Substring(root.Length); if(rel.Equals("ACIL KURTARMA.cmd",StringComparison.OrdinalIgnoreCase)) continue;
                 var dest=Path.Combine(snap,rel); Directory.CreateDirectory(Path.GetDirectoryName(dest)!); try{File.Copy(full,dest,true);}catch{}
             }
         }catch{}
@@ -405,8 +405,8 @@ public sealed class InstallerForm : Form
         var base0=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // Each fresh install gets a new folder named with 32 hex digits. Earlier profile folders
         // are left in place.
-        var id=Guid.NewGuid().ToString("N"); Directory.CreateDirectory(Path.Combine(base0,"GALRELIX_RESTORAN_MUSTERI_"+id));
-        var ptr=Path.Combine(base0,"GALRELIX_RESTORAN_ACTIVE_PROFILE.txt");
+        var id=Guid.NewGuid().ToString("N"); Directory.CreateDirectory(Path.Combine(base0,"BRATEDOR_MUSTERI_"+id));
+        var ptr=Path.Combine(base0,"BRATEDOR_ACTIVE_PROFILE.txt");
         // Replaced through a side file so a reader never sees a partly written id.
         var tmp=ptr+".new"; File.WriteAllText(tmp,id); File.Move(tmp,ptr,true);
     }
