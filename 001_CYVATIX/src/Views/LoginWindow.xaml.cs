@@ -9,7 +9,8 @@ namespace CYVATIX.Views
 {
     /// <summary>
     /// The login screen every start path opens. With showDemoLoginButton the licence was refused:
-    /// nobody may log in, the reason is shown, and only the separate demo profile can be started.
+    /// nobody may log in and the reason is shown. No demo is offered there, since a fresh demo
+    /// profile would start a new trial past the refused licence.
     /// </summary>
     public partial class LoginWindow : Window
     {
@@ -31,7 +32,6 @@ namespace CYVATIX.Views
                     ? $"Demo süresi {registration.TrialEndDate:dd.MM.yyyy HH:mm} tarihinde doldu. Giriş yapılamaz; lisans için GALRELIX ile iletişime geçin."
                     : "Lisansınız pasif veya süresi dolmuş. Giriş yapılamaz; lisans için GALRELIX ile iletişime geçin.";
                 LoginButton.IsEnabled = false;
-                DemoButton.Visibility = Visibility.Visible;
             }
 
             Loaded += (_, _) => UserNameBox.Focus();
@@ -83,19 +83,6 @@ namespace CYVATIX.Views
             catch (Exception ex)
             {
                 ShowError("Giriş yapılamadı: " + ex.GetBaseException().Message);
-            }
-        }
-
-        private void Demo_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                TestModeService.LaunchDemoTest();
-                Application.Current.Shutdown();
-            }
-            catch (Exception ex)
-            {
-                ShowError(ex.Message);
             }
         }
 
