@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using CYVATIX.Data;
 using CYVATIX.Models;
-using CYVATIX.Windows;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYVATIX.Services;

@@ -359,7 +359,7 @@ public static class GalrelixRestClient
         }
     }
 
-    private static HttpRequestMessage Authorized(DatabaseSettings settings, HttpMethod method, string path)
+    internal static HttpRequestMessage Authorized(DatabaseSettings settings, HttpMethod method, string path)
     {
         var request = new HttpRequestMessage(method, BuildUrl(settings, path));
         request.Headers.TryAddWithoutValidation("X-GALRELIX-TOKEN", settings.ServiceToken ?? "");
