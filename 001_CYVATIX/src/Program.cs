@@ -93,7 +93,7 @@ public partial class App : Application {
         TouchInputBehavior.Attach();
         try {
             // Stops before any database or licence code runs.
-            if (TestModeService.IsRestpos0105Launch && !TestModeService.IsRestpos0105ProfileAvailable) {
+            if (TestModeService.IsBribeno0105Launch && !TestModeService.IsBribeno0105ProfileAvailable) {
                 MessageBox.Show("Bu bilgisayarda 0105 numarali RESTPOS lisansinin mevcut yerel profili bulunamadi.\n\nOnceki lisans ACILMADI, veri veya lisans kaydi degistirilmedi.\n0105 lisansini bu bilgisayarda kendi onayli lisans eslestirme ekranindan bir kez kaydedin.", "GALRELIX RESTORAN - RESTPOS 0105", MessageBoxButton.OK, MessageBoxImage.Warning);
                 Shutdown();
                 return;
@@ -174,6 +174,9 @@ public partial class App : Application {
                 OpenWithSplash(() => new ExistingLicenseWindow(false, null));
                 return;
             }
+            // A registered main or standalone register passes the licence check before its login
+            // opens; a refused licence opens the blocked login instead.
+            if ((isMain || new LicenseService().GetRegistration() != null) && !CheckRegistrationAndLicense()) return;
             if (isMain) {
                 OpenWithSplash(() => {
                     // Runs after the splash delay, on the UI thread. If the LAN services fail to

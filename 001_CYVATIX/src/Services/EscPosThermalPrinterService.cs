@@ -8,7 +8,7 @@ namespace CYVATIX.Services;
 
     public sealed record EscPosSaleLine(decimal Quantity, string ProductName, string? Note, decimal Total);
 
-    public static class EscPosThermalPrinterService
+    public static partial class EscPosThermalPrinterService
     {
         /// <summary>
         /// Columns at normal size; every wrap and separator line uses this width.

@@ -451,6 +451,27 @@ public static class LanDiscoveryService
         }
     }
 
+    /// <summary>
+    /// Private IPv4 ranges 10/8, 172.16/12 and 192.168/16.
+    /// </summary>
+    public static bool IsLikelyLanIp(string? address)
+    {
+        if (!IPAddress.TryParse((address ?? "").Trim(), out var ip) || ip.AddressFamily != AddressFamily.InterNetwork) return false;
+        var b = ip.GetAddressBytes();
+        return b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168);
+    }
+
+    /// <summary>
+    /// Pairs the register through the V4 licence pairing with the main register at mainAddress
+    /// ("ip" or "ip:port"); null when the address is not an IP.
+    /// </summary>
+    public static async Task<LanPairResult?> PairRegisterAsync(string license, string target, string code, string mainAddress, string serviceToken)
+    {
+        var host = (mainAddress ?? "").Trim().Split(':')[0];
+        if (!IPAddress.TryParse(host, out var ip)) return null;
+        return await PairWithLicenseAsync(new IPEndPoint(ip, Port), license, code, target);
+    }
+
     public static async Task<LanPairResult> PairAsync(IPEndPoint endpoint, string code, string terminalName, int timeoutMs = 12000)
     {
         using var udp = new UdpClient(0);

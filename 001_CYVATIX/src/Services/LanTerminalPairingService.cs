@@ -7,7 +7,11 @@ using CYVATIX.Models;
 
 namespace CYVATIX.Services;
 
-public sealed record LanMainOffer(string MachineName, string Server, IPEndPoint Endpoint);
+public sealed record LanMainOffer(string MachineName, string Server, IPEndPoint Endpoint)
+{
+    // The address the OFFER reply came from.
+    public string MainAddress => Endpoint.Address.ToString();
+}
 /// <summary>
 /// Connection fields default to empty, so a result built from Success and Message alone carries no
 /// credentials.

@@ -62,7 +62,7 @@ public sealed partial class MobileWaiterServer : IDisposable
 
     private (int status, string body, string contentType) State(string body)
     {
-        var req = JsonSerializer.Deserialize<TokenRequest>(body, JsonOpts); var auth = Authorize(req?.Token); if (auth.error != null) return auth.error.Value;
+        var req = JsonSerializer.Deserialize<TokenRequest>(body, JsonOpts); var auth = Authorize(req?.Token); if (auth.Response != null) return auth.Response.Value;
         // Empty open orders are cleaned up first so they are not loaded as open below.
         using var db = new AppDbContext(); RestaurantOrderService.CleanupEmptyOpenOrders(db);
         var open = db.RestaurantOrders.Where(x => x.IsOpen).ToList();
@@ -82,7 +82,7 @@ public sealed partial class MobileWaiterServer : IDisposable
         // this name.
         var portionGroups = db.MenuExtraGroups.Where(g => g.Name == "PORSİYON SEÇİMİ" && g.IsRequired && !g.MultiSelect).Select(g => g.Id).ToList();
         var portionProductIds = db.ProductExtraGroups.Where(g => portionGroups.Contains(g.MenuExtraGroupId)).Select(g => g.ProductId).ToHashSet();
-        var products = db.Products.Where(x => !x.IsIngredient).OrderBy(x => x.Category).ThenBy(x => x.Name).AsEnumerable().Select(x => new { x.Id, x.Name, x.Category, x.Price, x.TaxRate, x.Barcode, track_stock = x.TrackStock, low_stock = x.LowStockThreshold, portion_model = portionProductIds.Contains(x.Id) }).ToList();
+        var products = db.Products.Where(x => !x.IsIngredient).OrderBy(x => x.Category).ThenBy(x => x.Name).AsEnumerable().Select(x => new { x.Id, x.Name, x.Category, x.Price, taxRate = x.VatRate, x.Barcode, track_stock = true, low_stock = x.MinStock, portion_model = portionProductIds.Contains(x.Id) }).ToList();
         // Henüz ürün eklenmemiş kategorilere de garson girişi açılabilsin
         var allCategories = categories.Concat(products.Select(p => p.Category)).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => Array.IndexOf(CategoryService.DefaultNames, x) is var si && si >= 0 ? si : CategoryService.DefaultNames.Length).ThenBy(x => x).ToList();
         var openIds = open.Select(x => x.Id).ToList();
@@ -93,16 +93,21 @@ public sealed partial class MobileWaiterServer : IDisposable
         // "SİPARİŞ HAZIR" is checked before "HESAP İSTE".
         var calls = db.QrWaiterCalls.Where(x => x.Status != "Tamamlandı").OrderByDescending(x => x.RequestedAt).Take(20).AsEnumerable().Select(x => new { x.Id, tableId = x.RestaurantTableId, tableName = x.TableName, type = (x.CustomerNote ?? "").Contains("SİPARİŞ HAZIR", StringComparison.OrdinalIgnoreCase) ? "ready" : (x.CustomerNote ?? "").Contains("HESAP İSTE", StringComparison.OrdinalIgnoreCase) ? "bill" : "waiter", message = string.IsNullOrWhiteSpace(x.CustomerNote) ? "Garson çağrısı" : x.CustomerNote, time = x.RequestedAt }).ToList();
         // orderId is the first open order for the table, but total sums all of its open orders.
-        return JsonOk(new { success = true, dayOpen = db.DaySessions.Any(x => x.IsOpen), user = UserJson(auth.session!), kitchenOpen = open.Count(IsKitchenFinalized), billRequested = open.Count(x => x.BillRequestedAt != null), pendingKitchenItems = pendingKitchenItemCount, calls, sections, tables = tables.Select(x => new { x.Id, x.Name, x.Area, orderId = open.FirstOrDefault(o => o.RestaurantTableId == x.Id)?.Id, total = open.Where(o => o.RestaurantTableId == x.Id).Sum(o => o.TotalAmount), note = string.Join(" | ", open.Where(o => o.RestaurantTableId == x.Id && !string.IsNullOrWhiteSpace(o.Note)).Select(o => o.Note)), x.SectionId, hasDuplicateName = duplicateNames.Contains(x.Id) }), products, categories = allCategories });
+        return JsonOk(new { success = true, dayOpen = db.DaySessions.Any(x => x.IsOpen), user = UserJson(auth.Session!), kitchenOpen = open.Count(IsKitchenFinalized), billRequested = open.Count(x => x.BillRequestedAt != null), pendingKitchenItems = pendingKitchenItemCount, calls, sections, tables = tables.Select(x => new { x.Id, x.Name, x.Area, orderId = open.FirstOrDefault(o => o.RestaurantTableId == x.Id)?.Id, total = open.Where(o => o.RestaurantTableId == x.Id).Sum(o => o.TotalAmount), note = string.Join(" | ", open.Where(o => o.RestaurantTableId == x.Id && !string.IsNullOrWhiteSpace(o.Note)).Select(o => o.Note)), x.SectionId, hasDuplicateName = duplicateNames.Contains(x.Id) }), products, categories = allCategories });
     }
+
+    // Sent to the kitchen counts as finalized for the kitchen.
+    private static bool IsKitchenFinalized(RestaurantOrder o) => o.KitchenSentAt != null;
+    // There is no course field in the model, so the item note is sent as it is.
+    private static string NotesWithCourse(RestaurantOrderItem x) => x.Note;
 
     private (int status, string body, string contentType) TableDetail(string body)
     {
-        var req = JsonSerializer.Deserialize<TableRequest>(body, JsonOpts); var auth = Authorize(req?.Token); if (auth.error != null) return auth.error.Value;
+        var req = JsonSerializer.Deserialize<TableRequest>(body, JsonOpts); var auth = Authorize(req?.Token); if (auth.Response != null) return auth.Response.Value;
         if (req == null || req.TableId <= 0) return JsonError(400, "Masa seçilmedi.");
         using var db = new AppDbContext(); var table = db.RestaurantTables.Find(req.TableId); if (table == null) return JsonError(404, "Masa bulunamadı.");
         // Package tables in the service area need the "package" permission.
-        if (table.Area == "SERVİS" && table.Name.StartsWith("Paket ") && !Has(auth.session!, "package")) return JsonError(403, "Paket Servis yetkiniz yok.");
+        if (table.Area == "SERVİS" && table.Name.StartsWith("Paket ") && !Has(auth.Session!, "package")) return JsonError(403, "Paket Servis yetkiniz yok.");
         var order = db.RestaurantOrders.FirstOrDefault(x => x.RestaurantTableId == req.TableId && x.IsOpen);
         var items = order == null ? new List<RestaurantOrderItem>() : db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id && x.Quantity > 0).OrderBy(x => x.Id).ToList();
         // Payments are summed in memory because the SQLite provider cannot aggregate decimal

@@ -17,8 +17,8 @@ namespace CYVATIX.Services
         {
             var req = JsonSerializer.Deserialize<WaiterOrderRequest>(body, JsonOpts);
             var auth = Authorize(req?.Token);
-            if (auth.error != null) return auth.error.Value;
-            if (!Has(auth.u!, "sales")) return JsonError(403, "Bu kullanıcıda sipariş alma yetkisi yok.");
+            if (auth.Response != null) return auth.Response.Value;
+            if (!Has(auth.Session!, "sales")) return JsonError(403, "Bu kullanıcıda sipariş alma yetkisi yok.");
             if (req == null || req.TableId <= 0 || req.Items == null || req.Items.Count == 0) return JsonError(400, "Masa ve ürün seçimi zorunlu.");
             using var c = new AppDbContext();
             if (!c.DaySessions.Any(x => x.IsOpen)) return JsonError(409, "Ana kasada önce GÜN BAŞI yapılmalı.");
@@ -26,7 +26,7 @@ namespace CYVATIX.Services
             // quick-sale or package prefix.
             var t = c.RestaurantTables.FirstOrDefault(x => x.Id == req.TableId && x.IsActive && (x.Area != "SERVİS" || x.Name.StartsWith("Hızlı Satış ") || x.Name.StartsWith("Paket ")));
             if (t == null) return JsonError(404, "Masa bulunamadı.");
-            if (t.Area == "SERVİS" && t.Name.StartsWith("Paket ") && !Has(auth.u!, "package")) return JsonError(403, "Paket Servis yetkiniz yok.");
+            if (t.Area == "SERVİS" && t.Name.StartsWith("Paket ") && !Has(auth.Session!, "package")) return JsonError(403, "Paket Servis yetkiniz yok.");
             // Portion checks run before any order row is created, so a rejected item here never
             // leaves a new empty order behind.
             foreach (var input in req.Items.Where(x => x.Quantity > 0))
@@ -41,7 +41,7 @@ namespace CYVATIX.Services
             var order = c.RestaurantOrders.FirstOrDefault(x => x.RestaurantTableId == req.TableId && x.IsOpen);
             if (order == null)
             {
-                order = new RestaurantOrder { RestaurantTableId = req.TableId, OpenedAt = DateTime.Now, IsOpen = true, OrderChannel = t.Area == "SERVİS" ? (t.Name.StartsWith("Paket ") ? "Paket Satış" : "Hızlı Satış") : "Mobil Garson", OpenedByUserName = auth.u!.DisplayName };
+                order = new RestaurantOrder { RestaurantTableId = req.TableId, OpenedAt = DateTime.Now, IsOpen = true, OrderChannel = t.Area == "SERVİS" ? (t.Name.StartsWith("Paket ") ? "Paket Satış" : "Hızlı Satış") : "Mobil Garson", OpenedByUserName = auth.Session!.DisplayName };
                 c.RestaurantOrders.Add(order);
                 // Saved now so order.Id is assigned before items reference it.
                 c.SaveChanges();
@@ -84,7 +84,7 @@ namespace CYVATIX.Services
             c.SaveChanges();
             order.TotalAmount = c.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id && x.Quantity > 0).ToList().Sum(x => x.Total);
             if (!string.IsNullOrWhiteSpace(req.OrderNote)) order.Note = req.OrderNote.Trim();
-            order.LastWaiterName = auth.u!.DisplayName;
+            order.LastWaiterName = auth.Session!.DisplayName;
             // New items clear any pending bill request.
             order.BillRequestedAt = null; c.SaveChanges();
             OrderReceived?.Invoke();

@@ -299,5 +299,19 @@ public sealed partial class MobileWaiterServer : IDisposable
     private sealed class ManagementCourierRequest : ManagementTokenRequest { public string Name { get; set; } = ""; public string Phone { get; set; } = ""; }
     private sealed class ManagementProductRequest : ManagementTokenRequest { public int ProductId { get; set; } public string Name { get; set; } = ""; public string Category { get; set; } = ""; public decimal Price { get; set; } }
     private sealed class PcWeighingPrintRequest : TableRequest { public string Code { get; set; } = ""; }
+    private class TokenRequest { public string? Token { get; set; } }
+    // TemplateIndex -1 is the main receipt layout; 0.. pick a named template.
+    private class TableRequest : TokenRequest { public int TableId { get; set; } public bool UseSelectedPrintRoute { get; set; } public int TemplateIndex { get; set; } = -1; public string? PrinterName { get; set; } }
+    private sealed class PaymentRequest : TableRequest { public string PaymentType { get; set; } = ""; public decimal Amount { get; set; } public bool SuppressAutoReceiptOnServer { get; set; } }
+    private sealed class LoginRequest { public string Username { get; set; } = ""; public string Password { get; set; } = ""; }
+    private sealed class WaiterOrderRequest : TokenRequest { public int TableId { get; set; } public List<WaiterOrderItem>? Items { get; set; } public string? OrderNote { get; set; } }
+    private sealed class WaiterOrderItem { public int ProductId { get; set; } public decimal Quantity { get; set; } public List<int>? ExtraOptionIds { get; set; } public string? Note { get; set; } }
+    private sealed class ProductOptionsRequest : TokenRequest { public int ProductId { get; set; } }
+    private sealed class PcWeighingClaimRequest : TokenRequest { public int TableId { get; set; } public string? Code { get; set; } }
+    private sealed class PcQuantityRequest : TokenRequest { public int TableId { get; set; } public int ItemId { get; set; } public int Delta { get; set; } }
+    private sealed class PcMultiItemRequest : TokenRequest { public int TableId { get; set; } public List<int>? ItemIds { get; set; } public string? Reason { get; set; } }
+    private sealed class OrderNoteRequest : TokenRequest { public int TableId { get; set; } public string? OrderNote { get; set; } }
+    private sealed class NotificationRequest : TokenRequest { public int NotificationId { get; set; } }
+    private sealed class ChangeItemRequest : TokenRequest { public int TableId { get; set; } public int ItemId { get; set; } public string Reason { get; set; } = ""; }
     private sealed partial record MobileSession(int UserId, string Username, string DisplayName, string Role, string Permissions, DateTime LastSeen);
 }

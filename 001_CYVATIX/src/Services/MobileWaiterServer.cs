@@ -8,7 +8,6 @@ using System.Text.Json;
 using QRCoder;
 using CYVATIX.Data;
 using CYVATIX.Models;
-using CYVATIX.Printing;
 using WindowsPrinting = System.Printing;
 
 namespace CYVATIX.Services;
@@ -19,10 +18,12 @@ public sealed partial class MobileWaiterServer : IDisposable
     public bool IsRunning => listener != null;
     public event Action? OrderReceived;
     private readonly ConcurrentDictionary<string, MobileSession> sessions = new();
-    private readonly ConcurrentDictionary<string, (int TableId, DateTime LastSeen)> managementSessions = new();
+    private readonly ConcurrentDictionary<string, (int UserId, DateTime Expires)> managementSessions = new();
     private readonly ConcurrentDictionary<string, DateTime> sessionsReplacedByOtherDevice = new();
     private readonly object waiterLoginLock = new();
     private readonly object sessionFileLock = new();
+    private TcpListener? listener;
+    private CancellationTokenSource? cts;
 
     public MobileWaiterServer()
     {
@@ -301,7 +302,7 @@ public sealed partial class MobileWaiterServer : IDisposable
     {
         var req = JsonSerializer.Deserialize<TokenRequest>(body, JsonOpts);
         var auth = Authorize(req?.Token);
-        if (auth.Error != null) return auth.Error.Value;
+        if (auth.Response != null) return auth.Response.Value;
         using var db = new AppDbContext();
         // Quick sales are listed only while open, but package orders stay listed after payment
         // until marked delivered.
@@ -315,7 +316,7 @@ public sealed partial class MobileWaiterServer : IDisposable
     {
         var req = JsonSerializer.Deserialize<ChannelUpdateRequest>(body, JsonOpts);
         var auth = Authorize(req?.Token);
-        if (auth.Error != null) return auth.Error.Value;
+        if (auth.Response != null) return auth.Response.Value;
         if (req == null || req.TableId <= 0) return JsonError(400, "Paket seçilmedi.");
         if (!Has(auth.Session!, "package")) return JsonError(403, "Paket servis yetkiniz yok.");
         using var db = new AppDbContext();

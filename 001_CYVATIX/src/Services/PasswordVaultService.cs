@@ -22,6 +22,17 @@ public static class PasswordVaultService
         return Convert.ToBase64String(nonce.Concat(tag).Concat(cipher).ToArray());
     }
 
+    public static string Decrypt(string cipherText)
+    {
+        var all = Convert.FromBase64String(cipherText);
+        var nonceSize = AesGcm.NonceByteSizes.MaxSize;
+        var tagSize = AesGcm.TagByteSizes.MaxSize;
+        var plain = new byte[all.Length - nonceSize - tagSize];
+        using (var aes = new AesGcm(LoadKey(), tagSize))
+            aes.Decrypt(all.AsSpan(0, nonceSize), all.AsSpan(nonceSize + tagSize), all.AsSpan(nonceSize, tagSize), plain);
+        return Encoding.UTF8.GetString(plain);
+    }
+
     private static byte[] LoadKey()
     {
         if (File.Exists(KeyFile)) return Convert.FromBase64String(File.ReadAllText(KeyFile).Trim());

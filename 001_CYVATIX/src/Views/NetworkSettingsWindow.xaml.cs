@@ -525,26 +525,22 @@ namespace CYVATIX.Views
                 }
 
                 // Every successful pairing restarts the local trial at now plus one month.
-                // MaxRegisters takes this window's current limit, which is 1 unless a licence
-                // check here raised it.
+                // RequestedRegisterCount takes this window's current limit, which is 1 unless a
+                // licence check here raised it.
                 var reg = new LicenseService().GetRegistration() ?? new CustomerRegistration();
-                reg.CustomerName = string.IsNullOrWhiteSpace(reg.CustomerName) ? Friendly(target) : reg.CustomerName;
+                reg.AuthorizedName = string.IsNullOrWhiteSpace(reg.AuthorizedName) ? Friendly(target) : reg.AuthorizedName;
                 reg.BusinessName = string.IsNullOrWhiteSpace(reg.BusinessName) ? Friendly(target) : reg.BusinessName;
                 reg.LicenseNumber = string.IsNullOrWhiteSpace(license) ? LicenseService.TrialLicenseNumber : license.Trim();
-                reg.TrialStartedAt = DateTime.Now;
-                reg.TrialEndsAt = DateTime.Now.AddMonths(1);
-                reg.MaxRegisters = _maxRegisters > 0 ? _maxRegisters : Math.Max(1, reg.MaxRegisters);
-                reg.Notes = "GALRELIX LAN sihirbazı ile GALRELIX RESTORAN LAN lisansı alındı: " + reg.LicenseNumber;
+                reg.TrialStartDate = DateTime.Now;
+                reg.TrialEndDate = DateTime.Now.AddMonths(1);
+                reg.RequestedRegisterCount = _maxRegisters > 0 ? _maxRegisters : Math.Max(1, reg.RequestedRegisterCount);
                 new LicenseService().SaveRegistration(reg);
 
                 // Discovery runs again to pick the address to store. The main register that
-                // accepted the code is preferred, then one advertising the target register, then
-                // any found.
+                // accepted the code is preferred, then any found (an offer names no register).
                 var localCandidates = await LanDiscoveryService.DiscoverAsync();
                 var selected = localCandidates.FirstOrDefault(x =>
                     string.Equals(x.MainAddress, gotCodeFrom, StringComparison.OrdinalIgnoreCase))
-                    ?? localCandidates.FirstOrDefault(x =>
-                        string.Equals(x.Register, target, StringComparison.OrdinalIgnoreCase))
                     ?? localCandidates.FirstOrDefault();
 
                 if (selected == null)

@@ -304,11 +304,11 @@ namespace CYVATIX.Views
                 // The device read runs on the thread pool so the UI thread is not blocked during
                 // device I/O.
                 var result = await System.Threading.Tasks.Task.Run(() => InposOkcService.ReadSections(d));
-                SectionReadStatus.Text = result.Message;
-                if (result.Ok)
+                SectionReadStatus.Text = result.log;
+                if (result.ok)
                 {
                     cfg.DeviceSections ??= new();
-                    cfg.DeviceSections[d.SerialNo.Trim().ToUpperInvariant()] = result.Sections;
+                    cfg.DeviceSections[d.SerialNo.Trim().ToUpperInvariant()] = result.sections;
                     RefreshSectionChoices();
                     // Only DeviceSections is written into freshly loaded settings. Rates and maps
                     // on disk stay untouched until they are saved.
@@ -316,7 +316,7 @@ namespace CYVATIX.Views
                     latest.DeviceSections = cfg.DeviceSections;
                     OkcSettingsService.Save(latest);
                 }
-                else MessageBox.Show(result.Message, "KISIM OKUMA HATASI");
+                else MessageBox.Show(result.log, "KISIM OKUMA HATASI");
             }
             finally { fetchingSections=false; IsEnabled=true; FetchSectionsButton.IsEnabled=true; }
         }

@@ -115,7 +115,9 @@ public partial class OrdersView : UserControl
             db.Sales.Remove(sale);
         }
         // Cash entries are matched by the order number in their description text, not by a key.
-        var cashTx = db.CashTransactions.Where(x => x.Description.Contains("Adisyon #" + row.Id)).ToList();
+        // The number must end there ("Adisyon #1 - Nakit" or a trailing "Adisyon #1"), so order
+        // #1 does not take the rows of #12.
+        var cashTx = db.CashTransactions.Where(x => x.Description.Contains("Adisyon #" + row.Id + " ") || x.Description.EndsWith("Adisyon #" + row.Id)).ToList();
         if (cashTx.Count > 0) db.CashTransactions.RemoveRange(cashTx);
         order.IsOpen = true;
         order.ClosedAt = null;

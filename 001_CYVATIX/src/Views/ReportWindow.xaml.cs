@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
-using CYVATIX.Core;
-using CYVATIX.CustomUI;
 using CYVATIX.Data;
 using CYVATIX.Models;
 using CYVATIX.Services;
@@ -36,5 +34,14 @@ namespace CYVATIX.Views
         public string StartedBy { get; init; } = "";
         public string EndedBy { get; init; } = "";
         public string Duration { get; init; } = "";
+        public int SessionId { get; init; }
+        public decimal NakitGelir { get; init; }
+        public decimal NakitGider { get; init; }
+        public decimal KartGelir { get; init; }
+        public decimal KartGider { get; init; }
+        public decimal Ekstra { get; init; }
+        public decimal EkstraGider { get; init; }
+        public string ExtraDisplay { get; init; } = "";
+        public string Not { get; init; } = "";
     }
 }

@@ -75,15 +75,7 @@ public partial class ReportsView : UserControl
 
     private async System.Threading.Tasks.Task RefreshLiveSummaryAsync()
     {
-        var fresh = LoadRawReportData();
-        ApplyReportData(fresh, calculateMaps: false);
-        using var db = new AppDbContext();
-        RefreshOpenBalance(db, fresh.TotalCollectedSalesAmount);
-        PopulateOrders(fresh.OrderRows);
-        PopulatePayments(fresh.PaymentRows);
-        PopulateCategories(fresh.CategoryRows);
-        PopulateOutgoing(fresh.OutgoingRows);
-        PopulatePayoutSummary();
+        await LoadLiveTotalsAndRefreshPaymentDetails();
     }
 
     private void LoadReport_Click(object sender, RoutedEventArgs e)

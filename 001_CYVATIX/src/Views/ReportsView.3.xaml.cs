@@ -38,50 +38,59 @@ public partial class ReportsView : UserControl
             var channel = (ChannelFilter.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Tüm Kanallar";
             var orders = db.RestaurantOrders.ToList();
             var channelOrderIds = channel == "Tüm Kanallar"
-                ? orders.Select(o => o.RestaurantOrderId).ToHashSet()
-                : orders.Where(o => MatchesChannelFilter(o, channel)).Select(o => o.RestaurantOrderId).ToHashSet();
+                ? orders.Select(o => o.Id).ToHashSet()
+                : orders.Where(o => MatchesChannelFilter(o, channel)).Select(o => o.Id).ToHashSet();
 
             // Sales are pulled into memory before the date test because the window is checked on
-            // ClosedAt, falling back to Date when a sale was never closed. The window is
+            // PaidAt, falling back to SaleDate when a sale has no PaidAt. The window is
             // half-open, so a sale stamped exactly at end belongs to the next window. Under a
-            // channel filter, sales with no OrderId are always dropped.
+            // channel filter, sales with no RestaurantOrderId (0) are always dropped.
             var allSales = db.Sales.Where(x => x.IsPaid)
                 .ToList()
-                .Where(x => (x.ClosedAt ?? x.Date) >= start && (x.ClosedAt ?? x.Date) < end)
-                .Where(x => channel == "Tüm Kanallar" || (x.OrderId is int saleOrderId && channelOrderIds.Contains(saleOrderId)))
-                .OrderByDescending(x => x.ClosedAt ?? x.Date)
+                .Where(x => (x.PaidAt ?? x.SaleDate) >= start && (x.PaidAt ?? x.SaleDate) < end)
+                .Where(x => channel == "Tüm Kanallar" || (x.RestaurantOrderId > 0 && channelOrderIds.Contains(x.RestaurantOrderId)))
+                .OrderByDescending(x => x.PaidAt ?? x.SaleDate)
                 .ToList();
-            var orderMap = orders.Where(o => allSales.Any(s => s.OrderId == o.RestaurantOrderId))
-                .ToDictionary(o => o.RestaurantOrderId, o => o);
+            var orderMap = orders.Where(o => allSales.Any(s => s.RestaurantOrderId == o.Id))
+                .ToDictionary(o => o.Id, o => o);
+            // The discount of a sale is its İSKONTO line (RestaurantDiscountService marker); the
+            // rate is taken against the total before the discount.
+            var saleIdsForDiscount = allSales.Select(s => s.Id).ToHashSet();
+            var discountBySale = db.SaleItems.Where(i => saleIdsForDiscount.Contains(i.SaleId)).ToList()
+                .Where(RestaurantDiscountService.IsDiscount)
+                .GroupBy(i => i.SaleId)
+                .ToDictionary(g => g.Key, g => g.Sum(i => Math.Max(0m, -i.Total)));
 
             var rows = allSales.Select(s =>
             {
                 var customerName = GetSaleCustomerName(s, orderMap);
                 var orderType = GetSaleOrderType(s, orderMap);
                 var channelDisplay = GetOrderChannelDisplay(s, orderMap);
-                var discount = s.TryGetRestaurantDiscount(out var d) ? $"{d.Value.Rate:N0}% / {d.Value.Amount:N2} TL" : "Yok";
+                var discount = discountBySale.TryGetValue(s.Id, out var d) && d > 0 ? $"{(s.TotalAmount + d == 0 ? 0 : d / (s.TotalAmount + d) * 100):N0}% / {d:N2} TL" : "Yok";
+                var waiter = orderMap.GetValueOrDefault(s.RestaurantOrderId)?.LastWaiterName;
                 return new SaleRow
                     {
-                        Id = s.SaleId,
-                        Adisyon = s.OrderId?.ToString() ?? "-",
-                        Tarih = s.ClosedAt ?? s.Date,
+                        Id = s.Id,
+                        Adisyon = s.RestaurantOrderId > 0 ? s.RestaurantOrderId.ToString() : "-",
+                        Tarih = s.PaidAt ?? s.SaleDate,
                         Musteri = customerName,
                         MusteriInfo = string.IsNullOrWhiteSpace(customerName) ? "-" : customerName,
                         TurType = orderType,
                         Kanal = channelDisplay,
                         Iskonto = discount,
                         IskontoBilgi = discount,
-                        Iptal = s.Cancelled ? "Evet" : "Hayır",
-                        Tutar = (s.Method == "Pos" ? s.GetPosTotal() : s.Total) + s.VatAmount,
-                        Odeme = s.Method,
-                        Personel = string.IsNullOrWhiteSpace(s.Staff) ? "-" : s.Staff,
-                        PersonelBilgi = string.IsNullOrWhiteSpace(s.Staff) ? (string.IsNullOrWhiteSpace(s.Waiter) ? "-" : s.Waiter) : s.Staff,
-                        Garson = string.IsNullOrWhiteSpace(s.Waiter) ? "-" : s.Waiter
+                        // Sales have no cancel flag; only paid sales are listed here.
+                        Iptal = "Hayır",
+                        Tutar = s.TotalAmount,
+                        Odeme = s.PaymentType,
+                        Personel = string.IsNullOrWhiteSpace(s.UserName) ? "-" : s.UserName,
+                        PersonelBilgi = string.IsNullOrWhiteSpace(s.UserName) ? (string.IsNullOrWhiteSpace(waiter) ? "-" : waiter) : s.UserName,
+                        Garson = string.IsNullOrWhiteSpace(waiter) ? "-" : waiter
                     };
             }).ToList();
             ReportGrid.ItemsSource = rows;
 
-            var paidSaleIds = allSales.Select(s => s.SaleId).ToHashSet();
+            var paidSaleIds = allSales.Select(s => s.Id).ToHashSet();
             var paidSalesForTotals = paidSaleIds;
             // Passing null means no sale or order restriction, so the all-channels total is not
             // limited to the sales listed above.
@@ -138,8 +147,8 @@ public partial class ReportsView : UserControl
             }
 
             var closedOrderIds = orders
-                .Where(o => o.IsClosed)
-                .Select(o => o.RestaurantOrderId).ToHashSet();
+                .Where(o => !o.IsOpen)
+                .Select(o => o.Id).ToHashSet();
             // These payments are only counted and warned about, never added to paid. With all
             // channels selected, channelOrderIds holds every order, so this filter keeps
             // everything.
@@ -156,7 +165,7 @@ public partial class ReportsView : UserControl
             // Unlike Calculate, the discount total always receives the shown sale set, even when
             // all channels are selected.
             decimal discounts = RestaurantDiscountService.ReportTotal(db, start, end, paidSalesForTotals);
-            var remaining = receivables.Sum(r => r.Remaining);
+            var remaining = receivables.Sum(r => r.Debt);
             lastReportedPaidTotal = paid; RefreshOpenBalance(db, paid);
             TotalSalesText.Text = $"{paid:N2} ₺";
             DiscountTotalText.Text = $"İskonto: {discounts:N2} ₺";
@@ -166,7 +175,7 @@ public partial class ReportsView : UserControl
             SaleCountText.Text = paidSaleIds.Count.ToString();
             // Orders are counted by OrderDate across every channel, because orders is not
             // channel-filtered.
-            OrderCountText.Text = orders.Count(o => o.OrderDate >= start && o.OrderDate < end).ToString();
+            OrderCountText.Text = orders.Count(o => o.OpenedAt >= start && o.OpenedAt < end).ToString();
 
             LoadProductReport(db, allSales, paid);
             LoadProfitReport(db, allSales);
@@ -185,21 +194,21 @@ public partial class ReportsView : UserControl
             ReturnTotalText.Text = $"{returnRows.Sum(x => x.Amount):N2} ₺";
             ReceivableTotalText.Text = $"{remaining:N2} ₺";
 
-            // Entries in the "indirim" category are left out here, so discounts never show up as
-            // extra income or expense.
+            // Only the manual till movements count as extra: "Gelir" rows mirror sale
+            // collections already in paid. "Kasa Çıkış" is stored negative.
             var cashDaily = db.CashTransactions.Where(x => x.Date >= start && x.Date < end).ToList()
-                .Where(x => !x.Category.Equals("indirim", StringComparison.OrdinalIgnoreCase))
+                .Where(x => x.Type is "Kasa Giriş" or "Kasa Çıkış")
                 .ToList();
 
-            _extraIncome = cashDaily.Where(t => !t.Category.Equals("indirim", StringComparison.OrdinalIgnoreCase) && t.TransactionType == CashTransactionType.Income).Sum(t => t.Amount);
-            _extraExpense = cashDaily.Where(t => t.TransactionType == CashTransactionType.Expense).Sum(t => t.Amount);
+            _extraIncome = cashDaily.Where(t => t.Type == "Kasa Giriş").Sum(t => t.Amount);
+            _extraExpense = cashDaily.Where(t => t.Type == "Kasa Çıkış").Sum(t => -t.Amount);
             // Net General = Total sales + extra income - extra expenses
 
             _refundTotal = returnRows.Sum(r => r.Amount);
 
             // For example, paid 1,000 + income 200 − expense 50 gives 1,150.
             _netGeneral = paid + _extraIncome - _extraExpense;
-            _netCash = paymentSummary.Cash + cashDaily.Where(t => t.TransactionType == CashTransactionType.Income && !t.Category.Equals("indirim", StringComparison.OrdinalIgnoreCase)).Sum(t => t.Amount) - cashDaily.Where(t => t.TransactionType == CashTransactionType.Expense).Sum(t => t.Amount);
+            _netCash = paymentSummary.Cash + _extraIncome - _extraExpense;
 
             NetGeneralText.Text = $"{_netGeneral:N2} TL";
             NetReportSalesText.Text = $"{paid:N2} TL";
@@ -207,7 +216,7 @@ public partial class ReportsView : UserControl
             ExtraIncomeText.Text = $"{_extraIncome:N2} ₺";
             ExtraExpenseText.Text = $"{_extraExpense:N2} ₺";
             _cashDetails = cashDaily.OrderBy(x => x.Date).Select(x =>
-                ("", $"{(x.TransactionType == CashTransactionType.Income ? "+" : "-")} {x.Amount:N2}")).ToList();
+                ("", $"{(x.Type == "Kasa Giriş" ? "+" : "-")} {Math.Abs(x.Amount):N2}")).ToList();
 
             // Last 30 days for Gün Sonu
             var today = DateTime.Today;
@@ -237,20 +246,20 @@ public partial class ReportsView : UserControl
 
                 return new DayEndSessionReportRow
                 {
-                    SessionId = s.DaySessionId,
-                    Baslangic = s.StartedAt,
-                    Bitis = s.EndedAt,
-                    Durum = s.EndedAt == null ? "Aktif" : "Kapandı",
+                    SessionId = s.Id,
+                    StartedAtTime = s.StartedAt,
+                    EndedAtTime = s.EndedAt,
+                    Status = s.EndedAt == null ? "Aktif" : "Kapandı",
                     NakitGelir = disp.CashIn,
                     NakitGider = disp.CashOut,
                     KartGelir = disp.CardIn,
                     KartGider = disp.CardOut,
                     Ekstra = disp.ExtraIn,
                     EkstraGider = disp.ExtraOut,
-                    CashDisplay = cashStr,
-                    CardDisplay = cardStr,
+                    Cash = cashStr,
+                    Card = cardStr,
                     ExtraDisplay = extraStr,
-                    Not = string.IsNullOrWhiteSpace(s.Notes) ? "Seçersen kapanan gunu tekrar goruntuleyebilirsin." : s.Notes
+                    Not = "Seçersen kapanan gunu tekrar goruntuleyebilirsin."
                 };
             }).ToList();
         }
@@ -260,5 +269,48 @@ public partial class ReportsView : UserControl
             // partly updated screen.
             MessageBox.Show("Rapor yüklenirken hata oluştu:\n" + ex.Message, "CYVATIX", MessageBoxButton.OK, MessageBoxImage.Error);
         }
+    }
+
+    private static bool MatchesChannelFilter(RestaurantOrder order, string channel)
+        => string.Equals(order.OrderChannel, channel, StringComparison.OrdinalIgnoreCase);
+
+    private static string GetSaleCustomerName(Sale sale, Dictionary<int, RestaurantOrder> orders)
+        => orders.TryGetValue(sale.RestaurantOrderId, out var order) ? order.CustomerName : "";
+
+    private static string GetSaleOrderType(Sale sale, Dictionary<int, RestaurantOrder> orders)
+    {
+        // A sale with no restaurant order is a direct sale.
+        if (!orders.TryGetValue(sale.RestaurantOrderId, out var order)) return "Satış";
+        return order.OrderChannel == "Paket Satış" ? "Paket" : order.OrderChannel == "Masa" ? "Masa" : order.OrderChannel;
+    }
+
+    private static string GetOrderChannelDisplay(Sale sale, Dictionary<int, RestaurantOrder> orders)
+    {
+        var source = NormalizeSource(orders.GetValueOrDefault(sale.RestaurantOrderId));
+        return string.IsNullOrWhiteSpace(source) ? "-" : source;
+    }
+
+    private static string NormalizeSource(RestaurantOrder? order)
+    {
+        var channel = order?.OrderChannel?.Trim() ?? "";
+        if (channel.Contains("Trendyol", StringComparison.OrdinalIgnoreCase)) return "Trendyol";
+        if (channel.Contains("Getir", StringComparison.OrdinalIgnoreCase)) return "Getir";
+        if (channel.Contains("Yemeksepeti", StringComparison.OrdinalIgnoreCase)) return "Yemeksepeti";
+        return channel;
+    }
+
+    /// <summary>
+    /// In: the session's cash and card collections. Extra: the manual till movements ("Kasa Giriş",
+    /// "Kasa Çıkış" stored negative). No record takes cash or card out by payment type, so those
+    /// outs are 0.
+    /// </summary>
+    private static (decimal CashIn, decimal CashOut, decimal CardIn, decimal CardOut, decimal ExtraIn, decimal ExtraOut) CalculateDayEndSessionNetCash(AppDbContext db, DaySession session)
+    {
+        var end = (session.EndedAt ?? DateTime.Now).AddTicks(1);
+        var payments = PaymentSummaryService.Calculate(db, session.StartedAt, end);
+        var movements = db.CashTransactions.Where(x => x.Date >= session.StartedAt && x.Date < end).ToList();
+        return (payments.Cash, 0m, payments.Card, 0m,
+            movements.Where(x => x.Type == "Kasa Giriş").Sum(x => x.Amount),
+            movements.Where(x => x.Type == "Kasa Çıkış").Sum(x => -x.Amount));
     }
 }

@@ -145,6 +145,7 @@ namespace CYVATIX.Views
                 // sale's trimmed payment type.
                 return source is "Trendyol" or "Getir" or "Yemeksepeti" && payType == source;
             }).ToList();
+            void LoadPlatform(string platform, DataGrid grid, TextBlock summary) => BindDeliveredPlatformSales(allOrders, allSales, platform, grid, summary);
             LoadPlatform("Trendyol", TrendyolReportGrid, TrendyolSummaryText);
             LoadPlatform("Getir", GetirReportGrid, GetirSummaryText);
             LoadPlatform("Yemeksepeti", YemeksepetiReportGrid, YemeksepetiSummaryText);

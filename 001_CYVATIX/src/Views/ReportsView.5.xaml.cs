@@ -233,7 +233,7 @@ namespace CYVATIX.Views
                 xml.Append($"<row r=\"{row}\">");
                 // Every cell is written as an inline string, so numbers reach Excel as text
                 // already formatted for tr-TR.
-                foreach (var value in values) { xml.Append("<c t=\"inlineStr\"><is><t>"); xml.Append(X(value)); xml.Append("</t></is></c>"); }
+                foreach (var value in values) { xml.Append("<c t=\"inlineStr\"><is><t>"); xml.Append(EscapeXml(value)); xml.Append("</t></is></c>"); }
                 xml.Append("</row>");
                 row++;
             }

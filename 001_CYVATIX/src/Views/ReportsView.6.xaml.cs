@@ -11,7 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Windows.Input;
 using CYVATIX.Data;
 using CYVATIX.Models;
-using CYVATIX.Utilities;
 using SystemIo = System.IO;
 
 namespace CYVATIX.Views;
@@ -142,7 +141,17 @@ public partial class ReportsView : UserControl
 
     private sealed class PartialIncomeRow
     {
+        public PartialIncomeRow(DateTime date, string reference, string type, decimal amount, string table)
+        {
+            Date = date;
+            Reference = reference;
+            Type = type;
+            Amount = amount;
+            Table = table;
+        }
+
         public DateTime Date { get; init; }
+        public string Reference { get; init; } = "";
         public int OrderId { get; init; }
         public string Table { get; init; } = "";
         public decimal Amount { get; init; }
@@ -177,6 +186,20 @@ public partial class ReportsView : UserControl
         public string UserName { get; set; } = "";
         public string PaymentType { get; set; } = "";
         public decimal TotalAmount { get; set; }
+        public string Adisyon { get; set; } = "";
+        public DateTime Tarih { get; set; }
+        public string Musteri { get; set; } = "";
+        public string MusteriInfo { get; set; } = "";
+        public string TurType { get; set; } = "";
+        public string Kanal { get; set; } = "";
+        public string Iskonto { get; set; } = "";
+        public string IskontoBilgi { get; set; } = "";
+        public string Iptal { get; set; } = "";
+        public decimal Tutar { get; set; }
+        public string Odeme { get; set; } = "";
+        public string Personel { get; set; } = "";
+        public string PersonelBilgi { get; set; } = "";
+        public string Garson { get; set; } = "";
     }
 
     private sealed class ProductReportRow

@@ -66,7 +66,11 @@ namespace CYVATIX.Views
             try
             {
                 // Both reads run off the UI thread, and controls are touched only after the await.
-                var (paymentSummary, openOrdersTotal) = await Task.Run(() => (PaymentSummaryService.GetSalesSummary(start, end), GetOpenRestaurantOrdersTotal(start, end, channel)));
+                var (paymentSummary, openOrdersTotal) = await Task.Run(() =>
+                {
+                    using var db = new AppDbContext();
+                    return (PaymentSummaryService.Calculate(db, start, end), CalculateOpenBalance(db, channel));
+                });
 
                 if (!IsLoaded || version != reportFilterVersion)
                 {

@@ -210,13 +210,13 @@ public partial class ReportsView : UserControl
         var tables = db.RestaurantTables.ToList().ToDictionary(x => x.Id, x => x.Name);
         var sales = db.Sales.Where(x => x.IsPaid).ToList().ToDictionary(x => x.Id);
 
-        // Payments linked to a paid sale with sequence 0 or below are dropped. Payments with no
+        // Payments linked to a paid sale with number 0 or below are dropped. Payments with no
         // paid sale fall back to SaleId for both the filter and the label.
         var rows = db.SalePayments
             .Where(x => x.PaymentDate >= start && x.PaymentDate < end)
             .ToList()
-            .Where(x => (sales.ContainsKey(x.SaleId) ? sales[x.SaleId].Sequence : x.SaleId) > 0)
-            .Select(x => new PartialIncomeRow(x.PaymentDate, sales.ContainsKey(x.SaleId) ? $"Satış #{sales[x.SaleId].Sequence}" : $"Satış #{x.SaleId}", x.PaymentAccount is "KART" or "TRENDYOL" ? "Kart Tahsilatı" : "Nakit Tahsilatı", x.Amount, x.PaymentAccount));
+            .Where(x => (sales.ContainsKey(x.SaleId) ? sales[x.SaleId].Id : x.SaleId) > 0)
+            .Select(x => new PartialIncomeRow(x.PaymentDate, sales.ContainsKey(x.SaleId) ? $"Satış #{sales[x.SaleId].Id}" : $"Satış #{x.SaleId}", IsCardOrTrendyol(x.PaymentType) ? "Kart Tahsilatı" : "Nakit Tahsilatı", x.Amount, x.PaymentType));
         var restaurantRows = db.RestaurantOrderPayments
             .Where(x => x.PaymentDate >= start && x.PaymentDate < end)
             .ToList()
@@ -225,19 +225,22 @@ public partial class ReportsView : UserControl
                 var order = orders.GetValueOrDefault(x.RestaurantOrderId);
                 return new PartialIncomeRow(
                     x.PaymentDate,
-                    order is null ? $"Sipariş #{x.RestaurantOrderId}" : $"{(order.TableId is null ? "Paket" : "Sipariş")} #{order.DailySequence}",
-                    x.PaymentMethod is "KART" or "TRENDYOL" ? "Kart Tahsilatı" : "Nakit Tahsilatı",
+                    order is null ? $"Sipariş #{x.RestaurantOrderId}" : $"{(order.RestaurantTableId == 0 ? "Paket" : "Sipariş")} #{order.DisplayOrderNo}",
+                    IsCardOrTrendyol(x.PaymentType) ? "Kart Tahsilatı" : "Nakit Tahsilatı",
                     x.Amount,
-                    order is not null && tables.TryGetValue(order.TableId ?? 0, out var table) ? table : (order?.SaleChannel ?? ""));
+                    order is not null && tables.TryGetValue(order.RestaurantTableId, out var table) ? table : (order?.OrderChannel ?? ""));
             });
         var rowsList = rows.Concat(restaurantRows).OrderByDescending(x => x.Date).ToList();
         PartialIncomeReportGrid.ItemsSource = rowsList;
-        // Every row is labelled either card (KART or TRENDYOL) or cash, so cash plus card equals
-        // the sum of all rows.
+        // Every row is labelled either card (a card type or TRENDYOL) or cash, so cash plus card
+        // equals the sum of all rows.
         var cash = rowsList.Where(x => x.Type.Contains("Nakit", StringComparison.OrdinalIgnoreCase)).Sum(x => x.Amount);
         var card = rowsList.Where(x => x.Type.Contains("Kart", StringComparison.OrdinalIgnoreCase)).Sum(x => x.Amount);
         PartialIncomeSummaryText.Text = $"{rowsList.Count} tahsilat   •   Nakit {cash:N2} TL   •   Kart {card:N2} TL   •   Toplam {cash + card:N2} TL";
     }
+
+    static bool IsCardOrTrendyol(string paymentType)
+        => PaymentSummaryService.IsCard(paymentType) || paymentType.Equals("TRENDYOL", StringComparison.OrdinalIgnoreCase);
 
     void Today_Click(object sender, RoutedEventArgs e)
     {

@@ -37,18 +37,14 @@ public partial class SalesView : UserControl
         if (lines.Count == 0) return;
         var paidBeforeTsm = db.RestaurantOrderPayments.Where(x => x.RestaurantOrderId == orderId).Select(x => x.Amount).AsEnumerable().Sum();
         if (paidBeforeTsm > 0) { CyvatixDialog.ShowWarning("Bu sürüm TSM ile tam adisyon tahsilatı içindir. Önceden parçalı ödeme alınmış adisyon gönderilmedi.", "TSM"); return; }
-        var total = lines.Sum(x => x.LineTotal);
+        var total = lines.Sum(x => x.Total);
         var key = TsmKey(order);
         // A pending request for this key is resumed without asking again, because it was already
         // confirmed and sent.
         if (!InposTsmService.HasPending(key) && !CyvatixDialog.Confirm($"{total:N2} TL adisyon {device.SerialNo} TSM cihazına gönderilsin mi?", "TSM")) return;
         List<InposSaleLine> fiscalLines;
-        // A tax-split error stops the action here, before anything reaches the device.
-        try { fiscalLines = lines.Select(x =>
-        {
-            var split = RestaurantTaxService.SplitTotal(x.UnitPrice, x.TaxRate);
-            return new InposSaleLine { Name = x.ProductName, Qty = x.Quantity, Price = x.UnitPrice, Category = RestaurantTaxService.InposCategory(x.TaxRate), VatRate = x.TaxRate, NetTotal = split.net, VatTotal = split.vat };
-        }).ToList(); }
+        // A VAT lookup error stops the action here, before anything reaches the device.
+        try { fiscalLines = lines.Select(x => new InposSaleLine(x.ProductId, x.ProductName, x.Price, x.Quantity, OkcSettingsService.GetRequiredProductVat(x.ProductId))).ToList(); }
         catch (Exception ex) { CyvatixDialog.ShowWarning(ex.Message, "TSM KDV"); return; }
         var targetOrderId = orderId;
         tsmWorking = true;
@@ -67,7 +63,7 @@ public partial class SalesView : UserControl
             // if they differ.
             if (saveOrder == null || !saveOrder.IsOpen || orderId != targetOrderId) { CyvatixDialog.ShowWarning("Adisyon durumu değişti; TSM ödemesi otomatik işlenmedi.", "TSM"); return; }
             var currentLines = saveDb.RestaurantOrderItems.Where(x => x.RestaurantOrderId == targetOrderId && x.Quantity > 0).OrderBy(x => x.Id).ToList();
-            var currentFingerprint = InposTsmService.Fingerprint(currentLines.Select(x => { var split = RestaurantTaxService.SplitTotal(x.UnitPrice, x.TaxRate); return new InposSaleLine { Name = x.ProductName, Qty = x.Quantity, Price = x.UnitPrice, Category = RestaurantTaxService.InposCategory(x.TaxRate), VatRate = x.TaxRate, NetTotal = split.net, VatTotal = split.vat }; }).ToList());
+            var currentFingerprint = InposTsmService.Fingerprint(currentLines.Select(x => new InposSaleLine(x.ProductId, x.ProductName, x.Price, x.Quantity, OkcSettingsService.GetRequiredProductVat(x.ProductId))).ToList());
             // The lines are rebuilt exactly as `fiscalLines` was built, so any change to items,
             // quantities, prices or tax since sending gives a different fingerprint. Any payment
             // row also means someone took a payment in the meantime.

@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CYVATIX.Data;
-using CYVATIX.Dialogs;
 using CYVATIX.Models;
 using CYVATIX.Services;
 using Microsoft.EntityFrameworkCore;
@@ -110,7 +109,7 @@ namespace CYVATIX.Views
             var total = Convert.ToDecimal(items.Sum(i => i.Total));
             var complimentaryTotal = db.RestaurantComplimentaryRecords
                 .Where(x => x.RestaurantOrderId == orderId).ToList()
-                .Sum(x => x.TotalAmount);
+                .Sum(x => x.Amount);
             if (complimentaryTotal > 0)
             {
                 doc.Blocks.Add(new Paragraph(new Run("TOPLAM İKRAM  " + complimentaryTotal.ToString("N2") + " TL"))
@@ -146,7 +145,7 @@ namespace CYVATIX.Views
                     settings.ReceiptPrinter, TableRegionPrintLabel.ForTable(table, "MASA"),
                     order?.OpenedByUserName ?? "", orderId,
                     items.Select(i => new EscPosSaleLine(
-                        i.ProductName, Convert.ToDecimal(i.Quantity), Convert.ToDecimal(i.UnitPrice), Convert.ToDecimal(i.Total))),
+                        Convert.ToDecimal(i.Quantity), i.ProductName, i.Note, Convert.ToDecimal(i.Total))),
                     items.Sum(i => Convert.ToDecimal(i.Total)), complimentaryTotal);
             }
             else

@@ -302,8 +302,7 @@ public partial class SalesView : UserControl
             var paymentOrderId = orderId;
             w.PaymentHandler = (amount, type) =>
             {
-                using var paymentDb = new AppDbContext();
-                return PayAmountWithDb(paymentDb, amount, type, true);
+                return PayAmount(amount, type);
             };
             // These two fields are cleared in finally, so they are reset even if the dialog
             // throws.
@@ -324,8 +323,7 @@ public partial class SalesView : UserControl
         {
             w.PaymentHandler = (amount, type) =>
             {
-                using var paymentDb = new AppDbContext();
-                return PayAmountWithDb(paymentDb, amount, type, true);
+                return PayAmount(amount, type);
             };
             w.ComplimentaryHandler = ApplyComplimentaryItems;
             w.ReloadItemsHandler = () => { using var db = new AppDbContext(); return db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == orderId && x.Quantity > 0).OrderBy(x => x.Id).ToList(); };

@@ -186,7 +186,7 @@ namespace CYVATIX.Views
             // A single distinct payment type is used as is, with Nakit when that type is null.
             // Mixed types are recorded as Parçalı Ödeme.
             string paymentType=payments.Select(x=>x.Type).Distinct().Count()<=1?(payments.FirstOrDefault().Type??"Nakit"):"Parçalı Ödeme";
-            CompleteOrderInternal(db,order,items,true,paymentType,payments);
+            CompleteOrderInternal(db,order,items,true,paymentType,payments,0);
             CustomerDisplayService.ShowWelcome();
         }
     }

@@ -10,10 +10,6 @@ namespace CYVATIX.Views;
 
 public partial class SalesView : UserControl
 {
-    private readonly int tableId;
-    private SplitPaymentWindow? activePaymentWindow;
-    private int orderId;
-    private string claimedWeighTicketCode = "";
     private readonly Action? backToTables;
     private void OpenAccount_Click(object sender, RoutedEventArgs e)
     {

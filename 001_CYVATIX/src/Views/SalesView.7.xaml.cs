@@ -82,7 +82,7 @@ namespace CYVATIX.Views
 
         private void ChangeTable_Click(object sender, RoutedEventArgs e)
         {
-            var picker = new TablePickerWindow("MASA DEĞİŞTİR • HEDEF MASAYI SEÇ", tableId, emptyOnly: true) { Owner = Window.GetWindow(this) };
+            var picker = new TablePickerWindow("MASA DEĞİŞTİR • HEDEF MASAYI SEÇ", tableId, onlyEmpty: true) { Owner = Window.GetWindow(this) };
             if (picker.ShowDialog() != true) return;
             using var db = new CYVATIX.Data.AppDbContext();
             var order = db.RestaurantOrders.Find(orderId);
@@ -140,7 +140,7 @@ namespace CYVATIX.Views
             }
 
             // Birleştirilecek masa dolu olmalıdır. Gidilen masa açık adisyon taşıyan diğer masa olarak seçilir.
-            var picker = new TablePickerWindow("MASA BİRLEŞTİR • DİĞER DOLU MASAYI SEÇ", tableId, emptyOnly: false, filledOnly: true) { Owner = Window.GetWindow(this) };
+            var picker = new TablePickerWindow("MASA BİRLEŞTİR • DİĞER DOLU MASAYI SEÇ", tableId, onlyEmpty: false, onlyOccupied: true) { Owner = Window.GetWindow(this) };
             if (picker.ShowDialog() != true) return;
 
             using var db = new CYVATIX.Data.AppDbContext();

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using CYVATIX.Data;
-using CYVATIX.FiscalDevice;
 using CYVATIX.Models;
 using CYVATIX.Services;
 

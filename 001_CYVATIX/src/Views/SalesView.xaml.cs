@@ -14,7 +14,6 @@ namespace CYVATIX.Views;
 public partial class SalesView : UserControl
 {
     private readonly int tableId;
-    private readonly Action backToTables;
     public string TableSummary { get; private set; } = "";
     private bool keepPaymentWindowOpen;
     private SplitPaymentWindow? activePaymentWindow;

@@ -497,5 +497,13 @@ namespace CYVATIX.Views
             CloudQrMenuService.TriggerSoon();
             LoadTables();
         }
+
+        // Walks up the visual tree to the nearest T, or null.
+        private static T FindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            while(child!=null && child is not T)
+                child=child is System.Windows.Media.Visual || child is System.Windows.Media.Media3D.Visual3D ? System.Windows.Media.VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+            return child as T;
+        }
     }
 }
