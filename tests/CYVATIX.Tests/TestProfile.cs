@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// Most services open the profile's own database, which every test shares: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CYVATIX.Tests;
 
 /// <summary>
