@@ -47,6 +47,28 @@ public class DevicesTests
     static string Tag() => "P" + Guid.NewGuid().ToString("N")[..8];
 
     [Fact]
+    public void WeighingTicketPrintsItsCodeAsACode128BarcodeTheTillCanScan()
+    {
+        _ = Spool.Value;
+        var t = Tag();
+        var ticket = new WeighingTicketPayload
+        {
+            Code = "25121314150799",
+            Terminal = "KASA-1",
+            Amount = 187.5m,
+            Lines = [new WeighingTicketLine { ProductId = 3, Name = "Zeytin", Quantity = 0.75m, UnitPrice = 250m, Total = 187.5m }]
+        };
+
+        WeighingTicketPrintService.Print(ticket, t + "-TARTI");
+
+        var job = Assert.Single(Jobs(t)).Bytes;
+        // GS k 73 (Code 128), 9 bytes: "{C" then the 14 digits packed two a byte.
+        Assert.True(Has(job, 0x1D, 0x6B, 73, 9, (byte)'{', (byte)'C', 25, 12, 13, 14, 15, 7, 99));
+        Assert.True(Has(job, "Zeytin") && Has(job, "TOPLAM 187,50"));
+        Assert.Contains("<svg", WeighingTicketPrintService.BuildBarcodeSvg(ticket.Code, 280d));
+    }
+
+    [Fact]
     public void ReceiptGoesToTheMainPrinterThenDrawerTemplateAndExtraPrinters()
     {
         _ = Spool.Value;

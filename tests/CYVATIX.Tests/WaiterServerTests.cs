@@ -6,8 +6,6 @@ using CYVATIX.Services;
 
 namespace CYVATIX.Tests;
 
-// Rename to WaiterServerTests.cs once MobileWaiterServer is in the build (it waits for
-// WeighingTicketPrintService from the DEVICES area). Passed 2/2 in a private copy of the tree.
 [Collection("Waiter")]
 public class WaiterServerTests
 {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using ZXing;
 using ZXing.Common;
 
@@ -33,6 +34,7 @@ namespace CYVATIX.Services
         internal static void PrintWeighingTicket(string printerName, WeighingTicketPayload ticket)
         {
             var settings = PrintSettingsService.Load();
+            var tr = CultureInfo.GetCultureInfo("tr-TR");
             var head = new EscPosBuilder();
             head.Initialize(settings.ReceiptTurkishCodePage, settings.ReceiptConvertTurkishToAscii);
             head.Center(); head.Bold(true); head.Size(17);
@@ -44,10 +46,10 @@ namespace CYVATIX.Services
             foreach (var line in ticket.Lines)
             {
                 foreach (var chunk in Wrap($"{FmtQty(line.Quantity)}x {line.Name}", LineWidth - 12)) { head.Text(chunk); head.NewLine(); }
-                head.Right(); head.Text(line.Total.ToString("N2")); head.NewLine(); head.Left();
+                head.Right(); head.Text(line.Total.ToString("N2", tr)); head.NewLine(); head.Left();
             }
             head.Text(new string('-', LineWidth)); head.NewLine();
-            head.Bold(true); head.Right(); head.Text("TOPLAM " + ticket.Amount.ToString("N2")); head.NewLine();
+            head.Bold(true); head.Right(); head.Text("TOPLAM " + ticket.Amount.ToString("N2", tr)); head.NewLine();
             head.Bold(false); head.Center(); head.NewLine();
 
             // GS h / GS w / GS H: bar height, module width, the digits printed below. GS k 73 is
