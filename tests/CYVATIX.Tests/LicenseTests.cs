@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using CYVATIX.Data;
 using CYVATIX.Services;
 
 namespace CYVATIX.Tests;
@@ -8,8 +9,13 @@ namespace CYVATIX.Tests;
 public class LicenseTests
 {
     [Fact]
-    public void NewRegistrationIsATrialActiveNowAndInactiveOnceItsEndDateHasPassed()
+    public void NewRegistrationIsATrialActiveNowAndInactiveOnceItsEndDateHasPassedEvenIfRegisteredAgain()
     {
+        using (var db = new AppDbContext())
+        {
+            db.CustomerRegistrations.RemoveRange(db.CustomerRegistrations);
+            db.SaveChanges();
+        }
         var licence = new LicenseService();
         var reg = licence.CreateRegistration("Ayşe Yılmaz", "Test Lokanta", "05321234567", 1);
 
@@ -25,6 +31,58 @@ public class LicenseTests
         stored.TrialEndDate = DateTime.Now.AddMinutes(-1);
         licence.SaveRegistration(stored);
         Assert.False(licence.IsTrialActive());
+
+        var again = licence.CreateRegistration("Ayşe Yılmaz", "Test Lokanta", "05321234567", 1);
+        Assert.Equal(stored.TrialEndDate, again.TrialEndDate);
+        Assert.False(licence.IsTrialActive());
+    }
+
+    [Fact]
+    public async Task OfflineStartRefusesAHandWrittenStatusFileAndAnEndedCachedLicence()
+    {
+        var licence = new LicenseService();
+        var reg = licence.CreateRegistration("Ayşe Yılmaz", "Test Lokanta", "05321234567", 1);
+        reg.TrialEndDate = DateTime.Now.AddMinutes(-1);
+        licence.SaveRegistration(reg);
+        var central = new CentralLicenseService();
+        // The offline part of App.CheckRegistrationAndLicense.
+        bool StartPasses()
+        {
+            var status = central.GetCachedStatus();
+            if (status != null) central.ApplyToLocalRegistration(status);
+            return (status?.CanUse ?? true) && licence.IsTrialActive();
+        }
+
+        File.WriteAllText(Path.Combine(TestModeService.ProfileFolder, "license-status-cache.json"), """{"canUse":true,"licenseApproved":true,"trialEndDate":"2031-01-01T00:00:00"}""");
+        Assert.False(StartPasses());
+
+        var ended = $$"""{"canUse":true,"licenseApproved":true,"licenseEndDate":"{{DateTime.Now.AddDays(-1):s}}"}""";
+        using var answering = new HttpClient(new FixedAnswer(ended)) { BaseAddress = new Uri("http://127.0.0.1/") };
+        Assert.True((await new CentralLicenseService(answering).GetStatusAsync())!.CanUse);
+        Assert.False(StartPasses());
+    }
+
+    [Fact]
+    public void RestoredBackupBringsBackItsRowsAndKeepsThisInstallationIdAndOnlyAnApprovedClaimMovesTheBinding()
+    {
+        var licence = new LicenseService();
+        var central = new CentralLicenseService();
+        var reg = licence.CreateRegistration("Ayşe Yılmaz", "Yedek Lokanta", "05321234567", 1);
+        reg.DeviceFingerprint = "BASKA-PC";
+        licence.SaveRegistration(reg);
+        var zip = BackupService.CreateManualBackup();
+
+        central.SaveInstallationId("BU-PC");
+        licence.CreateRegistration("Ayşe Yılmaz", "Sonraki Lokanta", "05321234567", 1);
+        BackupService.RestoreBackup(zip);
+
+        Assert.Equal((reg.Id, "Yedek Lokanta"), (licence.GetRegistration()!.Id, licence.GetRegistration()!.BusinessName));
+        Assert.Equal("BU-PC", central.GetInstallationId());
+        Assert.False(DeviceBindingService.ValidateOrBindMainRegister(out _));
+        central.ApplyToLocalRegistration(new CentralLicenseStatus { CanUse = true });
+        Assert.False(DeviceBindingService.ValidateOrBindMainRegister(out _));
+        central.ApplyToLocalRegistration(new CentralLicenseStatus { CanUse = true }, bindThisComputer: true);
+        Assert.True(DeviceBindingService.ValidateOrBindMainRegister(out _));
     }
 
     [Fact]

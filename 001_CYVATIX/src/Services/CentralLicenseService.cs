@@ -81,14 +81,19 @@ public class CentralLicenseService
         return await ReadStatusAsync(() => _http.GetAsync(url)).ConfigureAwait(false);
     }
 
-    /// <summary>The last status the server gave, or null when none was ever received.</summary>
+    /// <summary>
+    /// The last status the server gave, or null when none was ever received or the file is not one
+    /// WriteCache sealed. Once its end date (a trial's trial end) has passed it no longer grants use.
+    /// </summary>
     public CentralLicenseStatus? GetCachedStatus()
     {
         try
         {
-            return File.Exists(CacheFile)
-                ? JsonSerializer.Deserialize<CentralLicenseStatus>(File.ReadAllText(CacheFile), RestJson.Options)
-                : null;
+            if (!File.Exists(CacheFile)) return null;
+            var status = JsonSerializer.Deserialize<CentralLicenseStatus>(PasswordVaultService.Decrypt(File.ReadAllText(CacheFile)), RestJson.Options);
+            var end = status != null && !status.LicenseApproved && status.TrialEndDate != default ? status.TrialEndDate : status?.LicenseEndDate;
+            if (end < DateTime.Now) status!.CanUse = status.LicenseApproved = false;
+            return status;
         }
         catch
         {
@@ -216,8 +221,11 @@ public class CentralLicenseService
         WriteCache(status);
     }
 
-    /// <summary>Copies the server's verdict onto the local registration (newest row), if there is one.</summary>
-    public void ApplyToLocalRegistration(CentralLicenseStatus status)
+    /// <summary>
+    /// Copies the server's verdict onto the local registration (newest row), if there is one. Only
+    /// a claim the server approved binds the registration to this computer.
+    /// </summary>
+    public void ApplyToLocalRegistration(CentralLicenseStatus status, bool bindThisComputer = false)
     {
         var licenseService = new LicenseService();
         var registration = licenseService.GetRegistration();
@@ -231,6 +239,7 @@ public class CentralLicenseService
         registration.LicenseApproved = status.LicenseApproved;
         if (status.TrialStartDate != default) registration.TrialStartDate = status.TrialStartDate;
         if (status.TrialEndDate != default) registration.TrialEndDate = status.TrialEndDate;
+        if (bindThisComputer) registration.DeviceFingerprint = DeviceBindingService.CurrentFingerprint();
         licenseService.SaveRegistration(registration);
     }
 
@@ -259,7 +268,7 @@ public class CentralLicenseService
         status.CachedAt = DateTime.Now;
         Directory.CreateDirectory(TestModeService.ProfileFolder);
         var tmp = CacheFile + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(status, RestJson.Options));
+        File.WriteAllText(tmp, PasswordVaultService.Encrypt(JsonSerializer.Serialize(status, RestJson.Options)));
         File.Move(tmp, CacheFile, true);
     }
 }

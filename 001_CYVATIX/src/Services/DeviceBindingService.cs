@@ -8,7 +8,7 @@ namespace CYVATIX.Services;
 /// <summary>
 /// Ties the registration to the computer it is first used on: the first check stores this
 /// computer's fingerprint in CustomerRegistration.DeviceFingerprint, and later checks refuse any
-/// other computer.
+/// other computer until a claim the server approves moves it (ApplyToLocalRegistration).
 /// </summary>
 public static class DeviceBindingService
 {

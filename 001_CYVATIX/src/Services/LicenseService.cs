@@ -5,8 +5,8 @@ using CYVATIX.Models;
 namespace CYVATIX.Services;
 
 /// <summary>
-/// The local registration: the newest CustomerRegistrations row. A new registration is a
-/// 3-day trial; only the central licence server can approve a licence.
+/// The local registration: the newest CustomerRegistrations row. A database's first registration
+/// is a 3-day trial; only the central licence server can approve a licence.
 /// </summary>
 public class LicenseService
 {
@@ -34,6 +34,9 @@ public class LicenseService
     public CustomerRegistration CreateRegistration(string authorizedName, string businessName, string phone, int extraRegisterCount)
     {
         var now = DateTime.Now;
+        // Registering again keeps the earliest trial this database holds that the server never approved.
+        using var db = new AppDbContext();
+        var earlier = db.CustomerRegistrations.Where(x => !x.LicenseApproved).OrderBy(x => x.TrialStartDate).FirstOrDefault();
         var reg = new CustomerRegistration
         {
             RegistrationDate = now,
@@ -44,8 +47,8 @@ public class LicenseService
             LicenseNumber = TrialLicenseNumber,
             LicenseStatus = "Trial",
             LicenseApproved = false,
-            TrialStartDate = now,
-            TrialEndDate = now.AddDays(3),
+            TrialStartDate = earlier?.TrialStartDate ?? now,
+            TrialEndDate = earlier?.TrialEndDate ?? now.AddDays(3),
             RequestedRegisterCount = extraRegisterCount
         };
         SaveRegistration(reg);

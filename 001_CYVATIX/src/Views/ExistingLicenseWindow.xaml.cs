@@ -223,7 +223,7 @@ public partial class ExistingLicenseWindow : Window
         if (localRegistration != null)
         {
             var central = new CentralLicenseService();
-            central.ApplyToLocalRegistration(_status);
+            central.ApplyToLocalRegistration(_status, bindThisComputer: true);
             if (!string.IsNullOrWhiteSpace(_status.InstallationId))
                 central.SaveInstallationId(_status.InstallationId);
             ResultText.Text = "Lisans onaylandı. YEDEKSİZ BAŞLAT ile mevcut kayıtlarınızla devam edebilirsiniz.";
@@ -400,7 +400,7 @@ public partial class ExistingLicenseWindow : Window
             var central = new CentralLicenseService();
             if (!string.IsNullOrWhiteSpace(_status.InstallationId))
                 central.SaveInstallationId(_status.InstallationId);
-            central.ApplyToLocalRegistration(_status);
+            central.ApplyToLocalRegistration(_status, bindThisComputer: true);
 
             if (_managementSwitch)
             {
