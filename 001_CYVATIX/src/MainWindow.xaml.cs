@@ -184,7 +184,11 @@ namespace CYVATIX
         /// </summary>
         private static readonly Dictionary<string, string[]> DesktopUiWords = new(StringComparer.OrdinalIgnoreCase)
         {
+            ["GÖSTERGE PANELİ"] = ["Dashboard", "Übersicht", "Tableau de bord", "لوحة المعلومات", "Панель показателей"],
             ["SATIŞ"] = ["Sales", "Verkauf", "Ventes", "المبيعات", "Продажи"],
+            ["TELEFON SATIŞ"] = ["Phone sale", "Telefonverkauf", "Vente par téléphone", "بيع بالهاتف", "Продажа по телефону"],
+            ["ONLINE SİPARİŞLER"] = ["Online orders", "Online-Bestellungen", "Commandes en ligne", "الطلبات عبر الإنترنت", "Онлайн-заказы"],
+            ["SATIŞ GEÇMİŞİ"] = ["Sales history", "Verkaufsverlauf", "Historique des ventes", "سجل المبيعات", "История продаж"],
             ["GÜN İŞLEMLERİ"] = ["Daily operations", "Tagesgeschäft", "Opérations du jour", "العمليات اليومية", "Операции за день"],
             ["ADİSYONLAR"] = ["Orders", "Bestellungen", "Commandes", "الطلبات", "Заказы"],
             ["GELİR GİDER / NET KASA"] = ["Income / Expenses", "Einnahmen / Ausgaben", "Recettes / Dépenses", "الإيرادات / المصروفات", "Доходы / Расходы"],
