@@ -1,5 +1,6 @@
 using CYVATIX.Data;
 using CYVATIX.Models;
+using CYVATIX.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,16 +47,18 @@ namespace CYVATIX.Views
                 query = query.Where(x => x.SaleDate < end);
             }
 
-            // The ComboBox text is compared with PaymentType as it is, so item contents must match
-            // stored values; "Tümü" means no filter.
+            // "Kart" matches every card type as the reports count it (stored as "Kredi Kartı");
+            // other items are compared with PaymentType as they are; "Tümü" means no filter.
             string payment = "Tümü";
             if (PaymentFilter.SelectedItem is ComboBoxItem item)
                 payment = item.Content?.ToString() ?? "Tümü";
 
-            if (payment != "Tümü")
+            if (payment != "Tümü" && payment != "Kart")
                 query = query.Where(x => x.PaymentType == payment);
 
             var sales = query.OrderByDescending(x => x.SaleDate).ToList();
+            if (payment == "Kart")
+                sales = sales.Where(x => PaymentSummaryService.IsCard(x.PaymentType)).ToList();
 
             SalesGrid.ItemsSource = sales;
             CountText.Text = sales.Count.ToString();
