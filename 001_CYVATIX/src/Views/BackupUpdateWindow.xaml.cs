@@ -236,6 +236,14 @@ public partial class BackupUpdateWindow : Window
         }
     }
 
+    /// <summary>
+    /// It backs up and restores too, so it needs the same permission as the buttons here.
+    /// </summary>
+    private void BackupCenter_Click(object sender, RoutedEventArgs e)
+    {
+        if (PermissionService.Demand("settings")) new BackupCenterWindow { Owner = this }.ShowDialog();
+    }
+
     private void Close_Click(object sender, RoutedEventArgs e)
     {
         Close();

@@ -74,8 +74,14 @@ namespace CYVATIX.Views
                 ? "TSM otomatik giriş hazır. Açık masalar arka planda senkronlanır."
                 : "R59 ilk kullanım: TSM şifresini girip bir kez CİHAZLARI GETİR ve seçili cihazı KAYDET yapın.";
             // The licence check runs after the window has loaded and is awaited, so the add and
-            // mode buttons keep their XAML state until the server answers.
-            Loaded += async (_, __) => { await RefreshLicenseStatus(); LoadTsmBusinessInfo(); };
+            // mode buttons keep their XAML state until the server answers. Until the ÖKC agreement
+            // is accepted it opens first, since the TSM tab's business details come from it.
+            Loaded += async (_, __) =>
+            {
+                await RefreshLicenseStatus();
+                if (!OkcAgreementService.IsAccepted(OkcAgreementService.Load())) new OkcAgreementWindow { Owner = this }.ShowDialog();
+                LoadTsmBusinessInfo();
+            };
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) => Close();

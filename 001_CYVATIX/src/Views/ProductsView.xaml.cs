@@ -9,9 +9,9 @@ using System.Windows.Input;
 namespace CYVATIX.Views
 {
     /// <summary>
-    /// The products screen: products listed by category, opening the single editor, the bulk add
-    /// window and the bulk category editor. The second tab hosts the menu settings (categories,
-    /// quick add/delete, extra groups).
+    /// The products screen: products listed by category, opening the single editor, a product's
+    /// extra features, the bulk add window and the bulk category editor. The second tab hosts the
+    /// menu settings (categories, quick add/delete, extra groups).
     /// </summary>
     public partial class ProductsView : UserControl
     {
@@ -72,6 +72,12 @@ namespace CYVATIX.Views
         {
             if (ProductGrid.SelectedItem is not Product product) { MessageBox.Show("Önce bir ürün seçiniz.", "ÜRÜNLER"); return; }
             if (new ProductEditWindow(product.Id) { Owner = Window.GetWindow(this) }.ShowDialog() == true) LoadCategories();
+        }
+
+        private void Extras_Click(object sender, RoutedEventArgs e)
+        {
+            if (ProductGrid.SelectedItem is not Product product) { MessageBox.Show("Önce bir ürün seçiniz.", "ÜRÜNLER"); return; }
+            new ExtraFeaturesWindow(product.Id, product.Category) { Owner = Window.GetWindow(this) }.ShowDialog();
         }
 
         private void BulkAdd_Click(object sender, RoutedEventArgs e)

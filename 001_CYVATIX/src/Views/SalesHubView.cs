@@ -144,7 +144,15 @@ public partial class SalesHubView: System.Windows.Controls.UserControl
     }
     private void Table_Click(object s, RoutedEventArgs e)=>ShowTables();
     private void Package_Click(object s, RoutedEventArgs e)=>OpenPackage();
-    private void Quick_Click(object s, RoutedEventArgs e)=>OpenQuick();
+    /// <summary>
+    /// With the numerator on, the tab opens the staff counter board first; its "+ SİPARİŞ AL"
+    /// starts the quick sale.
+    /// </summary>
+    private void Quick_Click(object s, RoutedEventArgs e)
+    {
+        if (CounterSettingsService.Load().Enabled) NavigateHub(new CounterOrdersView(OpenQuick));
+        else OpenQuick();
+    }
 
     private void Online_Click(object s,RoutedEventArgs e)=>NavigateHub(new OnlineSalesDashboardView());
 }
