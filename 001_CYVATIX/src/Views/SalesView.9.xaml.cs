@@ -251,6 +251,9 @@ namespace CYVATIX.Views
             // Clicks that do not land on an order row are left to the grid's default handling.
             var row = ItemsControl.ContainerFromElement(OrderGrid, e.OriginalSource as DependencyObject) as DataGridRow;
             if (row?.Item is not RestaurantOrderItem item) return;
+            // A click on the row's − / + button is left to that button's Click handler.
+            for (var dep = e.OriginalSource as DependencyObject; dep != null && dep != row; dep = System.Windows.Media.VisualTreeHelper.GetParent(dep))
+                if (dep is Button) return;
             // Each click toggles one row. selectedOrderItemIds is kept in step with the grid's
             // selection.
             if (OrderGrid.SelectedItems.Contains(item))
