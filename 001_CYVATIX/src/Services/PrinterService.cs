@@ -10,7 +10,7 @@ using CYVATIX.Models;
 namespace CYVATIX.Services;
 
 /// <summary>
-/// Adisyon (hesap) fişini FlowDocument olarak hazırlar ve varsayılan yazıcıya gönderir.
+/// Adisyon (hesap) fişini FlowDocument olarak hazırlar ve yazıcı ayarlarındaki fiş yazıcısına gönderir.
 /// </summary>
 public static class PrinterService
 {
@@ -35,14 +35,15 @@ public static class PrinterService
         if (!string.IsNullOrWhiteSpace(tableName) && !string.Equals(tableName, title, StringComparison.OrdinalIgnoreCase))
             doc.Blocks.Add(new Paragraph(new Run(string.IsNullOrWhiteSpace(regionLabel) ? tableName : regionLabel)) { FontSize = 10, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 2) });
         doc.Blocks.Add(new Paragraph(new Run("--------------------------------")) { FontSize = 9, Margin = new Thickness(0) });
-        foreach (var i in items)
+        // The discount row, with its internal marker note, is printed once as the İSKONTO line below.
+        foreach (var i in items.Where(x => !RestaurantDiscountService.IsDiscount(x)))
         {
             doc.Blocks.Add(new Paragraph(new Run($"{i.Quantity:0.##}x {i.ProductName}   {i.Total:N2}")) { FontSize = 13, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 1), LineHeight = 14 });
             if (!string.IsNullOrWhiteSpace(i.Note))
                 doc.Blocks.Add(new Paragraph(new Run("  " + i.Note)) { FontSize = 9, Margin = new Thickness(0), LineHeight = 10 });
         }
         doc.Blocks.Add(new Paragraph(new Run("--------------------------------")) { FontSize = 9, Margin = new Thickness(0) });
-        // The discount line is already among the items, so it is shown but not subtracted again.
+        // The discount row is still in the items, so the total below already has it subtracted.
         if (discount > 0)
             doc.Blocks.Add(new Paragraph(new Run($"İSKONTO  {discount:N2} TL")) { FontSize = 11, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Right });
         doc.Blocks.Add(new Paragraph(new Run($"TOPLAM  {items.Sum(x => x.Total):N2} TL")) { FontSize = 17, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Right, Margin = new Thickness(0, 2, 0, 1) });
@@ -54,10 +55,11 @@ public static class PrinterService
     }
 
     /// <summary>
-    /// Prints without a dialog on the default printer; a missing printer throws.
+    /// Prints without a dialog on the receipt printer of the print settings, or on the default
+    /// printer when none is set or it is not found; a missing printer throws.
     /// </summary>
     public static void PrintReceipt(FlowDocument doc)
     {
-        new PrintDialog().PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, "Adisyon");
+        new PrintDialog { PrintQueue = PrintSettingsService.GetPrintQueue(PrintSettingsService.Load().ReceiptPrinter) }.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, "Adisyon");
     }
 }
