@@ -10,7 +10,8 @@ namespace CYVATIX.Services;
 
 /// <summary>
 /// Prints the barcode label that goes with a bill: customer name, products, total and the order
-/// number, on the barcode printer at the label size of the print settings.
+/// number, on the barcode printer at the label size of the print settings; placed as the label
+/// designer laid them out when its layout is enabled, else as one centred text.
 /// </summary>
 public static class BarcodeOrderLabelService
 {
@@ -22,9 +23,11 @@ public static class BarcodeOrderLabelService
             var order = db.RestaurantOrders.AsNoTracking().FirstOrDefault(x => x.Id == orderId);
             if (order == null) { error = "Adisyon bulunamadı."; return false; }
             var items = db.RestaurantOrderItems.AsNoTracking().Where(x => x.RestaurantOrderId == orderId && x.Quantity > 0).OrderBy(x => x.Id).ToList();
+            var product = string.Join(", ", items.Select(x => x.ProductName));
+            var price = items.Sum(x => x.Total).ToString("N2", new CultureInfo("tr-TR")) + " TL";
             var parts = new List<string> { order.CustomerName ?? "" };
-            if (settings.BarcodeShowProductName) parts.Add(string.Join(", ", items.Select(x => x.ProductName)));
-            if (settings.BarcodeShowPrice) parts.Add(items.Sum(x => x.Total).ToString("N2", new CultureInfo("tr-TR")) + " TL");
+            if (settings.BarcodeShowProductName) parts.Add(product);
+            if (settings.BarcodeShowPrice) parts.Add(price);
             if (settings.BarcodeShowNumber) parts.Add(order.Id.ToString());
             string text = string.Join("\n", parts.Where(x => !string.IsNullOrWhiteSpace(x)));
 
@@ -36,6 +39,7 @@ public static class BarcodeOrderLabelService
                 var page = new FixedPage { Width = w, Height = h, Background = Brushes.White };
                 var label = new TextBlock { Text = text, Width = Math.Max(10, w - 12), Height = Math.Max(10, h - 12), FontSize = 13, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
                 FixedPage.SetLeft(label, 6); FixedPage.SetTop(label, 6); page.Children.Add(label);
+                if (settings.BarcodeCustomLayoutEnabled) page = BarcodeLabelLayoutRenderer.CreatePage(settings, order.CustomerName ?? "", product, price, order.Id.ToString());
                 var ticket = queue.DefaultPrintTicket.Clone();
                 ticket.PageMediaSize = new System.Printing.PageMediaSize(w, h);
                 ticket.PageOrientation = System.Printing.PageOrientation.Portrait;
