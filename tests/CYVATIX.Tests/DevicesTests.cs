@@ -275,6 +275,11 @@ public class DevicesTests
         var devices = await InposTsmService.GetDevicesAsync(options);
 
         Assert.Equal(["login kasa@example.com gizli", "matches 1234567890 Bearer tok-1"], seen);
+        // The saved password for the automatic login is still read after a change of customer profile.
+        var pointer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRATEDOR_ACTIVE_PROFILE.txt");
+        File.WriteAllText(pointer, Guid.NewGuid().ToString("N"));
+        try { Assert.True(TsmCredentialStore.TryLoad($"https://127.0.0.1:{port}|kasa@example.com", out var saved) && saved == "gizli"); }
+        finally { File.Delete(pointer); }
         Assert.Equal([("m-1", "AB0000000001", "Merkez"), ("m-1", "AB0000000002", "Merkez")], devices.Select(x => (x.MatchId, x.SerialNo, x.Branch)));
         await Assert.ThrowsAsync<Exception>(() => InposTsmService.GetDevicesAsync(new TsmOptions { Server = options.Server, Email = options.Email, Vkn = "12345" }));
         await Assert.ThrowsAsync<Exception>(() => InposTsmService.LoginAsync(new TsmOptions { Server = $"http://127.0.0.1:{port}" }, "x"));

@@ -4,12 +4,14 @@ namespace CYVATIX.Services;
 
 /// <summary>
 /// TSM otomatik oturum parolalarını "sunucu|e-posta" kapsamına göre şifreli saklar
-/// (BRATEDOR/tsm_credentials.json, PasswordVaultService ile AES-GCM).
+/// (BRATEDOR/tsm_credentials.json, PasswordVaultService ile AES-GCM; anahtarı da aynı klasörde,
+/// ÖKC ayarları gibi müşteri profilleri arasında ortak).
 /// </summary>
 public static class TsmCredentialStore
 {
     private static readonly object Gate = new();
-    private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRATEDOR", "tsm_credentials.json");
+    private static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRATEDOR");
+    private static string FilePath => Path.Combine(Folder, "tsm_credentials.json");
 
     public static bool TryLoad(string scope, out string password)
     {
@@ -19,7 +21,7 @@ public static class TsmCredentialStore
             try
             {
                 if (!ReadAll().TryGetValue(scope, out var cipher) || string.IsNullOrWhiteSpace(cipher)) return false;
-                password = PasswordVaultService.Decrypt(cipher);
+                password = PasswordVaultService.Decrypt(cipher, Folder);
                 return !string.IsNullOrWhiteSpace(password);
             }
             catch { password = ""; return false; }
@@ -31,7 +33,7 @@ public static class TsmCredentialStore
         lock (Gate)
         {
             var all = ReadAll();
-            all[scope] = PasswordVaultService.Encrypt(password);
+            all[scope] = PasswordVaultService.Encrypt(password, Folder);
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(all));
         }
