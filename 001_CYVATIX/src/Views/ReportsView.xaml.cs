@@ -225,7 +225,7 @@ public partial class ReportsView : UserControl
                 var order = orders.GetValueOrDefault(x.RestaurantOrderId);
                 return new PartialIncomeRow(
                     x.PaymentDate,
-                    order is null ? $"Sipariş #{x.RestaurantOrderId}" : $"{(order.RestaurantTableId == 0 ? "Paket" : "Sipariş")} #{order.DisplayOrderNo}",
+                    order is null ? $"Sipariş #{x.RestaurantOrderId}" : $"{(order.OrderChannel == "Paket Satış" ? "Paket" : "Sipariş")} #{(order.DisplayOrderNo > 0 ? order.DisplayOrderNo : order.Id)}",
                     IsCardOrTrendyol(x.PaymentType) ? "Kart Tahsilatı" : "Nakit Tahsilatı",
                     x.Amount,
                     order is not null && tables.TryGetValue(order.RestaurantTableId, out var table) ? table : (order?.OrderChannel ?? ""));
