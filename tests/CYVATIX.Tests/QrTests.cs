@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using CYVATIX.Data;
 using CYVATIX.Models;
 using CYVATIX.Services;
@@ -64,6 +65,37 @@ public class QrTests
     }
 
     [Fact]
+    public async Task TheLocalQrMenuListsActiveCategoriesProductsAndRefusesOrders()
+    {
+        var u = Guid.NewGuid().ToString("N")[..8];
+        int tableId;
+        using (var db = new AppDbContext())
+        {
+            db.RestaurantMenuCategories.Add(new RestaurantMenuCategory { Name = "Kebap " + u, SortOrder = -1 });
+            db.RestaurantMenuCategories.Add(new RestaurantMenuCategory { Name = "Gizli " + u, IsActive = false });
+            db.Products.Add(new Product { Name = "Adana " + u, Category = "Kebap " + u, Price = 320m });
+            db.Products.Add(new Product { Name = "Pul Biber " + u, Category = "Kebap " + u, IsIngredient = true });
+            db.Products.Add(new Product { Name = "Künefe " + u, Category = "Gizli " + u, Price = 150m });
+            var table = new RestaurantTable { Name = "Bahçe " + u };
+            db.RestaurantTables.Add(table);
+            db.SaveChanges();
+            tableId = table.Id;
+        }
+        await QrMenuHostService.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{QrMenuHostService.Port}") };
+        using var menu = JsonDocument.Parse(await http.GetStringAsync($"/api/menu?tableId={tableId}"));
+        Assert.Equal("Bahçe " + u, menu.RootElement.GetProperty("table").GetString());
+        var categories = menu.RootElement.GetProperty("categories").EnumerateArray().ToList();
+        Assert.DoesNotContain(categories, c => c.GetProperty("name").GetString() == "Gizli " + u);
+        var kebap = Assert.Single(categories, c => c.GetProperty("name").GetString() == "Kebap " + u);
+        var product = Assert.Single(kebap.GetProperty("products").EnumerateArray());
+        Assert.Equal(("Adana " + u, 320m), (product.GetProperty("name").GetString(), product.GetProperty("price").GetDecimal()));
+
+        using var order = await http.PostAsync("/api/order", new StringContent($$"""{"tableId":{{tableId}},"items":[{"productId":1,"quantity":1}]}""", Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.Forbidden, order.StatusCode);
+    }
+
+    [Fact]
     public void AnOnlineOrderGoesFromNewThroughKitchenAndRoadToADeliveredSale()
     {
         var test = OnlineIntegrationService.CreateTestOrder("Getir");
@@ -96,7 +128,7 @@ public class QrTests
         var sale = Assert.Single(check.Sales.Where(x => x.RestaurantOrderId == restaurantOrderId).ToList());
         Assert.Equal(("Getir", test.Total), (sale.PaymentType, sale.TotalAmount));
         Assert.Equal(test.Total, check.SalePayments.Single(x => x.SaleId == sale.Id).Amount);
-        Assert.Single(check.CashTransactions.Where(x => x.Type == "Gelir" && x.Description == $"Getir Sipariş #{test.OrderNo}").ToList());
+        Assert.Single(check.CashTransactions.Where(x => x.Type == "Gelir" && x.Description == $"Restoran Adisyon #{restaurantOrderId} - Getir Sipariş #{test.OrderNo}").ToList());
     }
 
     [Fact]

@@ -54,6 +54,25 @@ public class TablesTests
     }
 
     [Fact]
+    public async Task HttpRequestsOfAnyMethodAreAnsweredAndNeverTakenAsANumber()
+    {
+        var port = FreePort();
+        using var service = new CallerIdService();
+        var calls = new System.Collections.Concurrent.ConcurrentQueue<(string Phone, string Source)>();
+        service.CallReceived += (phone, source) => calls.Enqueue((phone, source));
+        service.Start("127.0.0.1", port);
+
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        using (var head = await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, $"http://127.0.0.1:{port}/discover")))
+            Assert.Equal(HttpStatusCode.OK, head.StatusCode);
+        using (var post = await http.PostAsync($"http://127.0.0.1:{port}/android/caller?phone=05551234567", new StringContent("")))
+            Assert.Equal(HttpStatusCode.OK, post.StatusCode);
+        // The call is raised after the reply is written.
+        for (var i = 0; i < 50 && calls.IsEmpty; i++) await Task.Delay(100);
+        Assert.Equal(new[] { ("05551234567", "Android") }, calls);
+    }
+
+    [Fact]
     public void StartingOnABusyPortThrowsAddressAlreadyInUse()
     {
         var busy = new TcpListener(IPAddress.Loopback, 0);

@@ -18,7 +18,7 @@ public class WaiterServerTests
     static string CacheFile => Path.Combine(TestModeService.ProfileFolder, "license-status-cache.json");
 
     [Fact]
-    public void WaiterLogsInAndGetsTheTableList()
+    public void WaiterLogsInGetsTheTableListAndPlacesAnOrder()
     {
         var name = "W" + Guid.NewGuid().ToString("N")[..8];
         using (var db = new AppDbContext())
@@ -57,6 +57,28 @@ public class WaiterServerTests
             var old = Route(server, "POST", "/api/state", new { token });
             Assert.Equal(401, old.Status);
             Assert.Contains("başka bir cihazdan", JsonDocument.Parse(old.Body).RootElement.GetProperty("error").GetString());
+
+            // An order from the phone lands in the table's open order.
+            int tableId, productId;
+            using (var db = new AppDbContext())
+            {
+                if (!db.DaySessions.Any(x => x.IsOpen)) db.DaySessions.Add(new DaySession { StartedBy = "Garson " + name });
+                var product = new Product { Name = "Çorba " + name, Price = 90m };
+                db.Products.Add(product);
+                db.SaveChanges();
+                (tableId, productId) = (db.RestaurantTables.Single(x => x.Name == "Masa " + name).Id, product.Id);
+            }
+            var newToken = JsonDocument.Parse(again.Body).RootElement.GetProperty("token").GetString()!;
+            var order = Route(server, "POST", "/api/order", new { token = newToken, tableId, items = new[] { new { productId, quantity = 2m, note = "az tuzlu" } } });
+            Assert.Equal(200, order.Status);
+            using var check = new AppDbContext();
+            var placed = check.RestaurantOrders.Single(x => x.RestaurantTableId == tableId && x.IsOpen);
+            Assert.Equal(("Mobil Garson", 180m), (placed.OrderChannel, placed.TotalAmount));
+            var line = Assert.Single(check.RestaurantOrderItems.Where(x => x.RestaurantOrderId == placed.Id).ToList());
+            Assert.Equal((productId, 2m, 180m, "az tuzlu"), (line.ProductId, line.Quantity, line.Total, line.Note));
+            // The open order would hold up the day-end tests.
+            check.RemoveRange(placed, line);
+            check.SaveChanges();
         }
         finally
         {

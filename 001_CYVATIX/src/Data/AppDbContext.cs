@@ -869,9 +869,13 @@ WHERE (PaymentType = 'Cari' OR PaymentType = 'Açık Hesap')
                 var idProp = pending.Properties.FirstOrDefault(p =>
                     string.Equals(p.Metadata.Name, nameof(Product.Id), StringComparison.OrdinalIgnoreCase)
                     && p.Metadata.ClrType == typeof(int));
-                // An Id that is already non-zero is kept. Only the store default 0 is replaced.
-                if (idProp != null && (int)(idProp.CurrentValue ?? 0) == 0)
+                // A key EF Core marks temporary, or one that reads 0, is new and gets a negative Id
+                // the main register keeps; an Id the caller set is kept.
+                if (idProp != null && (idProp.IsTemporary || (int)(idProp.CurrentValue ?? 0) == 0))
+                {
                     idProp.CurrentValue = GalrelixRestClient.AllocateTemporaryId();
+                    idProp.IsTemporary = false;
+                }
             }
 
             // The terminal name falls back to an empty string when it is unset.

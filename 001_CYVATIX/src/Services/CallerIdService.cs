@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace CYVATIX.Services;
@@ -53,7 +54,9 @@ public sealed class CallerIdService : IDisposable
                 var first = reader.ReadLine();
                 if (string.IsNullOrWhiteSpace(first)) return;
                 var parts = first.Split(' ');
-                if (parts.Length < 2 || parts[0] != "GET")
+                // A request line (ending in HTTP/x.y) is answered whatever its method; only other
+                // lines are numbers.
+                if (parts.Length < 2 || (parts[0] != "GET" && !Regex.IsMatch(parts[^1], @"^HTTP/\d\.\d$")))
                 {
                     // Fixed-line device: the line is the number.
                     CallReceived?.Invoke(first.Trim(), "Sabit Hat");

@@ -677,7 +677,7 @@ public static class CloudQrMenuService
         public string Note { get; set; } = "";
     }
 
-    private static async Task<(string LicenseNumber, string InstallationId, string BusinessName, string LicenseKey)?> GetIdentityAsync(bool forceResolve = false)
+    internal static async Task<(string LicenseNumber, string InstallationId, string BusinessName, string LicenseKey)?> GetIdentityAsync(bool forceResolve = false)
     {
         try
         {
@@ -725,7 +725,7 @@ public static class CloudQrMenuService
         }
     }
 
-    private static void ApplyAuthHeaders(HttpRequestMessage request, (string LicenseNumber, string InstallationId, string BusinessName, string LicenseKey) identity)
+    internal static void ApplyAuthHeaders(HttpRequestMessage request, (string LicenseNumber, string InstallationId, string BusinessName, string LicenseKey) identity)
     {
         request.Headers.TryAddWithoutValidation("X-GALRELIX-LICENSE", identity.LicenseNumber);
         request.Headers.TryAddWithoutValidation("X-GALRELIX-INSTALLATION", identity.InstallationId);

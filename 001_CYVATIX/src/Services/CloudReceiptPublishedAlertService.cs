@@ -19,23 +19,33 @@ public static class CloudReceiptPublishedAlertService
     public static async Task NotifyReceiptPublishedAsync(AppDbContext db, int orderId, int tableId, string regionLabel,
         string tableName, decimal total, PrintSettings settings)
     {
-        var central = new CentralLicenseService();
-        var status = central.GetCachedStatus();
-        // Without a licence the cloud knows, there is no menu to tell.
-        if (status == null || string.IsNullOrWhiteSpace(status.LicenseNumber)) return;
+        // As with the QR events, only the main register talks to the cloud, and only when the
+        // licence allows the online QR menu and names this installation with its key. The table
+        // must be one the menu knows: active, as the snapshot sends it.
+        if (GalrelixRestClient.IsClient || !db.RestaurantTables.Any(x => x.Id == tableId && x.IsActive)) return;
+        var identity = await CloudQrMenuService.GetIdentityAsync().ConfigureAwait(false);
+        if (identity == null || new CentralLicenseService().GetCachedStatus()?.OnlineQrMenuEnabled != true) return;
         try
         {
-            using var response = await Http.PostAsJsonAsync("/onlineqrmenu/api/receipt-published", new
+            var id = identity.Value;
+            using var message = new HttpRequestMessage(HttpMethod.Post, $"/restoranqr/api/client/events?licenseNumber={Uri.EscapeDataString(id.LicenseNumber)}&installationId={Uri.EscapeDataString(id.InstallationId)}&licenseKey={Uri.EscapeDataString(id.LicenseKey)}")
             {
-                status.LicenseNumber,
-                InstallationId = central.GetInstallationId(),
-                OrderId = orderId,
-                TableId = tableId,
-                RegionLabel = regionLabel,
-                TableName = tableName,
-                Total = total,
-                PrintedAt = DateTime.Now
-            }).ConfigureAwait(false);
+                Content = JsonContent.Create(new
+                {
+                    id.LicenseNumber,
+                    id.InstallationId,
+                    id.LicenseKey,
+                    EventType = "receipt",
+                    OrderId = orderId,
+                    TableId = tableId,
+                    RegionLabel = regionLabel,
+                    TableName = tableName,
+                    Total = total,
+                    PrintedAt = DateTime.Now
+                })
+            };
+            CloudQrMenuService.ApplyAuthHeaders(message, id);
+            using var response = await Http.SendAsync(message).ConfigureAwait(false);
         }
         catch
         {

@@ -82,7 +82,7 @@ public sealed partial class MobileWaiterServer : IDisposable
         // this name.
         var portionGroups = db.MenuExtraGroups.Where(g => g.Name == "PORSİYON SEÇİMİ" && g.IsRequired && !g.MultiSelect).Select(g => g.Id).ToList();
         var portionProductIds = db.ProductExtraGroups.Where(g => portionGroups.Contains(g.MenuExtraGroupId)).Select(g => g.ProductId).ToHashSet();
-        var products = db.Products.Where(x => !x.IsIngredient).OrderBy(x => x.Category).ThenBy(x => x.Name).AsEnumerable().Select(x => new { x.Id, x.Name, x.Category, x.Price, taxRate = x.VatRate, x.Barcode, track_stock = true, low_stock = x.MinStock, portion_model = portionProductIds.Contains(x.Id) }).ToList();
+        var products = db.Products.Where(x => !x.IsIngredient).OrderBy(x => x.Category).ThenBy(x => x.Name).AsEnumerable().Select(x => new { x.Id, x.Name, x.Category, x.Price, taxRate = x.VatRate, x.Barcode, low_stock = x.MinStock, portion_model = portionProductIds.Contains(x.Id) }).ToList();
         // Henüz ürün eklenmemiş kategorilere de garson girişi açılabilsin
         var allCategories = categories.Concat(products.Select(p => p.Category)).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => Array.IndexOf(CategoryService.DefaultNames, x) is var si && si >= 0 ? si : CategoryService.DefaultNames.Length).ThenBy(x => x).ToList();
         var openIds = open.Select(x => x.Id).ToList();

@@ -169,7 +169,7 @@ public static class OnlineIntegrationService
                 db.SaleItems.Add(new SaleItem { SaleId = sale.Id, ProductId = item.ProductId, ProductName = item.ProductName, Barcode = product?.Barcode ?? "", Price = item.Price, Quantity = item.Quantity, Total = item.Total, PurchaseCostAtSale = SaleCostSnapshotService.Capture(db, product) });
             }
             db.SalePayments.Add(new SalePayment { SaleId = sale.Id, PaymentDate = now, PaymentType = o.Platform, Amount = total });
-            db.CashTransactions.Add(new CashTransaction { Type = "Gelir", Amount = total, Description = $"{o.Platform} Sipariş #{o.ExternalOrderNo}", Date = now, TerminalName = o.Platform });
+            db.CashTransactions.Add(new CashTransaction { Type = "Gelir", Amount = total, Description = $"Restoran Adisyon #{order.Id} - {o.Platform} Sipariş #{o.ExternalOrderNo}", Date = now, TerminalName = o.Platform });
             order.TotalAmount = total;
             order.DeliveryStatus = "Teslim Edildi";
             order.DeliveredAt = now;

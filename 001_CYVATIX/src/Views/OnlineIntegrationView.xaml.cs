@@ -128,7 +128,7 @@ namespace CYVATIX.Views
             // Newest first and capped at 20, so the count text never exceeds 20 even with more
             // open QR orders.
             var qrOrders = db.RestaurantOrders
-                .Where(x => x.IsOpen && x.OrderChannel == "QR Menü")
+                .Where(x => x.IsOpen && (x.OrderChannel == "QR Menü" || x.OrderChannel == "Online QR Menü"))
                 .OrderByDescending(x => x.OpenedAt)
                 .Take(20)
                 .ToList();
