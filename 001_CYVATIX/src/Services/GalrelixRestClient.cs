@@ -207,7 +207,7 @@ public static class GalrelixRestClient
         // Ensure local paths are stable image files before merging; skip folder paths and URLs that don't resolve
         foreach (var product in payload.Products)
         {
-            var resolved = ProductImageStorage.Resolve(product.ImageUrl, product.Id);
+            var resolved = ProductImageStorage.Resolve(product.ImageUrl, product.Id, product.Barcode);
             if (ProductImageStorage.IsStoredFile(resolved))
                 product.ImageUrl = resolved;
         }
