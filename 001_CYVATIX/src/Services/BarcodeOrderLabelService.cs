@@ -36,10 +36,14 @@ public static class BarcodeOrderLabelService
             {
                 var queue = PrintSettingsService.GetPrintQueue(settings.BarcodePrinter);
                 var w = PrintSettingsService.MmToDip(settings.BarcodeWidthMm); var h = PrintSettingsService.MmToDip(settings.BarcodeHeightMm);
-                var page = new FixedPage { Width = w, Height = h, Background = Brushes.White };
-                var label = new TextBlock { Text = text, Width = Math.Max(10, w - 12), Height = Math.Max(10, h - 12), FontSize = 13, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
-                FixedPage.SetLeft(label, 6); FixedPage.SetTop(label, 6); page.Children.Add(label);
+                FixedPage page;
                 if (settings.BarcodeCustomLayoutEnabled) page = BarcodeLabelLayoutRenderer.CreatePage(settings, order.CustomerName ?? "", product, price, order.Id.ToString());
+                else
+                {
+                    page = new FixedPage { Width = w, Height = h, Background = Brushes.White };
+                    var label = new TextBlock { Text = text, Width = Math.Max(10, w - 12), Height = Math.Max(10, h - 12), FontSize = 13, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
+                    FixedPage.SetLeft(label, 6); FixedPage.SetTop(label, 6); page.Children.Add(label);
+                }
                 var ticket = queue.DefaultPrintTicket.Clone();
                 ticket.PageMediaSize = new System.Printing.PageMediaSize(w, h);
                 ticket.PageOrientation = System.Printing.PageOrientation.Portrait;
