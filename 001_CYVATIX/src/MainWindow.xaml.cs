@@ -194,6 +194,7 @@ namespace CYVATIX
             ["GELİR GİDER / NET KASA"] = ["Income / Expenses", "Einnahmen / Ausgaben", "Recettes / Dépenses", "الإيرادات / المصروفات", "Доходы / Расходы"],
             ["RAPORLAR"] = ["Reports", "Berichte", "Rapports", "التقارير", "Отчёты"],
             ["YÖNETİM / AYARLAR"] = ["Management / Settings", "Verwaltung / Einstellungen", "Gestion / Paramètres", "الإدارة / الإعدادات", "Управление / Настройки"],
+            ["SIFIRDAN BAŞLAT"] = ["Start from scratch", "Neu beginnen", "Repartir de zéro", "البدء من جديد", "Начать с нуля"],
             ["PATRON TAKİP"] = ["Owner tracking", "Inhaberübersicht", "Suivi propriétaire", "متابعة المالك", "Контроль владельца"],
             ["GARSON UYGULAMA"] = ["Waiter app", "Kellner-App", "Application serveur", "تطبيق النادل", "Приложение официанта"],
             ["QR MENÜ"] = ["QR Menu", "QR-Menü", "Menu QR", "قائمة QR", "QR-меню"],
