@@ -1,4 +1,5 @@
 using CYVATIX.Data;
+using CYVATIX.Models;
 using CYVATIX.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -30,6 +31,15 @@ public class DataLayerTests
         Assert.True(PasswordHelper.VerifyPassword("1", patron.PasswordHash));
         Assert.False(PasswordHelper.VerifyPassword("2", patron.PasswordHash));
         Assert.NotEqual("1", patron.PasswordCipher);
+
+        // An open-account sale that has been collected stays paid when the program starts again.
+        var sale = new Sale { SaleDate = DateTime.Now, PaymentType = "Açık Hesap", TotalAmount = 50m, IsPaid = true, PaidAt = DateTime.Now };
+        db.Sales.Add(sale);
+        db.SaveChanges();
+        db.CustomerAccountTransactions.Add(new CustomerAccountTransaction { RestaurantCustomerId = 1, Type = "Borç", Amount = 50m, SaleId = sale.Id });
+        db.SaveChanges();
+        using var restarted = new AppDbContext(cs + ";", false);
+        Assert.True(restarted.Sales.Single(x => x.Id == sale.Id).IsPaid);
     }
 
     [Fact]

@@ -605,10 +605,12 @@ SET RestaurantCustomerId = COALESCE((
 ), RestaurantCustomerId)
 WHERE EXISTS (SELECT 1 FROM CustomerAccountTransactions cat WHERE cat.SaleId = Sales.Id AND cat.Type = 'Borç');");
             // This runs on every start, not once. Every 'Cari' or 'Açık Hesap' sale that has a
-            // 'Borç' transaction is set back to unpaid, whatever IsPaid held before.
+            // 'Borç' transaction and no payment date is set back to unpaid, whatever IsPaid held
+            // before.
             Database.ExecuteSqlRaw(@"UPDATE Sales
 SET IsPaid = 0, PaidAt = NULL
 WHERE (PaymentType = 'Cari' OR PaymentType = 'Açık Hesap')
+  AND PaidAt IS NULL
   AND EXISTS (SELECT 1 FROM CustomerAccountTransactions cat WHERE cat.SaleId = Sales.Id AND cat.Type = 'Borç');");
 
             Database.ExecuteSqlRaw(@"CREATE TABLE IF NOT EXISTS RestaurantMenuCategories (
