@@ -166,9 +166,13 @@ public static class KioskCloudService
         var printer = string.IsNullOrWhiteSpace(cfg.KitchenPrinter) ? PrintSettingsService.Load().KitchenPrinter : cfg.KitchenPrinter;
         if (!string.IsNullOrWhiteSpace(printer))
         {
-            EscPosThermalPrinterService.PrintKitchen(printer, $"SİPARİŞ NO: {no} / KİOSK", cfg.KioskName, order.Id, k.Items.Select(x => new EscPosSaleLine(x.Quantity, x.Name, x.Note, x.Price * x.Quantity)), order.Note, $"KİOSK - SİPARİŞ NO: {no}");
-            foreach (var item in db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id)) item.PrintedKitchenPrinter = printer;
-            db.SaveChanges();
+            try
+            {
+                EscPosThermalPrinterService.PrintKitchen(printer, $"SİPARİŞ NO: {no} / KİOSK", cfg.KioskName, order.Id, k.Items.Select(x => new EscPosSaleLine(x.Quantity, x.Name, x.Note, x.Price * x.Quantity)), order.Note, $"KİOSK - SİPARİŞ NO: {no}");
+                foreach (var item in db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id)) item.PrintedKitchenPrinter = printer;
+                db.SaveChanges();
+            }
+            catch { }
         }
     }
 
