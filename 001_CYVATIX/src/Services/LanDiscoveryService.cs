@@ -22,6 +22,7 @@ public static class LanDiscoveryService
 
     public const int Port = 48240;
     static readonly object _mainSync = new();
+    static readonly object _pairSettingsSync = new();
     static CancellationTokenSource? _cts;
     static UdpClient? _mainUdp;
 
@@ -192,8 +193,12 @@ public static class LanDiscoveryService
                                     }
                                     if (licenseOk && terminalOk && codeOk && panelOk && !string.IsNullOrWhiteSpace(clientId))
                                     {
-                                        liveSettings.SetActiveClientId(terminalName, clientId);
-                                        DatabaseSettingsService.Save(liveSettings);
+                                        lock (_pairSettingsSync)
+                                        {
+                                            var freshSettings = DatabaseSettingsService.Load();
+                                            freshSettings.SetActiveClientId(terminalName, clientId);
+                                            DatabaseSettingsService.Save(freshSettings);
+                                        }
                                         r = $"GALRELIX_PAIR_OK_V4|{GetLocalAddressForRemote(receive.RemoteEndPoint)}|GALRELIX-LAN|{terminalName}|{liveSettings.ServiceToken}|{central.GetInstallationId()}|{terminalName}";
                                     }
                                     else if (!licenseOk)
