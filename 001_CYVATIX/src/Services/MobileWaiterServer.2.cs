@@ -23,7 +23,10 @@ public sealed partial class MobileWaiterServer : IDisposable
         // Both permissions are required.
         if (!Has(session, "sales") || !Has(session, "package")) return JsonError(403, "Paket fişi yazdırma yetkiniz yok.");
         using var db = new AppDbContext();
-        var order = db.RestaurantOrders.FirstOrDefault(o => o.RestaurantTableId == req.TableId && o.OrderChannel == "Paket Satış");
+        // A paid package stays printable until delivered; the open order, else the newest, is the
+        // current one.
+        var order = db.RestaurantOrders.Where(o => o.RestaurantTableId == req.TableId && o.OrderChannel == "Paket Satış")
+            .OrderByDescending(o => o.IsOpen).ThenByDescending(o => o.Id).FirstOrDefault();
         if (order == null) return JsonError(404, "Paket siparişi bulunamadı.");
         // Only lines with positive quantity are printed, in Id order. The printed total is their
         // sum, not order.TotalAmount.
