@@ -23,7 +23,7 @@ public class WaiterServerTests
         var name = "W" + Guid.NewGuid().ToString("N")[..8];
         using (var db = new AppDbContext())
         {
-            db.Users.Add(new User { Username = name, FullName = "Garson " + name, Role = "Garson", PasswordHash = PasswordHelper.HashPassword("1234") });
+            db.Users.Add(new User { Username = name, FullName = "Garson " + name, Role = "Garson", Permissions = "package", PasswordHash = PasswordHelper.HashPassword("1234") });
             db.RestaurantTables.Add(new RestaurantTable { Name = "Masa " + name, Area = "Salon" });
             db.RestaurantTables.Add(new RestaurantTable { Name = "Paket " + name, Area = "SERVİS" });
             db.SaveChanges();
@@ -76,8 +76,22 @@ public class WaiterServerTests
             Assert.Equal(("Mobil Garson", 180m), (placed.OrderChannel, placed.TotalAmount));
             var line = Assert.Single(check.RestaurantOrderItems.Where(x => x.RestaurantOrderId == placed.Id).ToList());
             Assert.Equal((productId, 2m, 180m, "az tuzlu"), (line.ProductId, line.Quantity, line.Total, line.Note));
-            // The open order would hold up the day-end tests.
-            check.RemoveRange(placed, line);
+
+            // A package table's print data is its current order's, not an older delivered one's.
+            var package = check.RestaurantTables.Single(x => x.Name == "Paket " + name);
+            var delivered = new RestaurantOrder { RestaurantTableId = package.Id, OrderChannel = "Paket Satış", DeliveryStatus = "Teslim Edildi" };
+            var current = new RestaurantOrder { RestaurantTableId = package.Id, OrderChannel = "Paket Satış", IsOpen = true };
+            check.RestaurantOrders.AddRange(delivered, current);
+            check.SaveChanges();
+            var soup = new RestaurantOrderItem { RestaurantOrderId = current.Id, ProductId = productId, ProductName = "Çorba", Price = 90m, Quantity = 1m, Total = 90m };
+            check.RestaurantOrderItems.Add(soup);
+            check.SaveChanges();
+            var printData = Route(server, "POST", "/api/pc/print-data", new { token = newToken, tableId = package.Id, templateIndex = -1 });
+            Assert.Equal(200, printData.Status);
+            Assert.Equal(current.Id, JsonDocument.Parse(printData.Body).RootElement.GetProperty("orderId").GetInt32());
+
+            // The open orders would hold up the day-end tests.
+            check.RemoveRange(placed, line, delivered, current, soup);
             check.SaveChanges();
         }
         finally

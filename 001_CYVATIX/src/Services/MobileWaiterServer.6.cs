@@ -128,8 +128,9 @@ public sealed partial class MobileWaiterServer : IDisposable
         var table = db.RestaurantTables.Find(req.TableId);
         // Package-sale orders are found even when closed, so their print data can still be
         // fetched. Other channels need an open order.
-        var order = db.RestaurantOrders.FirstOrDefault(x => x.RestaurantTableId == req.TableId
-            && (x.IsOpen || x.OrderChannel == "Paket Satış"));
+        var order = db.RestaurantOrders.Where(x => x.RestaurantTableId == req.TableId
+            && (x.IsOpen || x.OrderChannel == "Paket Satış"))
+            .OrderByDescending(x => x.IsOpen).ThenByDescending(x => x.Id).FirstOrDefault();
         if (order is null) return JsonError(404, "Adisyon bulunamadı.");
         // Package-sale orders need the "package" permission on top of "sales".
         if (order.OrderChannel == "Paket Satış" && !Has(session!, "package"))
