@@ -235,6 +235,8 @@ public class DevicesTests
         Assert.StartsWith("%PDF-1.4", pdf);
         Assert.Contains("/Count 2", pdf);
         Assert.Contains("(Isletme Adi: Lezzet Lokantasi) Tj", pdf);
+        Assert.Contains("(Vergi Dairesi: Kadikoy) Tj", pdf);
+        Assert.Contains("(Onaylayan Kullanici: AYSE) Tj", pdf);
         Assert.Equal(state.PdfPath, OkcAgreementService.EnsurePdf());
     }
 

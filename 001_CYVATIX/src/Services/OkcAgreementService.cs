@@ -119,10 +119,10 @@ KABUL BEYANI: Yukarıdaki tüm maddeleri okudum, anladım ve kendi özgür irade
         {
             "GALRELIX RESTORAN - OKC / YAZARKASA ENTEGRASYONU SOZLESMESI",
             "",
-            "Isletme Adi: " + state.BusinessName,
-            "Vergi Dairesi: " + state.TaxOffice,
-            "Vergi No / TCKN: " + state.TaxNumber,
-            "Onaylayan Kullanici: " + (string.IsNullOrWhiteSpace(state.AcceptedBy) ? "-" : state.AcceptedBy),
+            "Isletme Adi: " + ToPdfText(state.BusinessName),
+            "Vergi Dairesi: " + ToPdfText(state.TaxOffice),
+            "Vergi No / TCKN: " + ToPdfText(state.TaxNumber),
+            "Onaylayan Kullanici: " + (string.IsNullOrWhiteSpace(state.AcceptedBy) ? "-" : ToPdfText(state.AcceptedBy)),
             "Onay Tarihi: " + state.AcceptedAt.ToString("dd.MM.yyyy HH:mm:ss"),
             "Metin Surumu: " + state.Version,
             ""
