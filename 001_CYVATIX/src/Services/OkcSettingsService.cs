@@ -70,13 +70,13 @@ public static class OkcSettingsService
     }
     public static void SetPreferredGmp3Device(OkcDevice d)
     {
-        var s = Load();
+        var s = LoadForUpdate();
         s.PreferredGmp3DeviceKey = DeviceKey(d);
         Save(s);
     }
     public static void SetPreferredTsmDevice(OkcDevice d)
     {
-        var s = Load();
+        var s = LoadForUpdate();
         s.PreferredTsmDeviceKey = DeviceKey(d);
         Save(s);
     }
@@ -98,6 +98,27 @@ public static class OkcSettingsService
             }
         }
         catch { }
+        var fresh = new OkcSettings();
+        NormalizeSettings(fresh);
+        return fresh;
+    }
+    /// <summary>
+    /// Load for a read-modify-save cycle: read errors propagate so a locked file is not replaced
+    /// with defaults; parse errors still yield defaults.
+    /// </summary>
+    private static OkcSettings LoadForUpdate()
+    {
+        if (File.Exists(F))
+        {
+            var text = File.ReadAllText(F);
+            try
+            {
+                var s = JsonSerializer.Deserialize<OkcSettings>(text) ?? new OkcSettings();
+                NormalizeSettings(s);
+                return s;
+            }
+            catch { }
+        }
         var fresh = new OkcSettings();
         NormalizeSettings(fresh);
         return fresh;
@@ -242,7 +263,7 @@ public static class OkcSettingsService
     }
     public static void SetVatSection(decimal vat, int section)
     {
-        var s = Load();
+        var s = LoadForUpdate();
         // Out-of-range sections are clamped, e.g. 0 becomes 1 and 12 becomes 8.
         s.VatSectionMap ??= new(); s.VatSectionMap[vat] = Math.Clamp(section, 1, 8); Save(s);
     }
@@ -255,7 +276,7 @@ public static class OkcSettingsService
     }
     private static void RememberVatRate(decimal vat)
     {
-        var s = Load();
+        var s = LoadForUpdate();
         // The list holds at most 8 rates, and a ninth new rate is silently not stored.
         if (!s.VatRates.Contains(vat) && s.VatRates.Count < 8) s.VatRates.Add(vat);
         // Every VAT assignment empties the per-product VAT dictionary.
