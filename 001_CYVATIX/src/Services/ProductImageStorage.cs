@@ -75,6 +75,7 @@ namespace CYVATIX.Services
                     File.Move(tempPath, target, true);
                 }
                 finally { if (File.Exists(tempPath)) File.Delete(tempPath); }
+                RemoveOtherFormats(barcode, target);
                 return target;
             }
             if (!File.Exists(source)) throw new FileNotFoundException("Seçilen ürün resmi bulunamadı", source);
@@ -88,7 +89,21 @@ namespace CYVATIX.Services
             var tempPath2 = target2 + ".tmp";
             try { File.Copy(source, tempPath2, true); File.Move(tempPath2, target2, true); }
             finally { if (File.Exists(tempPath2)) File.Delete(tempPath2); }
+            RemoveOtherFormats(barcode, target2);
             return target2;
+        }
+
+        /// <summary>
+        /// Other stored images of this barcode in a different format are removed so lookup finds
+        /// the new one.
+        /// </summary>
+        private static void RemoveOtherFormats(string barcode, string kept)
+        {
+            foreach (var old in Directory.EnumerateFiles(ImageFolder, barcode + ".*").ToList())
+                if (!string.Equals(Path.GetFullPath(old), Path.GetFullPath(kept), StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(Path.GetFileNameWithoutExtension(old), barcode, StringComparison.OrdinalIgnoreCase)
+                    && new[] { ".jpg", ".jpeg", ".png", ".bmp", ".webp" }.Contains(Path.GetExtension(old).ToLowerInvariant()))
+                    File.Delete(old);
         }
 
         public static void RemoveForBarcode(string? barcode)
