@@ -11,8 +11,8 @@ public static class RestaurantTableListService
 {
     public static List<RestaurantTable> VisibleTables(IEnumerable<RestaurantTable> tables, IEnumerable<int> openTableIds)
     {
-        // Inactive tables and tables whose trimmed area equals "SERVİS" ignoring case are dropped.
-        var active = tables.Where(t => t.IsActive && !string.Equals((t.Area ?? "").Trim(), "SERVİS", StringComparison.OrdinalIgnoreCase)).ToList();
+        // Inactive tables and tables whose trimmed area equals "SERVİS" or "SERVIS" ignoring case are dropped.
+        var active = tables.Where(t => t.IsActive && !string.Equals((t.Area ?? "").Trim(), "SERVİS", StringComparison.OrdinalIgnoreCase) && !string.Equals((t.Area ?? "").Trim(), "SERVIS", StringComparison.OrdinalIgnoreCase)).ToList();
         var open = new HashSet<int>(openTableIds);
         // Sectionless tables are grouped by trimmed name ignoring case, and the lowest id in each
         // group is the primary.
