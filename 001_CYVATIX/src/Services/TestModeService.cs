@@ -237,6 +237,7 @@ namespace CYVATIX.Services
             int currentId = Environment.ProcessId;
             string content = string.Join(Environment.NewLine,
                 "@echo off",
+                "chcp 65001 >NUL",
                 "setlocal",
                 "set \"TARGET=" + folder + "\"",
                 ":WAIT_GALRELIX",
