@@ -48,7 +48,7 @@ namespace CYVATIX.Views
             // three match. With the default excludedOrderId of 0, only an order whose Id is 0 is
             // left out.
             var orders = db.RestaurantOrders
-                .Where(x => x.Id != excludedOrderId && !x.IsOpen && x.OrderChannel == "Paket Satış")
+                .Where(x => key != "" && x.Id != excludedOrderId && !x.IsOpen && x.OrderChannel == "Paket Satış")
                 .OrderByDescending(x => x.ClosedAt ?? x.OpenedAt)
                 .AsEnumerable()
                 .Where(x => PhoneKey(x.CustomerPhone) == key)
