@@ -119,11 +119,12 @@ public partial class ExtraFeaturesWindow : Window
         catch (Exception ex) { ShowError(ex); LoadDetails(); }
     }
     /// <summary>
-    /// The current culture is tried first; only if that fails are commas turned into dots and
-    /// parsed with the invariant culture.
+    /// The current culture is tried first, with group separators only beside its decimal
+    /// separator; only if that fails are commas turned into dots and parsed with the invariant
+    /// culture.
     /// </summary>
     static bool TryPrice(string raw, out decimal price)
-        => decimal.TryParse((raw ?? "").Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out price)
+        => decimal.TryParse((raw ?? "").Trim(), (raw ?? "").Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? System.Globalization.NumberStyles.Number : System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out price)
         || decimal.TryParse((raw ?? "").Trim().Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out price);
     void AddOption_Click(object sender, RoutedEventArgs e)
     {
