@@ -26,6 +26,7 @@ namespace CYVATIX.Views
         private string selectedCategory = "TÜMÜ";
         private bool paymentBusy;
         private bool portraitMode;
+        private bool kitchenPrintFailed;
 
         public KioskLocalWindow(string businessName, string kioskName)
         {
@@ -349,12 +350,27 @@ namespace CYVATIX.Views
                     return;
                 }
 
-                var orderNumber = SavePaidOrder(snapshot, total, "INPOS KART");
+                int orderNumber;
+                try
+                {
+                    orderNumber = SavePaidOrder(snapshot, total, "INPOS KART");
+                }
+                catch (Exception saveEx)
+                {
+                    cart.Clear();
+                    RefreshCart();
+                    StatusText.Foreground = Brushes.Firebrick;
+                    StatusText.Text = "Ödeme alındı, sipariş kaydedilemedi. Lütfen görevliye bildirin.";
+                    MessageBox.Show("Ödeme onaylandı ancak sipariş kaydedilemedi. Lütfen tekrar ödeme yapmayın ve görevliye bildirin.\n\n" + saveEx.Message,
+                        "GALRELIX KİOSK", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 cart.Clear();
                 RefreshCart();
+                var kitchenText = kitchenPrintFailed ? "Sipariş mutfağa iletilemedi. Lütfen görevliye bildirin." : "Sipariş mutfağa gönderildi.";
                 StatusText.Foreground = new SolidColorBrush(Color.FromRgb(21, 128, 61));
                 StatusText.Text = $"ÖDEME BAŞARILI • SİPARİŞ NO: {orderNumber}";
-                MessageBox.Show($"ÖDEME BAŞARILI\n\nSİPARİŞ NO: {orderNumber}\nTOPLAM: {total:N2} TL\n\nSipariş mutfağa gönderildi.",
+                MessageBox.Show($"ÖDEME BAŞARILI\n\nSİPARİŞ NO: {orderNumber}\nTOPLAM: {total:N2} TL\n\n{kitchenText}",
                     "GALRELIX KİOSK", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -418,15 +434,15 @@ namespace CYVATIX.Views
             }
             db.SaveChanges();
 
+            kitchenPrintFailed = false;
             try
             {
                 var printSettings = PrintSettingsService.Load();
                 ProductPrinterRoutingService.PrintKitchenRouted(db, printSettings, $"SİPARİŞ NO: {orderNumber} / KİOSK", kioskName, order.Id, items, order.Note);
+                foreach (var item in items) item.SentToKitchenQuantity = item.Quantity;
+                order.KitchenSentAt = now;
             }
-            catch { }
-
-            foreach (var item in items) item.SentToKitchenQuantity = item.Quantity;
-            order.KitchenSentAt = now;
+            catch { kitchenPrintFailed = true; }
 
             var sale = new Sale
             {
