@@ -89,6 +89,7 @@ namespace CYVATIX.Views
             // Refreshes every 3 seconds but skips hidden ticks. Unloaded stops the timer.
             timer.Tick += (_, _) => { if (IsVisible) LoadOnline(); };
             timer.Start();
+            Loaded += (_, _) => timer.Start();
             Unloaded += (_, _) => timer.Stop();
         }
         private void LoadOnline()
