@@ -55,7 +55,8 @@ public partial class PackagePriceSettingsWindow : Window
         }
         // The current culture is tried first. The fallback turns commas into dots and parses
         // invariantly, so "12,5" is also read as 12.5.
-        if (!decimal.TryParse(txt, NumberStyles.Number, CultureInfo.CurrentCulture, out percent) &&
+        var style = txt.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? NumberStyles.Number : NumberStyles.Number & ~NumberStyles.AllowThousands;
+        if (!decimal.TryParse(txt, style, CultureInfo.CurrentCulture, out percent) &&
             !decimal.TryParse(txt.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out percent))
         {
             MessageBox.Show("Geçerli bir yüzde değeri girin.", "PAKET SERVİS ÜCRETİ", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -87,7 +88,8 @@ public partial class PackagePriceSettingsWindow : Window
             if (string.IsNullOrWhiteSpace(raw)) continue;
             // Precedence is (parse fails both ways) || price < 0, so negative prices are rejected
             // too.
-            if (!decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out var price) &&
+            var style = raw.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? NumberStyles.Number : NumberStyles.Number & ~NumberStyles.AllowThousands;
+            if (!decimal.TryParse(raw, style, CultureInfo.CurrentCulture, out var price) &&
                 !decimal.TryParse(raw.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out price) ||
                 price < 0)
             {
