@@ -191,7 +191,11 @@ namespace CYVATIX.Views
             string raw = (text ?? "").Trim();
             // The current culture is tried first. Only if that fails are commas read as decimal
             // points under the invariant culture. On failure the value is 0.
-            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value)) return true;
+            // Group separators are only accepted when the culture's decimal separator is present too.
+            var currentStyles = raw.Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
+                ? System.Globalization.NumberStyles.Number
+                : System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands;
+            if (decimal.TryParse(raw, currentStyles, System.Globalization.CultureInfo.CurrentCulture, out value)) return true;
             if (decimal.TryParse(raw.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value)) return true;
             value = 0;
             return false;
