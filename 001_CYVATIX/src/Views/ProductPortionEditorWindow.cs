@@ -122,9 +122,11 @@ public sealed class ProductPortionEditorWindow : Window
                 MessageBox.Show("Porsiyon adı boş bırakılamaz.");
                 return;
             }
-            // Tries the current culture first, then treats a comma as a decimal point under the
-            // invariant culture, so "12,5" still gives 12.5 when the current culture rejects it.
-            var ok = decimal.TryParse(row.PriceText, NumberStyles.Number, CultureInfo.CurrentCulture, out var price) ||
+            // Tries the current culture first, with group separators only beside its decimal
+            // separator, then treats a comma as a decimal point under the invariant culture, so
+            // "12,5" still gives 12.5 when the current culture rejects it.
+            var style = (row.PriceText ?? "").Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? NumberStyles.Number : NumberStyles.Number & ~NumberStyles.AllowThousands;
+            var ok = decimal.TryParse(row.PriceText, style, CultureInfo.CurrentCulture, out var price) ||
                      decimal.TryParse(row.PriceText?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out price);
             if (!ok)
             {
