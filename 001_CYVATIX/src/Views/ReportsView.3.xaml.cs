@@ -212,7 +212,7 @@ public partial class ReportsView : UserControl
 
             NetGeneralText.Text = $"{_netGeneral:N2} TL";
             NetReportSalesText.Text = $"{paid:N2} TL";
-            NetCashText.Text = $"{_refundTotal:N2} ₺";
+            NetCashText.Text = $"{_netCash:N2} ₺";
             ExtraIncomeText.Text = $"{_extraIncome:N2} ₺";
             ExtraExpenseText.Text = $"{_extraExpense:N2} ₺";
             _cashDetails = cashDaily.OrderBy(x => x.Date).Select(x =>
