@@ -11,6 +11,8 @@ namespace CYVATIX.Views
     {
         public RestaurantCustomer? SelectedCustomer { get; private set; }
 
+        private bool _filling;
+
         public RestaurantCustomerWindow(string initialPhone = "")
         {
             InitializeComponent();
@@ -47,6 +49,11 @@ namespace CYVATIX.Views
 
         private void PhoneBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (_filling)
+            {
+                return;
+            }
+
             LoadCustomers();
         }
 
@@ -95,9 +102,11 @@ namespace CYVATIX.Views
 
         private void Fill(RestaurantCustomer c)
         {
-            // Setting the phone raises TextChanged, which reloads the grid filtered by this
-            // number.
+            // Setting the phone raises TextChanged; the grid reload is skipped here so the
+            // current selection is kept.
+            _filling = true;
             PhoneBox.Text = c.Phone;
+            _filling = false;
             NameBox.Text = c.Name;
             AddressBox.Text = c.Address;
             NoteBox.Text = c.Note;
