@@ -85,6 +85,7 @@ namespace CYVATIX.Views
             // the order is missing.
             CourierPanel.Visibility = Visibility.Collapsed;
             if (!paket) return;
+            CourierPanel.Visibility = Visibility.Visible;
             CourierBox.ItemsSource = db.Couriers.Where(x => x.IsActive).OrderBy(x => x.Name).ToList();
             // The order keeps only the courier's name, so a renamed or inactive courier leaves no
             // selection.
