@@ -209,7 +209,7 @@ namespace CYVATIX.Views
 
             // The typed quantity applies to one add only.
             quickQuantity = 1;
-            quickQuantityInput = "1";
+            quickQuantityInput = "";
             QuickQuantityText.Text = "Miktar: 1";
             if (initialChannel == "Barkodlu Satış") BarcodeBox.Focus();
         }

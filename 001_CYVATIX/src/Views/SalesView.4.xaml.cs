@@ -201,9 +201,9 @@ public partial class SalesView : UserControl
         else if (s == "." || s == ",") { if (!quickQuantityInput.Contains(',')) quickQuantityInput = (string.IsNullOrWhiteSpace(quickQuantityInput) ? "0" : quickQuantityInput) + ","; }
         else if (char.IsDigit(s.FirstOrDefault()))
         {
-            // A lone "1" is replaced by the next digit instead of extended, so pressing "1" then
-            // "5" gives "5".
-            if (quickQuantityInput == "1") quickQuantityInput = s; else quickQuantityInput += s;
+            // Each digit extends the input, so pressing "1" then "5" gives "15". After an add the
+            // input is empty while the quantity stays 1, so the next digit starts afresh.
+            quickQuantityInput += s;
         }
         // The text is parsed with tr-TR, where "," is the decimal separator, so "2,5" becomes 2.5.
         // Unparsable or non-positive input leaves the next quantity at 0.

@@ -161,7 +161,7 @@ namespace CYVATIX.Views
                     EnsureOrder();
                     LoadOrder();
                     LoadHeader();
-                    quickQuantity=1;quickQuantityInput="1";
+                    quickQuantity=1;quickQuantityInput="";
                     QuickQuantityText.Text="Miktar: 1";
                 }
                 else if(!keepPaymentWindowOpen) backToTables?.Invoke();

@@ -24,7 +24,7 @@ public partial class SalesView : UserControl
     private int lastProductPageSize;
     private bool updatingProductTiles;
     private decimal quickQuantity = 1;
-    private string quickQuantityInput = "1";
+    private string quickQuantityInput = "";
     private DataTemplate? compactActionContentTemplate;
     private int productPage;
     private string currentProductSearch = "";
