@@ -203,8 +203,12 @@ namespace CYVATIX.Views
         private static bool TryAmount(string text, out decimal value)
         {
             text = (text ?? "").Trim();
-            // The current culture is tried first. The fallback replaces commas with dots and
-            // parses as invariant. For example, "12,50" under tr-TR parses directly as 12.50.
+            // A dot without the culture's decimal separator is read as the decimal point.
+            // Otherwise the current culture is tried first. The fallback replaces commas with dots
+            // and parses as invariant. For example, "12,50" under tr-TR parses directly as 12.50.
+            var dec = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            if (text.Contains('.') && !text.Contains(dec))
+                return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
             return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
                 || decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
         }
