@@ -91,10 +91,11 @@ namespace CYVATIX.Views
             }
         }
         /// <summary>
-        /// Try the current culture first, then read a comma as the decimal point under invariant
-        /// culture, so "12,5" gives 12.5 either way.
+        /// A dot with no culture decimal separator is read as the decimal point under invariant
+        /// culture; otherwise try the current culture first, then read a comma as the decimal
+        /// point under invariant culture, so "12,5" gives 12.5 either way.
         /// </summary>
-        static bool TryDecimal(string text,out decimal value) => decimal.TryParse(text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.CurrentCulture,out value)||decimal.TryParse(text.Replace(',','.'),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out value);
+        static bool TryDecimal(string text,out decimal value) => (System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator!="."&&text.Contains(".")&&!text.Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)&&decimal.TryParse(text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out value))||decimal.TryParse(text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.CurrentCulture,out value)||decimal.TryParse(text.Replace(',','.'),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out value);
         string SelectedText(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Content?.ToString()??"";
         void SaveStockCard_Click(object sender,RoutedEventArgs e)
         {
