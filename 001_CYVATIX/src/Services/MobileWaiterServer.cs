@@ -320,7 +320,8 @@ public sealed partial class MobileWaiterServer : IDisposable
         if (req == null || req.TableId <= 0) return JsonError(400, "Paket seçilmedi.");
         if (!Has(auth.Session!, "package")) return JsonError(403, "Paket servis yetkiniz yok.");
         using var db = new AppDbContext();
-        var order = db.RestaurantOrders.FirstOrDefault(o => o.RestaurantTableId == req.TableId && o.OrderChannel == "Paket Satış");
+        var order = db.RestaurantOrders.Where(o => o.RestaurantTableId == req.TableId && o.OrderChannel == "Paket Satış")
+            .OrderByDescending(o => o.IsOpen).ThenByDescending(o => o.Id).FirstOrDefault();
         if (order == null) return JsonError(404, "Paket siparişi bulunamadı.");
         if (order.DeliveryStatus == "Teslim Edildi") return JsonError(409, "Bu sipariş zaten teslim edilmiş.");
         // An empty status keeps the current one.
