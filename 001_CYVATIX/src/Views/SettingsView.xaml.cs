@@ -391,11 +391,12 @@ public partial class SettingsView : UserControl
     /// <summary>
     /// Zero means "no manual rate": unparseable, zero or negative text all give 0, which
     /// LoadSettings shows as an empty box. A parse that succeeds but is not positive is retried
-    /// with the invariant culture, and "-5" still ends as 0.
+    /// with the invariant culture, and "-5" still ends as 0. Group separators are not read, so
+    /// "34.5" under tr-TR is 34.5 and not 345.
     /// </summary>
     private static decimal DecimalNumber(string text)
     {
-        if (decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var v) && v > 0) return v;
+        if (decimal.TryParse(text, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var v) && v > 0) return v;
         return decimal.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) && v > 0 ? v : 0;
     }
 
