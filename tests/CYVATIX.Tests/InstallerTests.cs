@@ -4,7 +4,7 @@ using Xunit;
 namespace CYVATIX.Tests;
 
 /// <summary>
-/// Runs the built installer (002_QuasaNo/bin/&lt;Configuration&gt;/net48/QuasaNo.exe) under Mono as a
+/// Runs the built installer (QuasaNo/bin/&lt;Configuration&gt;/net48/QuasaNo.exe) under Mono as a
 /// user would, inside xvfb-run, with a temp HOME, a temp Mono registry and a temp working folder
 /// (the installer's fixed C:\ folders land there as plain folder names).
 /// </summary>
@@ -21,7 +21,7 @@ public sealed class InstallerTests : IDisposable
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir is not null && dir.GetFiles("*.slnx").Length == 0) dir = dir.Parent;
         Assert.NotNull(dir);
-        var exe = Path.Combine(dir!.FullName, "002_QuasaNo", "bin", configuration, "net48", "QuasaNo.exe");
+        var exe = Path.Combine(dir!.FullName, "QuasaNo", "bin", configuration, "net48", "QuasaNo.exe");
         Assert.True(File.Exists(exe), "Installer not built: " + exe);
         return exe;
     }
