@@ -402,11 +402,11 @@ public sealed class InstallerForm : Form
     }
     static void CreateFreshCustomerProfile()
     {
-        var base0=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localAppData=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // Each fresh install gets a new folder named with 32 hex digits. Earlier profile folders
         // are left in place.
-        var id=Guid.NewGuid().ToString("N"); Directory.CreateDirectory(Path.Combine(base0,"BRATEDOR_MUSTERI_"+id));
-        var ptr=Path.Combine(base0,"BRATEDOR_ACTIVE_PROFILE.txt");
+        var id=Guid.NewGuid().ToString("N"); Directory.CreateDirectory(Path.Combine(localAppData,"BRATEDOR_MUSTERI_"+id));
+        var ptr=Path.Combine(localAppData,"BRATEDOR_ACTIVE_PROFILE.txt");
         // Replaced through a side file so a reader never sees a partly written id.
         var tmp=ptr+".new"; File.WriteAllText(tmp,id); File.Move(tmp,ptr,true);
     }

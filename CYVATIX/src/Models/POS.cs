@@ -10,7 +10,7 @@ namespace CYVATIX.Models
         public int Id { get; set; }
         public string Barcode { get; set; } = "";
         public string Name { get; set; } = "";
-        // 29: Kategoriye göre renkli satış masası için.
+        // Kategoriye göre renkli satış masası için.
         public string Category { get; set; } = "Diğer";
         public decimal Price { get; set; } // Satış Fiyatı
         public decimal PurchasePrice { get; set; } // Alış Fiyatı
@@ -23,14 +23,14 @@ namespace CYVATIX.Models
         public decimal MinStock { get; set; } = 10; // Yeni: Kritik Stok Seviyesi
         public bool IsIngredient { get; set; } // Yeni: Bu ürün bir hammadde mi?
 
-        // --- 22: SÖZLEŞME MADDE 2.1.1 — ÜRÜN VERİ ALANLARI ---
+        // --- ÜRÜN VERİ ALANLARI ---
         // Kategoriye özgü alanlar; null değil, boşluk string - nullable karmaşası yaratmaz.
         public string Description { get; set; } = "";
         public string ImageUrl { get; set; } = "";
         public string Allergens { get; set; } = "";   // Virgülle ayrılmış: "Gluten,Süt,Kuruyemiş"
     }
 
-    // 25: Terazi etiketi - kendi kendine okutulan ürünlerin kasada ödenmesi.
+    // Terazi etiketi - kendi kendine okutulan ürünlerin kasada ödenmesi.
     public class WeighingTicket
     {
         public int Id { get; set; }
@@ -63,9 +63,9 @@ namespace CYVATIX.Models
         /// </summary>
         public bool IsPaid { get; set; } = true; // Borç/Açık Hesap için
 
-        // --- 16: ŞUBE/TERMİNAL ---
+        // --- ŞUBE/TERMİNAL ---
         public string TerminalName { get; set; } = "";
-        // --- 19A: Online / terazi siparisinin POS adisyonuna baglanmasi.
+        // --- Online / terazi siparisinin POS adisyonuna baglanmasi.
         // RestaurantOrderId>0 ise satis eski restoran sistemiyle "odenmis" kabul edilir.
         // Her ikisi de 0 olan satislar eski COK parcali odeme sistemidir ve dokunulmaz.
         public int RestaurantOrderId { get; set; }
@@ -76,7 +76,7 @@ namespace CYVATIX.Models
         public int RestaurantCustomerId { get; set; }
     }
 
-    // 29: ADİSYON PARÇALI ÖDEME (SÖZLEŞME MADDE 2.4.4).
+    // ADİSYON PARÇALI ÖDEME.
     public class SalePayment
     {
         public int Id { get; set; }
@@ -99,10 +99,10 @@ namespace CYVATIX.Models
         /// <summary>
         /// Null means no cost was recorded at sale time, which is not the same as zero cost.
         /// </summary>
-        public decimal? PurchaseCostAtSale { get; set; } // 5: O anki alış (maliyet) - satış anında donar.
+        public decimal? PurchaseCostAtSale { get; set; } // O anki alış (maliyet) - satış anında donar.
     }
 
-    // 10: REÇETE / MAMUL YAPISI
+    // REÇETE / MAMUL YAPISI
     public class RecipeItem
     {
         public int Id { get; set; }
@@ -124,11 +124,11 @@ namespace CYVATIX.Models
         public decimal Quantity { get; set; }        // Miktar
         public DateTime Date { get; set; }
 
-        // --- 16: ŞUBE/TERMİNAL ---
+        // --- ŞUBE/TERMİNAL ---
         public string TerminalName { get; set; } = "";
     }
 
-    // KASA HAREKETLERİ TABLOSU (SÖZLEŞME MADDE 2.2.2)
+    // KASA HAREKETLERİ TABLOSU
     public class CashTransaction
     {
         public int Id { get; set; }
@@ -137,7 +137,7 @@ namespace CYVATIX.Models
         public string Description { get; set; } = ""; // "Gün Sonu", "Ara Para Çekme"
         public DateTime Date { get; set; }          // İşlem Tarihi/Saati
 
-        // --- 16: ŞUBE/TERMİNAL ---
+        // --- ŞUBE/TERMİNAL ---
         public string TerminalName { get; set; } = "";
     }
 
@@ -150,7 +150,7 @@ namespace CYVATIX.Models
         public string FullName { get; set; } = ""; // Görünecek isim (Örn: Kasiyer 1)
         public string Role { get; set; } = "Personel"; // Rütbe (Admin veya Personel)
 
-        // PERSONEL - SÖZLEŞME MADDE 2.1.3
+        // PERSONEL
         public bool IsActive { get; set; } = true;  // false ise giriş yetkisi yok; SİLME, PASİF YAP
         public string Permissions { get; set; } = "";   // Yönetici/Kasiyer/Garson/Üretim
         /// <summary>

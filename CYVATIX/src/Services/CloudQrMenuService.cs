@@ -315,13 +315,13 @@ public static class CloudQrMenuService
     // aynı olay yeniden indirilirse ikinci kez uygulanmaz.
     private static string BuildEventKey(CloudQrEvent ev)
     {
-        var legacyKey = (ev.RequestKey ?? "").Trim();
+        var requestKey = (ev.RequestKey ?? "").Trim();
         // The key is the lower-cased event type plus RequestKey, so type "Order" with key "r1"
         // gives "order:r1". When RequestKey is blank, the key falls back to "type:legacy:" plus
         // the id and the CreatedAt text, so CreatedAt has to reach the client unchanged each time.
-        return string.IsNullOrWhiteSpace(legacyKey)
+        return string.IsNullOrWhiteSpace(requestKey)
             ? $"{(ev.EventType ?? "event").Trim().ToLowerInvariant()}:legacy:{ev.Id}:{(ev.CreatedAt ?? "").Trim()}"
-            : $"{(ev.EventType ?? "event").Trim().ToLowerInvariant()}:{legacyKey}";
+            : $"{(ev.EventType ?? "event").Trim().ToLowerInvariant()}:{requestKey}";
     }
 
     private static bool ClaimEvent(AppDbContext db, CloudQrEvent ev)

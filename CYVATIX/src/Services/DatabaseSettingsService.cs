@@ -18,7 +18,7 @@ public sealed class DatabaseSettings
     public string Username { get; set; } = "cyvatix";
     public string Password { get; set; } = "";
     public string ServiceToken { get; set; } = "";
-    public int ServicePort { get; set; } = 48241;
+    public int ServicePort { get; set; } = GalrelixRestDataService.DefaultPort;
     public string PairingCode { get; set; } = "";
     public string PairingCodeKasa2 { get; set; } = "";
     public string PairingCodeKasa3 { get; set; } = "";

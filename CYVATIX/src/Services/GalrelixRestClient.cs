@@ -377,7 +377,7 @@ public static class GalrelixRestClient
         if (server.Contains(',')) server = server.Split(',')[0];
         if (server.Contains(':')) server = server.Split(':')[0];
 
-        var port = settings.ServicePort > 0 ? settings.ServicePort : 48241;
+        var port = settings.ServicePort > 0 ? settings.ServicePort : GalrelixRestDataService.DefaultPort;
         if (string.IsNullOrWhiteSpace(server))
             throw new InvalidOperationException("ANA KASA IP adresi bulunamadı.");
 

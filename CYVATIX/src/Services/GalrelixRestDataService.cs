@@ -219,9 +219,9 @@ public static class GalrelixRestDataService
                 unchecked
                 {
                     hash ^= fi.LastWriteTimeUtc.Ticks;
-                    hash *= (long)0x100000001b3;
+                    hash *= 0x100000001b3;
                     hash ^= fi.Length;
-                    hash *= (long)0x100000001b3;
+                    hash *= 0x100000001b3;
                 }
             }
             return hash;

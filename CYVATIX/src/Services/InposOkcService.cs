@@ -22,7 +22,7 @@ namespace CYVATIX.Services
         /// <summary>
         /// Files that must all sit in SdkDirectory before the SDK counts as complete.
         /// </summary>
-        private static readonly string[] Req = { "InposExt.Net.dll", "inposext.dll", "QtCore4.dll", "QtNetwork4.dll", "libeay32.dll" };
+        private static readonly string[] RequiredSdkFiles = { "InposExt.Net.dll", "inposext.dll", "QtCore4.dll", "QtNetwork4.dll", "libeay32.dll" };
         private static Assembly? sdkAssembly;
 
         private static string SdkDirectory => Path.Combine(AppContext.BaseDirectory, "InposSdk");
@@ -74,14 +74,14 @@ namespace CYVATIX.Services
             return result;
         }
 
-        private static bool Local(string ip)
+        private static bool IsLocalIpv4Address(string ip)
             => ip is "127.0.0.1" or "0.0.0.0"
                || NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
                    .Any(x => x.Address.AddressFamily == AddressFamily.InterNetwork && x.Address.ToString() == ip);
 
         public static string SdkStatus()
         {
-            var missing = Req.Where(x => !File.Exists(Path.Combine(SdkDirectory, x))).ToArray();
+            var missing = RequiredSdkFiles.Where(x => !File.Exists(Path.Combine(SdkDirectory, x))).ToArray();
             if (missing.Length > 0) return "EKSİK: " + string.Join(", ", missing);
             // The SDK is 32-bit, so a 64-bit process cannot load it and no load is attempted.
             if (Environment.Is64BitProcess) return "SDK TAM • x86 GEREKLİ";
@@ -796,7 +796,7 @@ namespace CYVATIX.Services
                     return new OkcTestResult(false,
                         "TSM seçildi. Sağlanan İNPOS paketinde TSM API/kimlik bilgileri yok. Sahte TSM testi uygulanmadı; İNPOS TSM aktivasyon/API bilgileri gereklidir.");
 
-                var missing = Req.Where(x => !File.Exists(Path.Combine(SdkDirectory, x))).ToArray();
+                var missing = RequiredSdkFiles.Where(x => !File.Exists(Path.Combine(SdkDirectory, x))).ToArray();
                 if (missing.Length > 0)
                     return new OkcTestResult(false, "SDK BAĞIMLILIĞI EKSİK: " + string.Join(", ", missing));
                 logs.Add("✓ SDK DOSYALARI TAM");
@@ -816,7 +816,7 @@ namespace CYVATIX.Services
                     return new OkcTestResult(false,
                         string.Join("\n", logs) + "\n✕ PC/Listen IP geçersiz.");
 
-                if (!Local(d.ListenIp.Trim()))
+                if (!IsLocalIpv4Address(d.ListenIp.Trim()))
                     return new OkcTestResult(false,
                         string.Join("\n", logs) + "\n✕ " + d.ListenIp + " bu PC'nin aktif IPv4 adresi değil.");
                 logs.Add("✓ PC/LISTEN IP: " + d.ListenIp.Trim());

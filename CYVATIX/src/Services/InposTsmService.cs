@@ -68,7 +68,7 @@ public static class InposTsmService
             return true;
         }
     }
-    private static readonly object Files = new(), PauseGate = new(), MissingIdAuditGate = new();
+    private static readonly object FileGate = new(), PauseGate = new(), MissingIdAuditGate = new();
     private static bool TrackingFileHealthy = true;
     private static readonly HashSet<string> VerifiedThisProcess = new(StringComparer.Ordinal), PausedAutoSyncKeys = new(StringComparer.Ordinal);
     private static readonly Dictionary<string, DateTime> LastMissingIdCleanup = new(StringComparer.Ordinal);
@@ -87,25 +87,25 @@ public static class InposTsmService
     /// A read or parse failure marks the tracking file unhealthy and returns an empty list. Nothing
     /// in this class sets the flag back to true, so the condition lasts until restart.
     /// </summary>
-    private static List<TsmPending> Load() { lock (Files) try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<TsmPending>>(File.ReadAllText(FilePath)) ?? throw new InvalidDataException("TSM takip dosyası boş/bozuk.") : []; } catch (Exception ex) { TrackingFileHealthy = false; Log("CRITICAL TSM TRACKING FILE ERROR: " + ex.Message); return []; } }
+    private static List<TsmPending> Load() { lock (FileGate) try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<TsmPending>>(File.ReadAllText(FilePath)) ?? throw new InvalidDataException("TSM takip dosyası boş/bozuk.") : []; } catch (Exception ex) { TrackingFileHealthy = false; Log("CRITICAL TSM TRACKING FILE ERROR: " + ex.Message); return []; } }
     /// <summary>
     /// While the file is unhealthy, writes are refused, so an empty list from a failed Load can
     /// never overwrite the damaged file. The write goes to a temporary file first and is then moved
     /// into place, so an interrupted write leaves the previous file intact.
     /// </summary>
-    private static void SaveAll(List<TsmPending> all) { lock (Files) { if (!TrackingFileHealthy) throw new IOException("TSM takip dosyası bozuk; yeni sipariş/temizlik engellendi."); Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!); var tmp = FilePath + ".tmp"; File.WriteAllText(tmp, JsonSerializer.Serialize(all)); File.Move(tmp, FilePath, true); } }
+    private static void SaveAll(List<TsmPending> all) { lock (FileGate) { if (!TrackingFileHealthy) throw new IOException("TSM takip dosyası bozuk; yeni sipariş/temizlik engellendi."); Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!); var tmp = FilePath + ".tmp"; File.WriteAllText(tmp, JsonSerializer.Serialize(all)); File.Move(tmp, FilePath, true); } }
     /// <summary>
     /// There is one record per key, and a new record replaces the old one. Health is checked again
-    /// after Load because Load may have just cleared it. The Files lock is reentrant, so calling
-    /// Store from inside another Files lock is allowed.
+    /// after Load because Load may have just cleared it. The FileGate lock is reentrant, so calling
+    /// Store from inside another FileGate lock is allowed.
     /// </summary>
-    private static void Store(TsmPending p) { lock (Files) { var all = Load(); if (!TrackingFileHealthy) throw new IOException("TSM takip dosyası okunamadı."); all.RemoveAll(x => x.Key == p.Key); all.Add(p); SaveAll(all); } }
+    private static void Store(TsmPending p) { lock (FileGate) { var all = Load(); if (!TrackingFileHealthy) throw new IOException("TSM takip dosyası okunamadı."); all.RemoveAll(x => x.Key == p.Key); all.Add(p); SaveAll(all); } }
     public static IReadOnlyList<TsmPending> PendingSnapshot() => Load().Where(x => !x.Applied && !x.SuppressAutoSync).ToList();
     public static IReadOnlyList<TsmPending> CleanupSnapshot() => Load().Where(x => !x.SuppressAutoSync).ToList();
     /// <summary>
     /// The file is reloaded so the health flag reflects its current state.
     /// </summary>
-    public static bool TrackingHealthy { get { lock (Files) { Load(); return TrackingFileHealthy; } } }
+    public static bool TrackingHealthy { get { lock (FileGate) { Load(); return TrackingFileHealthy; } } }
     public static string ReceiptKey(TsmPending p) => p.Server + "|" + p.SerialNo + "|" + p.Id;
     /// <summary>
     /// Applied is set to false on purpose. The record stays pending so that AutoSyncAsync holds it,
@@ -114,7 +114,7 @@ public static class InposTsmService
     /// </summary>
     public static void MarkLocalPaymentApplied(string key)
     {
-        lock (Files)
+        lock (FileGate)
         {
             var item = Load().FirstOrDefault(x => x.Key == key);
             if (item == null) return;
@@ -141,7 +141,7 @@ public static class InposTsmService
     /// </summary>
     public static bool HasAutomaticSession { get { if (!string.IsNullOrWhiteSpace(sessionPassword)) return true; try { return TsmCredentialStore.TryLoad(CredentialScope(OkcSettingsService.Load().Tsm), out _); } catch { return false; } } }
     public static void MarkApplied(string key) => MarkLocalPaymentApplied(key);
-    public static void RemoveLocal(string key) { lock (Files) { var all = Load(); if (!TrackingFileHealthy) throw new IOException("TSM takip dosyası okunamadı."); all.RemoveAll(x => x.Key == key); SaveAll(all); VerifiedThisProcess.Remove(key); } }
+    public static void RemoveLocal(string key) { lock (FileGate) { var all = Load(); if (!TrackingFileHealthy) throw new IOException("TSM takip dosyası okunamadı."); all.RemoveAll(x => x.Key == key); SaveAll(all); VerifiedThisProcess.Remove(key); } }
     private static string Base(TsmOptions o) { if (!Uri.TryCreate(o.Server.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(uri.UserInfo)) throw new Exception("TSM sunucusu geçerli HTTPS adresi olmalıdır."); return uri.AbsoluteUri.TrimEnd('/'); }
     private static async Task<JsonElement> RawRequest(TsmOptions o, HttpMethod method, string path, object? payload = null, bool auth = true, bool allow401Retry = true)
     {
@@ -300,8 +300,8 @@ public static class InposTsmService
             // through to the generic catch below.
             var settings = OkcSettingsService.Load(); var o = settings.Tsm; Validate(d, lines, total);
             if (!TrackingHealthy) return new TsmSyncResult(false, true, "TSM takip dosyası hasarlı: otomatik sipariş oluşturma durduruldu.");
-            var suppressedExisting = Load().FirstOrDefault(x => x.Key == key); if (suppressedExisting?.SuppressAutoSync == true) return new TsmSyncResult(false, true, "Bu adisyonun eski TSM siparişi silinmiş; otomatik yeniden oluşturma engellendi.");
-            if (suppressedExisting?.Applied == true && !suppressedExisting.LocalPaymentApplied) { Log("TSM LEGACY APPLIED HELD: " + key + " id=" + suppressedExisting.Id); return new TsmSyncResult(false, true, "Eski sürümden kalan TSM siparişi doğrulanmalı; otomatik ikinci sipariş açılmadı."); }
+            var existing = Load().FirstOrDefault(x => x.Key == key); if (existing?.SuppressAutoSync == true) return new TsmSyncResult(false, true, "Bu adisyonun eski TSM siparişi silinmiş; otomatik yeniden oluşturma engellendi.");
+            if (existing?.Applied == true && !existing.LocalPaymentApplied) { Log("TSM LEGACY APPLIED HELD: " + key + " id=" + existing.Id); return new TsmSyncResult(false, true, "Eski sürümden kalan TSM siparişi doğrulanmalı; otomatik ikinci sipariş açılmadı."); }
             // Eligibility is checked again after the session step, because a login may await long
             // enough for the order to close.
             if (!TsmAutoSyncService.IsOrderEligibleForTsm(key, total)) return new TsmSyncResult(false, true, "Adisyon kapanmış, silinmiş veya bakiye değişmiş; TSM'ye gönderilmedi.");
@@ -442,11 +442,11 @@ public static class InposTsmService
             // refused as invalid.
             decimal unpaidTotal = unpaidLines.Where(x => x.Quantity > 0 && x.UnitPrice >= 0).Sum(x => x.UnitPrice * x.Quantity);
             amount = Math.Min(unpaidTotal, Math.Max(0, amount));
-            var suppressedExisting = Load().FirstOrDefault(x => x.Key == key); if (suppressedExisting?.SuppressAutoSync == true) return new TsmSyncResult(false, true, "TSM'de silinmiş sipariş bu adisyon için otomatik geri oluşturulmayacak.");
-            if (suppressedExisting?.LocalPaymentApplied == true) return new TsmSyncResult(false, true, "TSM ödeme zaten yerelde işlenmiş; sunucu temizleme onayı bekleniyor.");
-            if (suppressedExisting?.Applied == true && !suppressedExisting.LocalPaymentApplied) return new TsmSyncResult(false, true, "Eski TSM siparişinin ödeme/işlendi durumu belirsiz; yeni kısmi sipariş açılmaz.");
-            if (suppressedExisting?.ManualPartialUncertain == true) return new TsmSyncResult(false, true, "TSM kısmi güncelleme sonucu belirsiz; yeniden sipariş açılmadı. İNPOS'ta mevcut kimlik/tutar mutabakatı gerekli.");
-            if (suppressedExisting != null && !suppressedExisting.Applied && (!string.Equals(suppressedExisting.Server, Base(o), StringComparison.OrdinalIgnoreCase) || !string.Equals(suppressedExisting.SerialNo, d.SerialNo, StringComparison.OrdinalIgnoreCase) || !string.Equals(suppressedExisting.MatchId, d.TsmMatchId, StringComparison.OrdinalIgnoreCase))) return new TsmSyncResult(false, true, "TSM cihaz/sunucu değişmiş; eski sipariş güvenle uzlaştırılmadan kısmi ödeme oluşturulamaz.");
+            var existing = Load().FirstOrDefault(x => x.Key == key); if (existing?.SuppressAutoSync == true) return new TsmSyncResult(false, true, "TSM'de silinmiş sipariş bu adisyon için otomatik geri oluşturulmayacak.");
+            if (existing?.LocalPaymentApplied == true) return new TsmSyncResult(false, true, "TSM ödeme zaten yerelde işlenmiş; sunucu temizleme onayı bekleniyor.");
+            if (existing?.Applied == true && !existing.LocalPaymentApplied) return new TsmSyncResult(false, true, "Eski TSM siparişinin ödeme/işlendi durumu belirsiz; yeni kısmi sipariş açılmaz.");
+            if (existing?.ManualPartialUncertain == true) return new TsmSyncResult(false, true, "TSM kısmi güncelleme sonucu belirsiz; yeniden sipariş açılmadı. İNPOS'ta mevcut kimlik/tutar mutabakatı gerekli.");
+            if (existing != null && !existing.Applied && (!string.Equals(existing.Server, Base(o), StringComparison.OrdinalIgnoreCase) || !string.Equals(existing.SerialNo, d.SerialNo, StringComparison.OrdinalIgnoreCase) || !string.Equals(existing.MatchId, d.TsmMatchId, StringComparison.OrdinalIgnoreCase))) return new TsmSyncResult(false, true, "TSM cihaz/sunucu değişmiş; eski sipariş güvenle uzlaştırılmadan kısmi ödeme oluşturulamaz.");
             if (amount <= .009m) return new TsmSyncResult(false, true, "TSM kısmi ödeme tutarı geçersiz.");
             // A partial amount must be more than 0.009 below the unpaid total, so 99.995 against
             // 100 is refused.

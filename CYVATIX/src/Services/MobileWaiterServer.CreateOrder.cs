@@ -76,9 +76,9 @@ namespace CYVATIX.Services
                 // A repeat is merged only if it has the same note and price, was not yet sent to
                 // the kitchen, and was added within 10 seconds. For example, quantity 2 followed
                 // by quantity 1 becomes one row of 3. AddedAt is filtered after loading.
-                var ex = c.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id && x.ProductId == product.Id && x.Note == note && x.Price == unitPrice && x.SentToKitchenQuantity == 0).OrderByDescending(x => x.Id).ToList().FirstOrDefault(x => x.AddedAt >= mergeSince);
-                if (ex == null) c.RestaurantOrderItems.Add(new RestaurantOrderItem { RestaurantOrderId = order.Id, ProductId = product.Id, ProductName = itemName, Price = unitPrice, Quantity = input.Quantity, Total = unitPrice * input.Quantity, Note = note, AddedAt = now });
-                else { ex.Quantity += input.Quantity; ex.Total = ex.Price * ex.Quantity; }
+                var existingItem = c.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id && x.ProductId == product.Id && x.Note == note && x.Price == unitPrice && x.SentToKitchenQuantity == 0).OrderByDescending(x => x.Id).ToList().FirstOrDefault(x => x.AddedAt >= mergeSince);
+                if (existingItem == null) c.RestaurantOrderItems.Add(new RestaurantOrderItem { RestaurantOrderId = order.Id, ProductId = product.Id, ProductName = itemName, Price = unitPrice, Quantity = input.Quantity, Total = unitPrice * input.Quantity, Note = note, AddedAt = now });
+                else { existingItem.Quantity += input.Quantity; existingItem.Total = existingItem.Price * existingItem.Quantity; }
             }
             // Items must be saved before the total query can see them.
             c.SaveChanges();

@@ -95,12 +95,12 @@ namespace CYVATIX.Services
             using var db = new AppDbContext();
             var order = db.RestaurantOrders.FirstOrDefault(x => x.RestaurantTableId == req.TableId && x.IsOpen);
             if (order == null) return JsonError(404, "Acik adisyon bulunamadi.");
-            var same = db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id && x.Quantity > 0).ToList();
-            var selected = same.Where(x => ids.Contains(x.Id)).ToList();
+            var activeItems = db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == order.Id && x.Quantity > 0).ToList();
+            var selected = activeItems.Where(x => ids.Contains(x.Id)).ToList();
             // If any selected id is missing from this bill's positive-quantity items, the client's
             // view is stale.
             if (selected.Count != ids.Count) return JsonError(409, "Secili urun degisti, tekrar secin.");
-            var keep = same.Where(x => !ids.Contains(x.Id)).ToList();
+            var keep = activeItems.Where(x => !ids.Contains(x.Id)).ToList();
             var newTotal = keep.Sum(x => x.Total);
             var paid = db.RestaurantOrderPayments.Where(x => x.RestaurantOrderId == order.Id).AsEnumerable().Sum(x => x.Amount);
             if (newTotal + 0.001m < paid) return JsonError(409, "Iptal/iade sonrasi kalan tutar alinmis odemeden dusuk olamaz.");

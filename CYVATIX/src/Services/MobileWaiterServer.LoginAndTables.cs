@@ -99,7 +99,7 @@ public sealed partial class MobileWaiterServer : IDisposable
     // Sent to the kitchen counts as finalized for the kitchen.
     private static bool IsKitchenFinalized(RestaurantOrder o) => o.KitchenSentAt != null;
     // There is no course field in the model, so the item note is sent as it is.
-    private static string NotesWithCourse(RestaurantOrderItem x) => x.Note;
+    private static string ItemNote(RestaurantOrderItem x) => x.Note;
 
     private (int status, string body, string contentType) TableDetail(string body)
     {
@@ -114,6 +114,6 @@ public sealed partial class MobileWaiterServer : IDisposable
         // columns.
         var paid = order == null ? 0m : db.RestaurantOrderPayments.Where(x => x.RestaurantOrderId == order.Id).AsEnumerable().Sum(x => x.Amount);
         // Overpayment shows as 0 remaining: a total of 100 with 120 paid gives 0.
-        return JsonOk(new { success = true, table = new { table.Id, table.Name, table.Area }, order = order == null ? null : new { order.Id, order.TotalAmount, paid, remaining = Math.Max(0m, order.TotalAmount - paid), order.Note, order.GuestCount, kitchenSentAt = order.KitchenSentAt, billRequestedAt = order.BillRequestedAt }, items = items.Select(x => new { x.Id, x.ProductId, x.ProductName, x.Price, x.Quantity, x.Total, note = NotesWithCourse(x), sentToKitchenQuantity = x.SentToKitchenQuantity }) });
+        return JsonOk(new { success = true, table = new { table.Id, table.Name, table.Area }, order = order == null ? null : new { order.Id, order.TotalAmount, paid, remaining = Math.Max(0m, order.TotalAmount - paid), order.Note, order.GuestCount, kitchenSentAt = order.KitchenSentAt, billRequestedAt = order.BillRequestedAt }, items = items.Select(x => new { x.Id, x.ProductId, x.ProductName, x.Price, x.Quantity, x.Total, note = ItemNote(x), sentToKitchenQuantity = x.SentToKitchenQuantity }) });
     }
 }

@@ -80,13 +80,13 @@ public sealed partial class MobileWaiterServer : IDisposable
             order.ClosedAt = now;
             db.SaveChanges();
             // Fiş tamamlandı: içine gömülü tartım fişini de aktif listeden düş (yeniden açılamasın).
-            const string tagCof1 = "[TARTIM:";
-            var cust1 = (order.Note ?? "").LastIndexOf(tagCof1, StringComparison.Ordinal);
+            const string weighingTicketTag = "[TARTIM:";
+            var tagIndex = (order.Note ?? "").LastIndexOf(weighingTicketTag, StringComparison.Ordinal);
             // The tag is followed by a 14-character ticket code. The length check keeps Substring
             // in range, and only the last tag in the note counts.
-            if (cust1 >= 0 && (order.Note ?? "").Length >= cust1 + tagCof1.Length + 14)
+            if (tagIndex >= 0 && (order.Note ?? "").Length >= tagIndex + weighingTicketTag.Length + 14)
             {
-                var tcode = order.Note!.Substring(cust1 + tagCof1.Length, 14);
+                var tcode = order.Note!.Substring(tagIndex + weighingTicketTag.Length, 14);
                 try
                 {
                     // Only a ticket in status 1 that was claimed as "WEBPC:" plus this order's Id

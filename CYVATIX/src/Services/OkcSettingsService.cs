@@ -4,7 +4,7 @@ namespace CYVATIX.Services;
 public static class OkcSettingsService
 {
     private static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRATEDOR");
-    private static string F => Path.Combine(Dir, "okc_settings.json");
+    private static string FilePath => Path.Combine(Dir, "okc_settings.json");
     public static string CurrentTerminalName
     {
         get
@@ -89,10 +89,10 @@ public static class OkcSettingsService
     {
         try
         {
-            if (File.Exists(F))
+            if (File.Exists(FilePath))
             {
                 // A file containing JSON null also yields fresh defaults.
-                var s = JsonSerializer.Deserialize<OkcSettings>(File.ReadAllText(F)) ?? new OkcSettings();
+                var s = JsonSerializer.Deserialize<OkcSettings>(File.ReadAllText(FilePath)) ?? new OkcSettings();
                 NormalizeSettings(s);
                 return s;
             }
@@ -108,9 +108,9 @@ public static class OkcSettingsService
     /// </summary>
     private static OkcSettings LoadForUpdate()
     {
-        if (File.Exists(F))
+        if (File.Exists(FilePath))
         {
-            var text = File.ReadAllText(F);
+            var text = File.ReadAllText(FilePath);
             try
             {
                 var s = JsonSerializer.Deserialize<OkcSettings>(text) ?? new OkcSettings();
@@ -123,7 +123,7 @@ public static class OkcSettingsService
         NormalizeSettings(fresh);
         return fresh;
     }
-    public static void Save(OkcSettings s) { Directory.CreateDirectory(Dir); NormalizeSettings(s); File.WriteAllText(F, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true })); }
+    public static void Save(OkcSettings s) { Directory.CreateDirectory(Dir); NormalizeSettings(s); File.WriteAllText(FilePath, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true })); }
     /// <summary>
     /// Runs on every load and save. It fills missing collections and payment profiles and adds
     /// default VAT rates while fewer than 8 are stored. It stamps every GMP3 device with this

@@ -148,8 +148,7 @@ public static class PatronPocketService
             if (host != null)
             {
                 var u = new Uri(url);
-                var raw = $"{u.Scheme}://{host}:{u.Port}";
-                return raw;
+                return $"{u.Scheme}://{host}:{u.Port}";
             }
         }
         catch

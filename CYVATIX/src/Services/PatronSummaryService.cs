@@ -78,7 +78,7 @@ public static class PatronSummaryService
                     .ToListAsync();
                 // This is a current snapshot, not a per-day figure, so only today's row carries
                 // it. Negative stock is not counted.
-                var stock = await db.Products.AsNoTracking()
+                var criticalStockCount = await db.Products.AsNoTracking()
                     .CountAsync(x => x.Stock >= 0 && x.Stock <= x.MinStock);
                 var paidSaleIds = salePayments.Select(x => x.SaleId).ToHashSet();
                 var sales60 = new List<object>();
@@ -90,22 +90,22 @@ public static class PatronSummaryService
                     // exactly one day.
                     var closed = sales.Where(x => ((x.PaidAt ?? x.SaleDate) is { } t && t >= day && t < next)).ToList();
                     var docs = salePayments.Where(x => x.PaymentDate >= day && x.PaymentDate < next).ToList();
-                    var tips = orderPayments.Where(x => x.PaymentDate >= day && x.PaymentDate < next).ToList();
+                    var dayOrderPayments = orderPayments.Where(x => x.PaymentDate >= day && x.PaymentDate < next).ToList();
                     // Paid sales with no SalePayment rows are counted by their own PaymentType and
                     // TotalAmount. Sales with payment rows are counted only through those rows, so
                     // nothing is counted twice.
-                    var legacyOpen = closed.Where(x => !paidSaleIds.Contains(x.Id)).ToList();
+                    var salesWithoutPaymentRows = closed.Where(x => !paidSaleIds.Contains(x.Id)).ToList();
                     var cash = docs.Where(x => PaymentSummaryService.IsCash(x.PaymentType)).Sum(x => x.Amount) +
-                        tips.Where(x => PaymentSummaryService.IsCash(x.PaymentType)).Sum(x => x.Amount) +
-                        legacyOpen.Where(x => PaymentSummaryService.IsCash(x.PaymentType)).Sum(x => x.TotalAmount);
+                        dayOrderPayments.Where(x => PaymentSummaryService.IsCash(x.PaymentType)).Sum(x => x.Amount) +
+                        salesWithoutPaymentRows.Where(x => PaymentSummaryService.IsCash(x.PaymentType)).Sum(x => x.TotalAmount);
                     var card = docs.Where(x => PaymentSummaryService.IsCard(x.PaymentType)).Sum(x => x.Amount) +
-                        tips.Where(x => PaymentSummaryService.IsCard(x.PaymentType)).Sum(x => x.Amount) +
-                        legacyOpen.Where(x => PaymentSummaryService.IsCard(x.PaymentType)).Sum(x => x.TotalAmount);
+                        dayOrderPayments.Where(x => PaymentSummaryService.IsCard(x.PaymentType)).Sum(x => x.Amount) +
+                        salesWithoutPaymentRows.Where(x => PaymentSummaryService.IsCard(x.PaymentType)).Sum(x => x.TotalAmount);
                     var meal = docs.Where(x => PaymentSummaryService.IsMealVoucher(x.PaymentType)).Sum(x => x.Amount) +
-                        tips.Where(x => PaymentSummaryService.IsMealVoucher(x.PaymentType)).Sum(x => x.Amount) +
-                        legacyOpen.Where(x => PaymentSummaryService.IsMealVoucher(x.PaymentType)).Sum(x => x.TotalAmount);
+                        dayOrderPayments.Where(x => PaymentSummaryService.IsMealVoucher(x.PaymentType)).Sum(x => x.Amount) +
+                        salesWithoutPaymentRows.Where(x => PaymentSummaryService.IsMealVoucher(x.PaymentType)).Sum(x => x.TotalAmount);
                     var total = cash + card + meal;
-                    var day60Returns = returns.Where(x => x.Date >= day && x.Date < next).ToList();
+                    var dayReturns = returns.Where(x => x.Date >= day && x.Date < next).ToList();
                     sales60.Add(new
                     {
                         gunTarihi = day.ToString("yyyy-MM-dd"),
@@ -114,11 +114,11 @@ public static class PatronSummaryService
                         satisKart = card,
                         satisYemekKarti = meal,
                         satisAdet = closed.Count,
-                        iadeTutar = day60Returns.Sum(x => x.Amount),
-                        iadeAdet = day60Returns.Count,
+                        iadeTutar = dayReturns.Sum(x => x.Amount),
+                        iadeAdet = dayReturns.Count,
                         iptalTutar = 0m,
                         iptalAdet = 0,
-                        stokKritikAdet = day == DateTime.Today ? stock : 0
+                        stokKritikAdet = day == DateTime.Today ? criticalStockCount : 0
                     });
                 }
 

@@ -82,15 +82,15 @@ namespace CYVATIX.Services
             Directory.CreateDirectory(ImageFolder);
             var extension = Path.GetExtension(source).ToLowerInvariant();
             if (extension is not (".jpg" or ".jpeg" or ".png" or ".webp" or ".bmp")) extension = ".jpg";
-            var target2 = Path.Combine(ImageFolder, barcode + extension);
+            var copyTarget = Path.Combine(ImageFolder, barcode + extension);
             // The selection is already the stored file, so there is nothing to copy.
-            if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(target2), StringComparison.OrdinalIgnoreCase))
-                return target2;
-            var tempPath2 = target2 + ".tmp";
-            try { File.Copy(source, tempPath2, true); File.Move(tempPath2, target2, true); }
-            finally { if (File.Exists(tempPath2)) File.Delete(tempPath2); }
-            RemoveOtherFormats(barcode, target2);
-            return target2;
+            if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(copyTarget), StringComparison.OrdinalIgnoreCase))
+                return copyTarget;
+            var copyTempPath = copyTarget + ".tmp";
+            try { File.Copy(source, copyTempPath, true); File.Move(copyTempPath, copyTarget, true); }
+            finally { if (File.Exists(copyTempPath)) File.Delete(copyTempPath); }
+            RemoveOtherFormats(barcode, copyTarget);
+            return copyTarget;
         }
 
         /// <summary>

@@ -244,20 +244,20 @@ public static class ProductImportService
             var category = row.Category.Trim();
             // Matching uses name and category together, ignoring case. The same name in another
             // category is a separate product.
-            var exists = products.FirstOrDefault(p =>
+            var product = products.FirstOrDefault(p =>
                 p.Name.Equals(name, StringComparison.OrdinalIgnoreCase) &&
                 p.Category.Equals(category, StringComparison.OrdinalIgnoreCase));
             // Skipped rows leave before category handling, so they never create a category.
-            if (exists != null && !updatePrices) { skipped++; continue; }
+            if (product != null && !updatePrices) { skipped++; continue; }
             if (!groups.Any(c => c.Name.Equals(category, StringComparison.OrdinalIgnoreCase)))
             {
                 // A SortOrder equal to the current count places a new category last.
                 var item = new RestaurantMenuCategory { Name = category, SortOrder = groups.Count, IsActive = true };
                 db.RestaurantMenuCategories.Add(item); groups.Add(item);
             }
-            if (exists == null)
+            if (product == null)
             {
-                exists = new Product
+                product = new Product
                 {
                     Name = name,
                     Category = category,
@@ -265,11 +265,11 @@ public static class ProductImportService
                     Unit = "Adet",
                     Barcode = "IMP" + Guid.NewGuid().ToString("N")[..18]
                 };
-                db.Products.Add(exists);
-                products.Add(exists);
+                db.Products.Add(product);
+                products.Add(product);
                 created++;
             }
-            else { exists.Price = row.Price; updated++; }
+            else { product.Price = row.Price; updated++; }
 
             if (!string.IsNullOrWhiteSpace(row.ImageUrl))
             {
@@ -277,7 +277,7 @@ public static class ProductImportService
                 {
                     // Images are stored under the barcode, which new products receive above. CSV
                     // and Excel rows never carry an image URL.
-                    exists.ImageUrl = ProductImageStorage.SaveForBarcode(exists.Barcode, row.ImageUrl.Trim());
+                    product.ImageUrl = ProductImageStorage.SaveForBarcode(product.Barcode, row.ImageUrl.Trim());
                 }
                 catch { /* geçersiz bir adres tüm aktarımı durdurmasın */ }
             }

@@ -50,12 +50,12 @@ public static class RestaurantDiscountService
         // Percent example: base 123.45 at 15% gives 18.5175, which rounds to 18.52.
         decimal discount = Math.Round(percentage ? regularBase * input / 100m : input, 2, MidpointRounding.AwayFromZero);
         decimal savedPayments = db.RestaurantOrderPayments.Where(x => x.RestaurantOrderId == restaurantOrderId).ToList().Sum(x => x.Amount);
-        decimal failSafeBase = regularBase - discount;
+        decimal discountedTotal = regularBase - discount;
         // The bill must stay above 0.009, so a 100 discount on a 100 base is refused.
-        if (failSafeBase <= 0.009m) throw new InvalidOperationException("İskonto hesabı tamamen sıfırlayamaz. Tamamı ücretsiz işlem için mevcut İKRAM seçeneğini kullanın.");
+        if (discountedTotal <= 0.009m) throw new InvalidOperationException("İskonto hesabı tamamen sıfırlayamaz. Tamamı ücretsiz işlem için mevcut İKRAM seçeneğini kullanın.");
         // Example: with a base of 100 and 80 already paid, a discount of 19.99 is accepted and 20
         // is refused.
-        if (failSafeBase - savedPayments <= 0.009m) throw new InvalidOperationException("İskonto mevcut tahsilatları aşamaz ve kalan borcu sıfırlayamaz. Önce ödeme kayıtlarını kontrol edin.");
+        if (discountedTotal - savedPayments <= 0.009m) throw new InvalidOperationException("İskonto mevcut tahsilatları aşamaz ve kalan borcu sıfırlayamaz. Önce ödeme kayıtlarını kontrol edin.");
 
         // Old discount rows are removed even when the new discount is 0, so an input of 0 clears
         // the discount.
@@ -65,7 +65,7 @@ public static class RestaurantDiscountService
             {
                 RestaurantOrderId = restaurantOrderId,
                 ProductId = 0,
-                ProductName = percentage ? $"{LineName} (%{input:0.##})" : "İSKONTO (TL)",
+                ProductName = percentage ? $"{LineName} (%{input:0.##})" : $"{LineName} (TL)",
                 Price = -discount,
                 Quantity = 1,
                 Total = -discount,
@@ -74,10 +74,10 @@ public static class RestaurantDiscountService
                 AddedAt = DateTime.Now
             });
         // The new total leaves out zero- or negative-quantity rows, because the base ignored them.
-        order.TotalAmount = failSafeBase;
+        order.TotalAmount = discountedTotal;
         db.SaveChanges();
         tx.Commit();
-        return failSafeBase - savedPayments;
+        return discountedTotal - savedPayments;
     }
 
     /// <summary>Tarih aralığında ödenmiş satışlardaki iskonto satırlarının pozitif toplamı.</summary>

@@ -22,7 +22,7 @@ namespace CYVATIX.Services
         // Tek seferlik "ilk açılış" işareti — önceki sürümde True olarak kaydedilmiş
         // bir ayar dosyası varsa bile, bir kerelik OnlineSatis tikini kapatıp ayar dosyasını
         // YAZARIZ.
-        private static string R76FirstOpenMarker =>
+        private static string OnlineDefaultHiddenMarker =>
             System.IO.Path.Combine(TestModeService.ProfileFolder,
                 "r76-online-sales-default-hidden.flag");
 
@@ -38,7 +38,7 @@ namespace CYVATIX.Services
 
                 // The marker file makes this override run once per profile folder. After that, a
                 // saved ShowOnline = true is kept.
-                if (!File.Exists(R76FirstOpenMarker))
+                if (!File.Exists(OnlineDefaultHiddenMarker))
                 {
                     settings.ShowOnline = false;
                     Directory.CreateDirectory(TestModeService.ProfileFolder);
@@ -46,7 +46,7 @@ namespace CYVATIX.Services
                     // catch returns defaults and the override runs again on the next load.
                     File.WriteAllText(FilePath,
                         JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
-                    File.WriteAllText(R76FirstOpenMarker, DateTime.Now.ToString("O"));
+                    File.WriteAllText(OnlineDefaultHiddenMarker, DateTime.Now.ToString("O"));
                 }
 
                 return settings;

@@ -12,7 +12,7 @@ namespace CYVATIX.Services
         public const string ExistingLicenseProfileSwitch = "--existing-license-profile";
         public const string RegistrationPreviewSwitch = "--preview-registration";
         public const string LoginPreviewSwitch = "--preview-login";
-        public const string Switch = "--test-kasa2";
+        public const string Kasa2TestSwitch = "--test-kasa2";
         public const string DemoTestSwitch = "--demo-test";
         public const string DirectTestSwitch = "--direct-test";
         public static bool IsFreshRegistration => Environment.GetCommandLineArgs()
@@ -85,9 +85,8 @@ namespace CYVATIX.Services
                     var token = File.ReadAllText(ProfilePointer).Trim();
                     if (Guid.TryParseExact(token, "N", out _))
                     {
-                        var selected = Path.Combine(LocalAppData,
+                        return Path.Combine(LocalAppData,
                             "BRATEDOR_MUSTERI_" + token);
-                        return selected;
                     }
                 }
                 catch { }
@@ -185,7 +184,7 @@ namespace CYVATIX.Services
             .Any(x => string.Equals(x, LoginPreviewSwitch, StringComparison.OrdinalIgnoreCase));
 
         public static bool IsKasa2Test => Environment.GetCommandLineArgs()
-            .Any(x => string.Equals(x, Switch, StringComparison.OrdinalIgnoreCase));
+            .Any(x => string.Equals(x, Kasa2TestSwitch, StringComparison.OrdinalIgnoreCase));
 
         public static bool IsDemoTest => Environment.GetCommandLineArgs()
             .Any(x => string.Equals(x, DemoTestSwitch, StringComparison.OrdinalIgnoreCase));
@@ -251,7 +250,7 @@ namespace CYVATIX.Services
                 "  if exist \"%TARGET%\" >NUL 2>&1 ping 127.0.0.1 -n 2",
                 ")",
                 "if exist \"%TARGET%\" exit /B 2",
-                "start \"\" \"" + exe + "\" --demo-test",
+                "start \"\" \"" + exe + "\" " + DemoTestSwitch,
                 "del \"%~f0\" >NUL 2>&1");
             File.WriteAllText(script, content);
             Process.Start(new ProcessStartInfo
@@ -272,7 +271,7 @@ namespace CYVATIX.Services
             string folder = Path.Combine(LocalAppData, "BRATEDOR_TEST_KASA2");
             try { if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true); }
             catch (Exception ex) { throw new InvalidOperationException("EK KASA test profili sıfırlanamadı: " + ex.Message, ex); }
-            Process.Start(new ProcessStartInfo { FileName = exe, Arguments = Switch, UseShellExecute = true, WorkingDirectory = AppContext.BaseDirectory });
+            Process.Start(new ProcessStartInfo { FileName = exe, Arguments = Kasa2TestSwitch, UseShellExecute = true, WorkingDirectory = AppContext.BaseDirectory });
         }
     }
 }

@@ -198,10 +198,10 @@ public static class TsmAutoSyncService
             var totalItems = db.RestaurantOrderItems.AsNoTracking()
                 .Where(x => x.RestaurantOrderId == id && x.Quantity > 0)
                 .ToList().Sum(x => x.Total);
-            var paidItems = db.RestaurantOrderPayments.AsNoTracking()
+            var paidTotal = db.RestaurantOrderPayments.AsNoTracking()
                 .Where(x => x.RestaurantOrderId == id)
                 .ToList().Sum(x => x.Amount);
-            return totalItems - paidItems > 0.001m;
+            return totalItems - paidTotal > 0.001m;
         }
         catch (Exception ex)
         {
