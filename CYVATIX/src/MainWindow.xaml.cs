@@ -59,7 +59,7 @@ namespace CYVATIX
         private bool navigatingBack;
         private bool navigationCollapsed;
         private bool? manualCompactNavigation;
-        private bool? compactPlusNavigation;
+        private bool? appliedGenerousNavigation;
 
         private bool desktopLanguageReady;
         private static readonly string[] DesktopLanguageCodes = ["tr", "en", "de", "fr", "ar", "ru"];
@@ -369,9 +369,9 @@ namespace CYVATIX
             // Keep the left-menu action text fully readable on smaller
             // monitors/resolutions: do not replace it with three-letter
             // abbreviations when the desktop is compacted.
-            if (compactPlusNavigation != generousNavigation)
+            if (appliedGenerousNavigation != generousNavigation)
             {
-                compactPlusNavigation = generousNavigation;
+                appliedGenerousNavigation = generousNavigation;
                 foreach (var plusButton in new[] { PlusPatronButton, PlusWaiterButton, PlusQrButton, PlusOnlineQrButton, PlusOkcButton, PlusKioskButton, PlusBranchButton })
                 {
                     if (plusButton?.Content is not Grid row) continue;
@@ -747,10 +747,10 @@ namespace CYVATIX
             }
         }
 
-        private void Dash(object s, RoutedEventArgs e) => NavigateTo(new RestaurantDashboardView((Action<int>)OpenRestaurantTable));
+        private void Dash(object s, RoutedEventArgs e) => NavigateTo(new RestaurantDashboardView(OpenRestaurantTable));
         private void Sales(object s, RoutedEventArgs e) => ShowTables();
         private void DayOperations(object s, RoutedEventArgs e) { if (PermissionService.Demand("dayend")) NavigateTo(new DayOperationsView()); }
-        private void Orders(object s, RoutedEventArgs e) { if (PermissionService.Demand("orders")) { NavigateTo(new OrdersView((Action<int>)OpenRestaurantTable)); } }
+        private void Orders(object s, RoutedEventArgs e) { if (PermissionService.Demand("orders")) { NavigateTo(new OrdersView(OpenRestaurantTable)); } }
         private void IncomeExpense(object s, RoutedEventArgs e) { if (PermissionService.Demand("income")) NavigateTo(new IncomeExpenseView()); }
         private void Reports(object s, RoutedEventArgs e) { if (PermissionService.Demand("reports")) NavigateTo(new ReportsView()); }
         private void Management(object s, RoutedEventArgs e) => NavigateTo(new ManagementHubView(OpenManagementModule, () => _plusStatus));
@@ -830,7 +830,7 @@ namespace CYVATIX
                 case "printer_routing": new ProductPrinterRoutingWindow { Owner = this }.ShowDialog(); break;
                 case "db_reset": new DatabaseResetWindow { Owner = this }.ShowDialog(); break;
                 case "reports": NavigateTo(new ReportsView()); break;
-                case "orders": NavigateTo(new OrdersView((Action<int>)OpenRestaurantTable)); break;
+                case "orders": NavigateTo(new OrdersView(OpenRestaurantTable)); break;
                 case "day": NavigateTo(new DayOperationsView()); break;
                 case "income": NavigateTo(new IncomeExpenseView()); break;
                 case "cash": NavigateTo(new CashView()); break;
@@ -1143,7 +1143,7 @@ namespace CYVATIX
         {
             try
             {
-                const string localIp = "Android";
+                const string callSource = "Android";
                 string key=LastPhoneDigits(phone,10);
                 using(Data.AppDbContext db=new Data.AppDbContext())
                 {
@@ -1154,9 +1154,9 @@ namespace CYVATIX
                     bool known=customer!=null;
                     // The log and the card label use the fixed source text, not the source
                     // argument. The call is logged as unanswered until its card is clicked.
-                    db.CallerCallLogs.Add(new CallerCallLog{CalledAt=DateTime.Now,Phone=phone,CustomerName=customer?.Name??"",Source=localIp,Answered=false});
+                    db.CallerCallLogs.Add(new CallerCallLog{CalledAt=DateTime.Now,Phone=phone,CustomerName=customer?.Name??"",Source=callSource,Answered=false});
                     db.SaveChanges();
-                    var card=BuildCallerToastCard(phone,localIp,customer?.Name??"YENİ / KAYITSIZ MÜŞTERİ",known);
+                    var card=BuildCallerToastCard(phone,callSource,customer?.Name??"YENİ / KAYITSIZ MÜŞTERİ",known);
                     CallerToastStack.Children.Insert(0,card);
                     CallerToastHost.Visibility=Visibility.Visible;
                 }

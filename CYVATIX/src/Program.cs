@@ -616,7 +616,7 @@ public partial class App : Application {
                             Role = "Standalone",
                             TerminalName = "KASA-1",
                             Database = "BRATEDOR",
-                            ServicePort = 48241
+                            ServicePort = GalrelixRestDataService.DefaultPort
                         });
                     }
                     FirstUseOnboardingService.MarkCompleted();

@@ -70,10 +70,9 @@ namespace CYVATIX.Data
 
         public AppDbContext()
         {
-            var ds = DatabaseSettingsService.Current;
             // The role is compared ignoring case, so "client" and "CLIENT" both take the client
             // path.
-            _restClientContext = string.Equals(ds.Role, "Client", StringComparison.OrdinalIgnoreCase);
+            _restClientContext = string.Equals(DatabaseSettingsService.Current.Role, "Client", StringComparison.OrdinalIgnoreCase);
 
             if (_restClientContext)
             {

@@ -31,8 +31,6 @@ namespace CYVATIX.Views
             var cardSales = summary.Card;
             var mealVoucherSales = summary.MealVoucher;
             var totalSales = summary.Total;
-            var cashIn = transactions.Where(x => x.Type == "Kasa Giriş").Sum(x => x.Amount);
-            var cashOut = transactions.Where(x => x.Type == "Kasa Çıkış").Sum(x => x.Amount);
 
             CashSalesText.Text = cashSales.ToString("N2") + " TL";
             CardSalesText.Text = cardSales.ToString("N2") + " TL";

@@ -80,9 +80,8 @@ public partial class DayOperationsView : UserControl
         var summary = open is null
             ? new CYVATIX.Services.PaymentSummary()
             : CYVATIX.Services.PaymentSummaryService.Calculate(db,start,DateTime.Now.AddTicks(1));
-        var period = summary.Total;
 
-        SalesTotalText.Text = period.ToString("N2") + " ₺";
+        SalesTotalText.Text = summary.Total.ToString("N2") + " ₺";
         SalesTotalText.ToolTip = open is null ? "Açık gün yok" : $"Gün başı {open.StartedAt:dd.MM.yyyy HH:mm:ss} - şimdi\nYalnız bu dönemde tahsil edilen nakit, kart ve yemek çeki.\nTakvim günü raporuyla aynı saat aralığı olmayabilir.";
         OpenOrdersText.Text = openOrders.ToString();
         CashMovementText.Text = movements.ToString();

@@ -263,10 +263,10 @@ namespace CYVATIX.Views
         private void AddCartLine(Product product, decimal quantity, List<KioskExtraSelection> extras)
         {
             var signature = product.Id + ":" + string.Join(",", extras.Select(x => x.Id).OrderBy(x => x));
-            var exists = cart.FirstOrDefault(x => x.Signature == signature);
-            if (exists != null)
+            var existingLine = cart.FirstOrDefault(x => x.Signature == signature);
+            if (existingLine != null)
             {
-                exists.Quantity += quantity;
+                existingLine.Quantity += quantity;
                 return;
             }
             cart.Add(new KioskCartLine { Product = product, Quantity = quantity, Extras = extras });

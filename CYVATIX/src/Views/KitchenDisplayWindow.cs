@@ -140,11 +140,11 @@ namespace CYVATIX.Views
                 o.DeliveryStatus = "Hazır";
             else if (o.OrderChannel == "Hızlı Satış" || o.OrderChannel == "Numaratör Satış")
                 o.DeliveryStatus = "Hazır";
-            RestaurantTable? ready = db.RestaurantTables.Find(o.RestaurantTableId);
+            RestaurantTable? table = db.RestaurantTables.Find(o.RestaurantTableId);
             // The display number is used only for quick and numbered sales that have one.
             // Otherwise the table name is used, or the order id if there is no table.
             string readyArea = o.DisplayOrderNo > 0 && (o.OrderChannel == "Hızlı Satış" || o.OrderChannel == "Numaratör Satış")
-                ? $"Sipariş No {o.DisplayOrderNo:000}" : ready?.Name ?? $"Sipariş #{o.Id}";
+                ? $"Sipariş No {o.DisplayOrderNo:000}" : table?.Name ?? $"Sipariş #{o.Id}";
             // This call record is how staff are told the order is ready, with the label stored as
             // the table name.
             db.QrWaiterCalls.Add(new QrWaiterCall { RestaurantTableId = o.RestaurantTableId, TableName = readyArea, CustomerNote = "SİPARİŞ HAZIR", RequestedAt = DateTime.Now, Status = "Bekliyor" });

@@ -183,7 +183,7 @@ namespace CYVATIX.Views
         /// <summary>
         /// 18 random bytes give a 36-character uppercase hex string.
         /// </summary>
-        private static string NewPassword()
+        private static string NewServiceToken()
         {
             return Convert.ToHexString(RandomNumberGenerator.GetBytes(18));
         }
@@ -304,8 +304,8 @@ namespace CYVATIX.Views
                     Database = "GALRELIX-LAN",
                     Username = "",
                     Password = "",
-                    ServicePort = 48241,
-                    ServiceToken = string.IsNullOrWhiteSpace(old.ServiceToken) ? NewPassword() : old.ServiceToken,
+                    ServicePort = GalrelixRestDataService.DefaultPort,
+                    ServiceToken = string.IsNullOrWhiteSpace(old.ServiceToken) ? NewServiceToken() : old.ServiceToken,
                     PairingCodeKasa2 = old.PairingCodeKasa2,
                     PairingCodeKasa3 = old.PairingCodeKasa3,
                     PairingCodeKasa4 = old.PairingCodeKasa4,
@@ -424,8 +424,7 @@ namespace CYVATIX.Views
 
                     // The upper bound is exclusive, so the code is always six digits
                     // (100000–999999). This matches the 6-character check in Connect_Click.
-                    var rnd = RandomNumberGenerator.GetInt32(100000, 1000000);
-                    code = rnd.ToString();
+                    code = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
                     s.SetPairingCode(target, code);
                     DatabaseSettingsService.Save(s);
                 }
@@ -557,7 +556,7 @@ namespace CYVATIX.Views
                     Database = "GALRELIX-LAN",
                     Username = string.IsNullOrWhiteSpace(s.Username) ? Environment.UserName : s.Username,
                     Password = s.Password,
-                    ServicePort = 48241,
+                    ServicePort = GalrelixRestDataService.DefaultPort,
                     ServiceToken = s.ServiceToken ?? "",
                     PairingCodeKasa2 = s.PairingCodeKasa2,
                     PairingCodeKasa3 = s.PairingCodeKasa3,

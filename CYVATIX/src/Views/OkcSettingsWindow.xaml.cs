@@ -329,7 +329,7 @@ namespace CYVATIX.Views
 
         private void SaveVatSection_Click(object s, RoutedEventArgs e)
         {
-            if (Save0()) MessageBox.Show("KDV oranları ve kısım eşleştirmeleri kaydedildi.");
+            if (TrySaveSettings()) MessageBox.Show("KDV oranları ve kısım eşleştirmeleri kaydedildi.");
         }
 
         private async Task RefreshLicenseStatus()
@@ -541,7 +541,7 @@ namespace CYVATIX.Views
         /// Validates all eight rows before writing anything. Any error shows a message and returns
         /// false with nothing saved.
         /// </summary>
-        private bool Save0()
+        private bool TrySaveSettings()
         {
             var rates=new List<decimal>(); var map=new Dictionary<decimal,int>();
             for(var i=0;i<8;i++)
@@ -617,7 +617,7 @@ namespace CYVATIX.Views
             cfg=latest;
         }
 
-        private void Save_Click(object s,RoutedEventArgs e){if(Save0())MessageBox.Show("ÖKC / İNPOS ayarları kaydedildi.");}
+        private void Save_Click(object s,RoutedEventArgs e){if(TrySaveSettings())MessageBox.Show("ÖKC / İNPOS ayarları kaydedildi.");}
 
         private void Test_Click(object s,RoutedEventArgs e)
         {
@@ -656,14 +656,14 @@ namespace CYVATIX.Views
             if(VatAssignBox.SelectedItem is not decimal r)return;
             // Rates and sections are validated and saved first. If validation fails, no product is
             // changed.
-            if(!Save0())return;
+            if(!TrySaveSettings())return;
             OkcSettingsService.AssignVatToAll(r);cfg=OkcSettingsService.Load();MessageBox.Show($"Tüm ürünlere %{r:0.##} KDV atandı.");
         }
 
         private void AssignCategory_Click(object s,RoutedEventArgs e)
         {
             if(VatAssignBox.SelectedItem is not decimal r||CategoryBox.SelectedItem is not string cat)return;
-            if(!Save0())return;
+            if(!TrySaveSettings())return;
             OkcSettingsService.AssignVatToCategory(cat,r);cfg=OkcSettingsService.Load();MessageBox.Show($"{cat} kategorisine %{r:0.##} KDV atandı.");
         }
     }

@@ -172,11 +172,10 @@ namespace CYVATIX.Views
             // Only "Yeni", "Onaylandı" and "Yola Çıktı" get a caption and handler. Any other
             // status leaves the button blank and without a click action.
             if (o.Status == "Yeni") { b.Content = (o.Platform == "Yemeksepeti" ? "PANELDEN ONAYLA" : "ONAYLA / MUTFAK"); b.Click += Approve_Click; }
-            else if (o.Status == "Onaylandı") { b.Content = (o.Platform == "Yemeksepeti" ? "PANELDEN YOLA ÇIKAR" : "YOLA ÇIKAR"); b.Click += Road_Click; }
+            else if (o.Status == "Onaylandı") { b.Content = (o.Platform == "Yemeksepeti" ? "PANELDEN YOLA ÇIKAR" : "YOLA ÇIKAR"); b.Click += OutForDelivery_Click; }
             else if (o.Status == "Yola Çıktı") { b.Content = "TESLİM EDİLDİ"; b.Click += Delivered_Click; }
             Grid.SetColumn(b, 3); g.Children.Add(b);
-            var border = new System.Windows.Controls.Border { Child = g, Background = dark ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 58, 69)) : System.Windows.Media.Brushes.White, BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(225,229,235)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(9), Margin = new Thickness(0,0,0,6) };
-            return border;
+            return new System.Windows.Controls.Border { Child = g, Background = dark ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 58, 69)) : System.Windows.Media.Brushes.White, BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(225,229,235)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(9), Margin = new Thickness(0,0,0,6) };
         }
 
         private System.Windows.Controls.Border QrCard(CYVATIX.Models.RestaurantOrder o)
@@ -190,8 +189,7 @@ namespace CYVATIX.Views
             panel.Children.Add(new TextBlock { Text = $"{o.TotalAmount:N2} ₺ • {o.OpenedAt:HH:mm}", Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(100, 116, 139)), Margin=new Thickness(0,4,0,0) });
             // An empty or whitespace note is replaced by a default kitchen message.
             panel.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(o.Note)?"QR Menü siparişi mutfağa iletildi.":o.Note, Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(154,52,18)), FontSize=11, Margin=new Thickness(0,4,0,0), TextWrapping=TextWrapping.Wrap });
-            var border=new System.Windows.Controls.Border{ Child=panel, Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255,247,237)), BorderBrush=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(253,186,116)), BorderThickness=new Thickness(1), CornerRadius=new CornerRadius(10), Padding=new Thickness(10), Margin=new Thickness(0,0,0,6)};
-            return border;
+            return new System.Windows.Controls.Border{ Child=panel, Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(255,247,237)), BorderBrush=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(253,186,116)), BorderThickness=new Thickness(1), CornerRadius=new CornerRadius(10), Padding=new Thickness(10), Margin=new Thickness(0,0,0,6)};
         }
         /// <summary>
         /// Each call shows a new modeless bridge window owned by this window. Returns true only for
@@ -211,7 +209,7 @@ namespace CYVATIX.Views
         /// call.
         /// </summary>
         private void Approve_Click(object s, RoutedEventArgs e) { if (!(s is Button b && b.Tag is int id)) return; if (OpenPanelForYemeksepeti(id)) return; CYVATIX.Services.OnlineIntegrationService.Approve(id); LoadOnline(); }
-        private void Road_Click(object s, RoutedEventArgs e) { if (!(s is Button b && b.Tag is int id)) return; if (OpenPanelForYemeksepeti(id)) return; CYVATIX.Services.OnlineIntegrationService.MarkOutForDelivery(id); LoadOnline(); }
+        private void OutForDelivery_Click(object s, RoutedEventArgs e) { if (!(s is Button b && b.Tag is int id)) return; if (OpenPanelForYemeksepeti(id)) return; CYVATIX.Services.OnlineIntegrationService.MarkOutForDelivery(id); LoadOnline(); }
         /// <summary>
         /// Yemeksepeti orders are never closed here: the bridge window opens and the note explains
         /// that delivery and revenue wait for panel and payment checks. Only other platforms reach

@@ -392,7 +392,7 @@ public partial class PackageServiceView : UserControl
             Content = "KURYE SEÇ / YOLA ÇIKAR", Height = 38, Margin = new Thickness(0, 8, 0, 0), Background = Brush("#16A34A"), Foreground = Brushes.White,
             BorderThickness = new Thickness(0), Tag = o.Id, FontWeight = FontWeights.Bold
         };
-        selectedOut.Click += Road_Click;
+        selectedOut.Click += OutForDelivery_Click;
         panel.Children.Add(selectedOut);
         return CardContainer(panel, "#D1FAE5");
     }
@@ -522,7 +522,7 @@ public partial class PackageServiceView : UserControl
     /// Seçili/verilen kurye kaydedilir, sipariş durumu "Yolda" olur ve kart Yolda tahsilatına düşer.
     /// Kasaya tahsilat yansıtılmaz; sadece durum ve seçilen kurye kaydedilir.
     /// </summary>
-    private void Road_Click(object s, RoutedEventArgs e)
+    private void OutForDelivery_Click(object s, RoutedEventArgs e)
     {
         if (s is Button b && b.Tag is int id)
         {

@@ -114,9 +114,7 @@ namespace CYVATIX.Views
                 }
             }
 
-            decimal vat=p.VatRate;
-
-            VatRateBox.SelectedItem=vat;
+            VatRateBox.SelectedItem=p.VatRate;
 
             // A rate not among the configured ones falls back to the first. Saving then writes
             // that rate.
@@ -155,7 +153,7 @@ namespace CYVATIX.Views
             => PreviewImage.Source =
                 ProductImageStorage.Load(imageUrl, 300);
 
-        static string Code(CYVATIX.Data.AppDbContext db)
+        static string NewUniqueBarcode(CYVATIX.Data.AppDbContext db)
         {
             string code;
 
@@ -245,7 +243,7 @@ namespace CYVATIX.Views
                 {
                     product = new ProductModel
                     {
-                        Barcode = Code(db)
+                        Barcode = NewUniqueBarcode(db)
                     };
 
                     db.Products.Add(product);

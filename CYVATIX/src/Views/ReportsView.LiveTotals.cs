@@ -82,7 +82,7 @@ namespace CYVATIX.Views
                 TotalSalesText.Text = paymentSummary.Total.ToString("N2") + " ₺";
                 CashTotalText.Text = paymentSummary.Cash.ToString("N2") + " ₺";
                 CardTotalText.Text = paymentSummary.Card.ToString("N2") + " ₺";
-                OpenAccountText.Text = paymentSummary.MealVoucher.ToString("N2") + " ₺";
+                MealVoucherTotalText.Text = paymentSummary.MealVoucher.ToString("N2") + " ₺";
                 OpenOrdersBalanceText.Text = openOrdersTotal.ToString("N2") + " ₺";
                 // Paid sales plus still-open order balances. For example, 1,250.00 paid and 300.00
                 // open shows 1,550.00.

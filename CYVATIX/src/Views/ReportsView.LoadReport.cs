@@ -91,14 +91,13 @@ public partial class ReportsView : UserControl
             ReportGrid.ItemsSource = rows;
 
             var paidSaleIds = allSales.Select(s => s.Id).ToHashSet();
-            var paidSalesForTotals = paidSaleIds;
             // Passing null means no sale or order restriction, so the all-channels total is not
             // limited to the sales listed above.
             var paymentSummary = PaymentSummaryService.Calculate(
                 db,
                 start,
                 end,
-                channel == "Tüm Kanallar" ? null : paidSalesForTotals,
+                channel == "Tüm Kanallar" ? null : paidSaleIds,
                 channel == "Tüm Kanallar" ? null : channelOrderIds);
             var cash = paymentSummary.Cash;
             var card = paymentSummary.Card;
@@ -164,14 +163,14 @@ public partial class ReportsView : UserControl
             var receivables = BuildReceivables(db);
             // Unlike Calculate, the discount total always receives the shown sale set, even when
             // all channels are selected.
-            decimal discounts = RestaurantDiscountService.ReportTotal(db, start, end, paidSalesForTotals);
+            decimal discounts = RestaurantDiscountService.ReportTotal(db, start, end, paidSaleIds);
             var remaining = receivables.Sum(r => r.Debt);
             lastReportedPaidTotal = paid; RefreshOpenBalance(db, paid);
             TotalSalesText.Text = $"{paid:N2} ₺";
             DiscountTotalText.Text = $"İskonto: {discounts:N2} ₺";
             CashTotalText.Text = $"{cash:N2} ₺";
             CardTotalText.Text = $"{card:N2} ₺";
-            OpenAccountText.Text = $"{meal:N2} ₺";
+            MealVoucherTotalText.Text = $"{meal:N2} ₺";
             SaleCountText.Text = paidSaleIds.Count.ToString();
             // Orders are counted by OrderDate across every channel, because orders is not
             // channel-filtered.

@@ -199,10 +199,10 @@ namespace CYVATIX.Views
                 db.SaveChanges();
                 RecalculateOrder(db);
 
-                var remaining = db.RestaurantOrderItems.Any(x => x.RestaurantOrderId == order.Id && x.Quantity > 0);
+                var hasRemainingItems = db.RestaurantOrderItems.Any(x => x.RestaurantOrderId == order.Id && x.Quantity > 0);
                 // An order that was sent to the kitchen and has no lines left is closed with a
                 // zero total rather than removed. An existing ClosedAt is kept.
-                if (!remaining && order.KitchenSentAt != null)
+                if (!hasRemainingItems && order.KitchenSentAt != null)
                 {
                     order.IsOpen = false;
                     order.ClosedAt = order.ClosedAt == null ? now : order.ClosedAt;

@@ -24,7 +24,7 @@ public partial class SalesView : UserControl
         // Options in the "PORSİYON SEÇİMİ" group are never offered here.
         var list = (from o in db.MenuExtraOptions
                     join g in db.MenuExtraGroups on o.MenuExtraGroupId equals g.Id
-                    where o.IsActive && groupIds.Contains(o.MenuExtraGroupId) && g.Name != "PORSİYON SEÇİMİ"
+                    where o.IsActive && groupIds.Contains(o.MenuExtraGroupId) && g.Name != ProductPortionService.GroupName
                     orderby g.Name, o.Name
                     select new ExtraChoice
                     {
@@ -92,7 +92,7 @@ public partial class SalesView : UserControl
         groupIds = groupIds.Distinct().ToList();
         var list = (from o in db.MenuExtraOptions
                     join g in db.MenuExtraGroups on o.MenuExtraGroupId equals g.Id
-                    where o.IsActive && groupIds.Contains(o.MenuExtraGroupId) && g.Name!="PORSİYON SEÇİMİ"
+                    where o.IsActive && groupIds.Contains(o.MenuExtraGroupId) && g.Name!=ProductPortionService.GroupName
                     orderby g.Name, o.Name
                     select new ExtraChoice { Id = o.Id, Display = g.Name + " / " + o.Name + (o.ExtraPrice > 0 ? " (+" + o.ExtraPrice.ToString("N2") + " TL)" : "") }).ToList();
         if (list.Count == 0) { CyvatixDialog.ShowInfo("Bu ürüne tanımlı özellik/ekstra yok. Ürün İşlemleri > Ürün Özellikleri bölümünden tanımlayabilirsiniz.", "ÜRÜN ÖZELLİKLERİ"); return; }

@@ -76,10 +76,10 @@ public partial class SalesView : UserControl
                 // it.
                 db.RestaurantOrders.Add(targetOrder); db.SaveChanges();
             }
-            bool movedUnsentItems = false;
+            bool movedSentItems = false;
             foreach (var item in items)
             {
-                if (item.SentToKitchenQuantity > 0) movedUnsentItems = true;
+                if (item.SentToKitchenQuantity > 0) movedSentItems = true;
                 // Lines match on product, price and note. For example, 2 × 50 on the target plus 3
                 // moved gives Quantity 5, Total 250, and the sent quantities are added together.
                 var existing = db.RestaurantOrderItems.FirstOrDefault(x => x.RestaurantOrderId == targetOrder.Id && x.ProductId == item.ProductId && x.Price == item.Price && x.Note == item.Note);
@@ -91,7 +91,7 @@ public partial class SalesView : UserControl
             db.SaveChanges();
             targetOrder.TotalAmount = db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == targetOrder.Id).ToList().Sum(x => x.Total);
             sourceOrder.TotalAmount = db.RestaurantOrderItems.Where(x => x.RestaurantOrderId == sourceOrder.Id).ToList().Sum(x => x.Total);
-            if (movedUnsentItems && !targetOrder.KitchenSentAt.HasValue) targetOrder.KitchenSentAt = sourceOrder.KitchenSentAt ?? DateTime.Now;
+            if (movedSentItems && !targetOrder.KitchenSentAt.HasValue) targetOrder.KitchenSentAt = sourceOrder.KitchenSentAt ?? DateTime.Now;
             db.SaveChanges(); tx.Commit();
             // Drops the moved ids so they are not picked up again by the next move.
             foreach (var id in selectedIds) selectedOrderItemIds.Remove(id);

@@ -188,7 +188,7 @@ public partial class SalesView : UserControl
                 ProductId = item.ProductId,
                 ProductName = item.ProductName,
                 Barcode = CYVATIX.Services.RestaurantDiscountService.IsDiscount(item)
-                    ? "GALRELIX_SALE_DISCOUNT_V1"
+                    ? RestaurantDiscountService.Marker
                     : product?.Barcode ?? "",
                 Price = item.Price,
                 Quantity = item.Quantity,
@@ -245,17 +245,17 @@ public partial class SalesView : UserControl
             ? (order.Note ?? "")[(ticketStart + ticketKey.Length)..].Split(']')[0]
             : "";
         // Falls back to the code claimed on this screen when the note holds none.
-        var themedResultTicket = string.IsNullOrWhiteSpace(ticketCode)
+        var weighTicketCode = string.IsNullOrWhiteSpace(ticketCode)
             ? claimedWeighTicketCode
             : ticketCode;
-        if (!string.IsNullOrWhiteSpace(themedResultTicket))
+        if (!string.IsNullOrWhiteSpace(weighTicketCode))
         {
             // Runs after the sale is saved. If marking fails the sale stays and the failure is
             // appended to a local log. Errors while logging are swallowed so the sale id is still
             // returned.
             try
             {
-                WeighingTicketService.MarkPaid(themedResultTicket);
+                WeighingTicketService.MarkPaid(weighTicketCode);
                 claimedWeighTicketCode = "";
             }
             catch (Exception ex)
@@ -265,7 +265,7 @@ public partial class SalesView : UserControl
                     var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRATEDOR");
                     Directory.CreateDirectory(dir);
                     File.AppendAllText(Path.Combine(dir, "weigh_ticket_paid_pending.log"),
-                        $"{DateTime.Now:O} {themedResultTicket} sale={sale.Id} {ex.GetBaseException().Message}{Environment.NewLine}");
+                        $"{DateTime.Now:O} {weighTicketCode} sale={sale.Id} {ex.GetBaseException().Message}{Environment.NewLine}");
                 }
                 catch
                 {
@@ -329,14 +329,14 @@ public partial class SalesView : UserControl
             .ToList()
             .Sum(x => x.Amount);
 
-        var currentPaidTotal = items.Sum(x => x.Total);
+        var currentOrderTotal = items.Sum(x => x.Total);
         // Each line is rounded to 2 places away from zero, e.g. 3.335 × 3 = 10.005 gives 10.01.
         var requestedTotal = requests.Sum(x =>
             decimal.Round(items.First(i => i.Id == x.Key).Price * x.Value, 2, MidpointRounding.AwayFromZero));
 
         // The remaining total may not drop below what was already collected. E.g. total 100, paid
         // 80, comping 30 leaves 70 and is rejected.
-        if (currentPaidTotal - requestedTotal < paid - 0.001m)
+        if (currentOrderTotal - requestedTotal < paid - 0.001m)
         {
             throw new InvalidOperationException("Önceden alınmış tahsilattan fazla ikram yapılamaz. Önce ödeme/iade tutarını kontrol edin.");
         }

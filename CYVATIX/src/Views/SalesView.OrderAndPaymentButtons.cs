@@ -86,7 +86,7 @@ public partial class SalesView : UserControl
         var paid = orderId <= 0 ? 0m : db.RestaurantOrderPayments.Where(x => x.RestaurantOrderId == orderId).Select(x => x.Amount).AsEnumerable().Sum();
         // Overpayment is clamped, so the screen shows 0 rather than a negative balance.
         var remaining = Math.Max(0m, total - paid);
-        TotalText.Text = $"{remaining:N2} TL";
+        RemainingText.Text = $"{remaining:N2} TL";
         TableRemainingText.Text = $"{remaining:N2} TL";
         var orderDiscount = orderId > 0 ? RestaurantDiscountService.CurrentDiscount(db, orderId) : 0m;
         // The discount is added back so that "Adisyon" shows the bill before the discount. For
@@ -125,8 +125,7 @@ public partial class SalesView : UserControl
         try
         {
             using var db = new AppDbContext();
-            var note = db.RestaurantOrders.Find(orderId)?.Note;
-            DisplayWaiterOrderNote(note);
+            DisplayWaiterOrderNote(db.RestaurantOrders.Find(orderId)?.Note);
         }
         catch { }
     }
@@ -299,7 +298,6 @@ public partial class SalesView : UserControl
         w.CurrentDiscountHandler = () => { using var discountDb = new AppDbContext(); return RestaurantDiscountService.CurrentDiscount(discountDb, discountOrderId); };
         if (initialChannel.Equals("Hızlı Satış", StringComparison.OrdinalIgnoreCase))
         {
-            var paymentOrderId = orderId;
             w.PaymentHandler = (amount, type) =>
             {
                 return PayAmount(amount, type);

@@ -106,7 +106,7 @@ namespace CYVATIX.Views
             doc.Blocks.Add(new Paragraph(new Run("--------------------------------")) { FontSize = 9, Margin = new Thickness(0) });
             // The total is the sum of the line totals. The complimentary amount is printed beside
             // it, not subtracted from it.
-            var total = Convert.ToDecimal(items.Sum(i => i.Total));
+            var total = items.Sum(i => i.Total);
             var complimentaryTotal = db.RestaurantComplimentaryRecords
                 .Where(x => x.RestaurantOrderId == orderId).ToList()
                 .Sum(x => x.Amount);
@@ -145,8 +145,8 @@ namespace CYVATIX.Views
                     settings.ReceiptPrinter, TableRegionPrintLabel.ForTable(table, "MASA"),
                     order?.OpenedByUserName ?? "", orderId,
                     items.Select(i => new EscPosSaleLine(
-                        Convert.ToDecimal(i.Quantity), i.ProductName, i.Note, Convert.ToDecimal(i.Total))),
-                    items.Sum(i => Convert.ToDecimal(i.Total)), complimentaryTotal);
+                        i.Quantity, i.ProductName, i.Note, i.Total)),
+                    items.Sum(i => i.Total), complimentaryTotal);
             }
             else
             {

@@ -124,14 +124,14 @@ namespace CYVATIX.Views
                         if (t.FontSize > 13) t.FontSize = columns <= 2 ? 12 : 14;
                 }
             }
-            int newPage = columns * rows;
+            int newPageSize = columns * rows;
             // A changed tiles-per-page count means the paging is different, so the tiles are
             // reloaded. The flag stops this reload from calling back into itself. The second call
             // then sizes the new buttons, and because the page size now matches it does not reload
             // again.
-            if (lastProductPageSize != newPage)
+            if (lastProductPageSize != newPageSize)
             {
-                lastProductPageSize = newPage;
+                lastProductPageSize = newPageSize;
                 try { updatingProductTiles = true; if (ProductPanel.Children.Count > 0) LoadProducts(currentProductSearch); }
                 finally { updatingProductTiles = false; }
                 ResizeProductCards();
@@ -228,10 +228,10 @@ namespace CYVATIX.Views
         {
             if (orderId == 0) EnsureActiveOrder();
             using var db = new AppDbContext();
-            var owner = db.RestaurantOrders.Find(orderId);
+            var order = db.RestaurantOrders.Find(orderId);
             var sourceTableName = "";
             // The source table name is recorded only when the order holds merged tables.
-            if (!string.IsNullOrWhiteSpace(owner?.MergedTableNames)) sourceTableName = db.RestaurantTables.Find(tableId)?.Name ?? "";
+            if (!string.IsNullOrWhiteSpace(order?.MergedTableNames)) sourceTableName = db.RestaurantTables.Find(tableId)?.Name ?? "";
             decimal salePrice = initialChannel == "Paket Satış" ? PackagePriceSettingsService.GetPrice(product) : product.Price;
             // A portion adds only its difference from the base price. For example, a package price
             // of 120, a base of 100 and a portion at 150 give 170.

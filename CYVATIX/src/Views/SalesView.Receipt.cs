@@ -51,7 +51,7 @@ namespace CYVATIX.Views
                     doc.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run($"{item.Quantity:0.##}x {item.ProductName}   {item.Total:N2}")) { FontSize = 13, FontWeight = FontWeights.Bold, Margin = new Thickness(0), LineHeight = 14 });
                 }
 
-                decimal total = Convert.ToDecimal(items.Sum(x => x.Total));
+                decimal total = items.Sum(x => x.Total);
                 // This is summed in memory over the loaded records, and no records gives 0, which
                 // skips the complimentary lines.
                 decimal complimentTotal = db.RestaurantComplimentaryRecords
@@ -103,10 +103,10 @@ namespace CYVATIX.Views
                 else if (!string.IsNullOrWhiteSpace(s.ReceiptPrinter))
                 {
                     // The table is looked up only for the region label on the thermal receipt.
-                    var sourceRegion = order == null ? null : db.RestaurantTables.Find(order.RestaurantTableId);
+                    var sourceTable = order == null ? null : db.RestaurantTables.Find(order.RestaurantTableId);
                     EscPosThermalPrinterService.PrintReceipt(
                         s.ReceiptPrinter!,
-                        TableRegionPrintLabel.ForTable(sourceRegion, "SATIS"),
+                        TableRegionPrintLabel.ForTable(sourceTable, "SATIS"),
                         order?.OpenedByUserName ?? "",
                         targetOrderId,
                         items.Select(x => new EscPosSaleLine(x.Quantity, x.ProductName, x.Note, x.Total)),

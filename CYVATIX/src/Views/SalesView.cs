@@ -129,8 +129,8 @@ public partial class SalesView : UserControl
             EnsureActiveOrder();
             // A new context is used because EnsureActiveOrder saved the order through its own
             // context.
-            using var tx = new AppDbContext();
-            var order = tx.RestaurantOrders.Find(orderId);
+            using var orderDb = new AppDbContext();
+            var order = orderDb.RestaurantOrders.Find(orderId);
             if (order == null || !order.IsOpen)
             {
                 throw new InvalidOperationException("Hızlı satış adisyonu açılmadı.");
@@ -139,11 +139,11 @@ public partial class SalesView : UserControl
             {
                 // The ticket is already claimed here. A missing product throws before SaveChanges,
                 // so none of the ticket's lines are written to the order.
-                if (!tx.Products.Any(x => x.Id == line.ProductId))
+                if (!orderDb.Products.Any(x => x.Id == line.ProductId))
                 {
                     throw new InvalidOperationException("Tartım ürün kodu kasada bulunamadı: " + line.ProductId);
                 }
-                tx.RestaurantOrderItems.Add(new RestaurantOrderItem
+                orderDb.RestaurantOrderItems.Add(new RestaurantOrderItem
                 {
                     RestaurantOrderId = orderId,
                     ProductId = line.ProductId,
@@ -157,9 +157,9 @@ public partial class SalesView : UserControl
             // If Note is null, the concatenation treats it as empty, so the tag is simply
             // appended.
             order.Note += " [TARTIM:" + ticket.Code + "]";
-            tx.SaveChanges();
+            orderDb.SaveChanges();
             // Runs after SaveChanges so the inserted lines are already in the database.
-            RecalculateOrder(tx);
+            RecalculateOrder(orderDb);
             // This code blocks both saving and loading another ticket until payment completes.
             claimedWeighTicketCode = ticket.Code;
             QuickTicketBarcodeBox.Clear();

@@ -538,8 +538,7 @@ public partial class SettingsView : UserControl
     private void RemoveExtraPrinter_Click(object sender, RoutedEventArgs e)
     {
         if (ExtraKitchenPrintersList.SelectedItem is not string printer) return;
-        var printers = ExtraKitchenPrintersList.Items.Cast<string>().Where(x => x != printer).ToList();
-        ExtraKitchenPrintersList.ItemsSource = printers;
+        ExtraKitchenPrintersList.ItemsSource = ExtraKitchenPrintersList.Items.Cast<string>().Where(x => x != printer).ToList();
     }
 
     private void TestBar_Click(object sender, RoutedEventArgs e)

@@ -81,7 +81,7 @@ namespace CYVATIX.Views
             if (discountHandler == null || IsPaymentFinished) return;
             // The value is a TL amount or a percent depending on DiscountTypeBox. Zero is accepted
             // and removes the discount.
-            if (!TryAmount(DiscountValueBox.Text, out var pct) || pct < 0m)
+            if (!TryAmount(DiscountValueBox.Text, out var discountValue) || discountValue < 0m)
             {
                 MessageBox.Show("Geçerli TL tutarı veya yüzde girin (kaldırmak için 0).", "İSKONTO");
                 return;
@@ -91,7 +91,7 @@ namespace CYVATIX.Views
                 // Index 1 is the "%" item in the XAML, so reordering the ComboBox items flips the
                 // meaning.
                 var percent = DiscountTypeBox.SelectedIndex == 1;
-                var rest = discountHandler(pct, percent);
+                var rest = discountHandler(discountValue, percent);
                 // This also clears the item selection and the amount, since they were priced
                 // against the old balance.
                 UpdateRemaining(rest);
@@ -119,7 +119,7 @@ namespace CYVATIX.Views
         {
             // A negative balance from a handler is shown as zero.
             remaining = Math.Max(0, amount);
-            TotalText.Text = $"{remaining:N2} TL";
+            RemainingText.Text = $"{remaining:N2} TL";
             foreach (var line in paymentLines)
                 line.SelectedQuantity = 0;
             ProductList.Items.Refresh();
@@ -131,7 +131,7 @@ namespace CYVATIX.Views
             ProductList.IsEnabled = !IsPaymentFinished;
             if (IsPaymentFinished)
             {
-                TotalText.Text = "0,00 TL - TAMAMLANDI";
+                RemainingText.Text = "0,00 TL - TAMAMLANDI";
                 // DialogResult can only be set while the window is shown as a dialog, so a call
                 // before ShowDialog only marks the payment finished.
                 if (PaymentHandler != null && IsVisible)
@@ -153,7 +153,7 @@ namespace CYVATIX.Views
         {
             InitializeComponent();
             this.remaining = remaining;
-            TotalText.Text = $"{remaining:N2} TL";
+            RemainingText.Text = $"{remaining:N2} TL";
             AmountBox.Text = "";
             // Discount lines and zero-quantity lines are excluded. The reload in
             // ApplyComplimentary must use the same filter.
@@ -168,19 +168,19 @@ namespace CYVATIX.Views
             NBox.ItemsSource = Enumerable.Range(2, 19).ToList();
             NBox.SelectedItem = 5;
             var settings = OkcSettingsService.Load();
-            var btn = paymentContext.Equals("Hızlı Satış", StringComparison.OrdinalIgnoreCase)
+            var buttonProfile = paymentContext.Equals("Hızlı Satış", StringComparison.OrdinalIgnoreCase)
                 ? settings.QuickPaymentButtons
                 : settings.TablePaymentButtons;
-            btn ??= new PaymentButtonProfile();
+            buttonProfile ??= new PaymentButtonProfile();
             CashButton.Visibility = Visibility.Visible;
             CardButton.Visibility = Visibility.Visible;
-            VoucherButton.Visibility = btn.ShowVoucher ? Visibility.Visible : Visibility.Collapsed;
+            VoucherButton.Visibility = buttonProfile.ShowVoucher ? Visibility.Visible : Visibility.Collapsed;
             AllCashButton.Visibility = Visibility.Collapsed;
             AllCardButton.Visibility = Visibility.Collapsed;
-            OpenAccountButton.Visibility = btn.ShowOpenAccount ? Visibility.Visible : Visibility.Collapsed;
-            InposCashButton.Visibility = btn.ShowInposCash ? Visibility.Visible : Visibility.Collapsed;
-            InposCardButton.Visibility = btn.ShowInposCard ? Visibility.Visible : Visibility.Collapsed;
-            InposPartialButton.Visibility = btn.ShowInposPartial ? Visibility.Visible : Visibility.Collapsed;
+            OpenAccountButton.Visibility = buttonProfile.ShowOpenAccount ? Visibility.Visible : Visibility.Collapsed;
+            InposCashButton.Visibility = buttonProfile.ShowInposCash ? Visibility.Visible : Visibility.Collapsed;
+            InposCardButton.Visibility = buttonProfile.ShowInposCard ? Visibility.Visible : Visibility.Collapsed;
+            InposPartialButton.Visibility = buttonProfile.ShowInposPartial ? Visibility.Visible : Visibility.Collapsed;
             // INPOS cash and card need OkcMode plus a local Gmp3. Partial needs an enabled TSM
             // device with a TsmMatchId.
             var hasOkc = settings.OkcMode && OkcSettingsService.HasLocalGmp3(settings);
@@ -194,9 +194,9 @@ namespace CYVATIX.Views
             }
             else
             {
-                InposCashButton.Visibility = hasOkc && btn.ShowInposCash ? Visibility.Visible : Visibility.Collapsed;
-                InposCardButton.Visibility = hasOkc && btn.ShowInposCard ? Visibility.Visible : Visibility.Collapsed;
-                InposPartialButton.Visibility = hasTsm && btn.ShowInposPartial ? Visibility.Visible : Visibility.Collapsed;
+                InposCashButton.Visibility = hasOkc && buttonProfile.ShowInposCash ? Visibility.Visible : Visibility.Collapsed;
+                InposCardButton.Visibility = hasOkc && buttonProfile.ShowInposCard ? Visibility.Visible : Visibility.Collapsed;
+                InposPartialButton.Visibility = hasTsm && buttonProfile.ShowInposPartial ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 

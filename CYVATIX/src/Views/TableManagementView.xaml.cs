@@ -154,8 +154,8 @@ namespace CYVATIX.Views
                 // A Salon that is already hidden leaves nothing to delete, so the method returns
                 // without a message.
                 if(salon&&!RestaurantSectionService.IsSalonVisible(db)) return;
-                var u=salon?null:RestaurantSectionService.VisibleSections(db).FirstOrDefault(x=>x.Id==choice.Id);
-                if(!salon&&u==null){MessageBox.Show("Bölüm daha önce silinmiş. Listeyi yenileyin.","BÖLÜM SİL");LoadSections();return;}
+                var sectionToDelete=salon?null:RestaurantSectionService.VisibleSections(db).FirstOrDefault(x=>x.Id==choice.Id);
+                if(!salon&&sectionToDelete==null){MessageBox.Show("Bölüm daha önce silinmiş. Listeyi yenileyin.","BÖLÜM SİL");LoadSections();return;}
                 var remaining=RestaurantSectionService.VisibleSections(db).Where(x=>x.Id!=choice.Id).OrderBy(x=>x.SortOrder).ThenBy(x=>x.Id).ToList();
                 bool hasSalon=!salon&&RestaurantSectionService.IsSalonVisible(db);
                 // Target is the first remaining section by SortOrder, else Salon if it is still
@@ -188,7 +188,7 @@ namespace CYVATIX.Views
                 // Tables are reassigned and the section removed in one transaction. If anything
                 // throws, the transaction is disposed without Commit and nothing changes.
                 foreach(var t in tables) t.SectionId=targetId;
-                if(salon) RestaurantSectionService.SetSalonVisible(db,false); else db.RestaurantSections.Remove(u!);
+                if(salon) RestaurantSectionService.SetSalonVisible(db,false); else db.RestaurantSections.Remove(sectionToDelete!);
                 db.SaveChanges();transaction.Commit();
                 selectedSectionId=targetId;
                 LoadSections();LoadTables();ResetForm();
@@ -350,8 +350,8 @@ namespace CYVATIX.Views
         {
             // If any row is unchecked, every row gets checked. Only when all are checked are they
             // all cleared.
-            bool allSelected=loadedRows.Any(x=>!x.BulkSelected);
-            foreach(var x in loadedRows)x.BulkSelected=allSelected;
+            bool anyUnselected=loadedRows.Any(x=>!x.BulkSelected);
+            foreach(var x in loadedRows)x.BulkSelected=anyUnselected;
             TablesGrid.Items.Refresh();
         }
         void BulkDelete_Click(object sender,RoutedEventArgs e)

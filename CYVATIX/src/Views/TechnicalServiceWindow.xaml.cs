@@ -41,7 +41,7 @@ namespace CYVATIX.Views
             // is running. A client instead sends a heartbeat to the main till.
             bool restOk = !string.Equals(settings.Role, "Client", StringComparison.OrdinalIgnoreCase) ? GalrelixRestDataService.IsRunning
                 : GalrelixRestClient.TryHeartbeat(out _);
-            InfoText.Text = $"SÜRÜM              : 11.11.1\n" +
+            InfoText.Text = $"SÜRÜM              : {SystemHealthService.AppVersion}\n" +
                             $"BİLGİSAYAR          : {Environment.MachineName}\n" +
                             $"KASA                : {settings.TerminalName}\n" +
                             $"ROL                 : {settings.Role}\n" +
