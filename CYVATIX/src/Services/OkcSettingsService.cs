@@ -87,16 +87,7 @@ public static class OkcSettingsService
     /// </summary>
     public static OkcSettings Load()
     {
-        try
-        {
-            if (File.Exists(FilePath))
-            {
-                // A file containing JSON null also yields fresh defaults.
-                var s = JsonSerializer.Deserialize<OkcSettings>(File.ReadAllText(FilePath)) ?? new OkcSettings();
-                NormalizeSettings(s);
-                return s;
-            }
-        }
+        try { return LoadForUpdate(); }
         catch { }
         var fresh = new OkcSettings();
         NormalizeSettings(fresh);
@@ -113,6 +104,7 @@ public static class OkcSettingsService
             var text = File.ReadAllText(FilePath);
             try
             {
+                // A file containing JSON null also yields fresh defaults.
                 var s = JsonSerializer.Deserialize<OkcSettings>(text) ?? new OkcSettings();
                 NormalizeSettings(s);
                 return s;
