@@ -143,7 +143,7 @@ public partial class BulkProductAddWindow : Window
     {
         if (sender is not System.Windows.Controls.Button button || button.DataContext is not Row row) return;
         // The portion editor needs a parseable, non-negative sale price. Zero is accepted.
-        if (!TryAmount(row.Price, out var normal) || normal < 0)
+        if (!ProductEditWindow.TryDecimalValue(row.Price, out var normal) || normal < 0)
         { System.Windows.MessageBox.Show("Önce bu ürünün normal satış fiyatını giriniz.", "PORSİYON"); return; }
         var editor = new ProductPortionEditorWindow(normal, row.PortionVariations) { Owner = this };
         if (editor.ShowDialog() == true && editor.Result != null) row.PortionVariations = editor.Result;
@@ -183,11 +183,11 @@ public partial class BulkProductAddWindow : Window
                 if (!names.TryGetValue(category, out var finalCategory)) { finalCategory = category; db.RestaurantMenuCategories.Add(new RestaurantMenuCategory { Name = finalCategory, SortOrder = sort++, IsActive = true }); names[finalCategory] = finalCategory; }
                 // Returning inside the try disposes the transaction without committing, so nothing
                 // from this batch is stored and the window stays open.
-                if (!TryAmount(row.Price, out var price) || price < 0) { System.Windows.MessageBox.Show(row.Name + ": Geçerli satış fiyatı giriniz."); return; }
+                if (!ProductEditWindow.TryDecimalValue(row.Price, out var price) || price < 0) { System.Windows.MessageBox.Show(row.Name + ": Geçerli satış fiyatı giriniz."); return; }
                 decimal purchase = 0;
-                if (!string.IsNullOrWhiteSpace(row.PurchasePrice) && (!TryAmount(row.PurchasePrice, out purchase) || purchase < 0)) { System.Windows.MessageBox.Show(row.Name + ": Geçerli alış fiyatı giriniz veya boş bırakınız."); return; }
+                if (!string.IsNullOrWhiteSpace(row.PurchasePrice) && (!ProductEditWindow.TryDecimalValue(row.PurchasePrice, out purchase) || purchase < 0)) { System.Windows.MessageBox.Show(row.Name + ": Geçerli alış fiyatı giriniz veya boş bırakınız."); return; }
                 // Unparsable text gives 0. Negative values are raised to 0 on the next line.
-                TryAmount(row.Stock, out var stock);
+                ProductEditWindow.TryDecimalValue(row.Stock, out var stock);
                 // The barcode is "RST" plus the first 20 hex characters of a GUID, 23 characters
                 // in all.
                 var product = new Product { Barcode = "RST" + Guid.NewGuid().ToString("N")[..20], Name = row.Name.Trim(), Category = finalCategory, Price = price, Stock = Math.Max(0, stock), PurchasePrice = purchase, Unit = string.IsNullOrWhiteSpace(row.Unit) ? "Porsiyon" : row.Unit.Trim(), Description = row.Description, Allergens = row.Allergens, VatRate = selectedVat };
@@ -222,13 +222,4 @@ public partial class BulkProductAddWindow : Window
         }
         catch (Exception ex) { System.Windows.MessageBox.Show("Toplu ürünler kaydedilemedi. Verileriniz korunuyor.\n" + ex.Message, "GALRELIX RESTORAN - Hata"); }
     }
-
-    /// <summary>
-    /// The current culture is tried first, with group separators only beside its decimal
-    /// separator, then a comma is read as the decimal point under the invariant culture, so
-    /// "12.5" under tr-TR is 12.5 and not 125.
-    /// </summary>
-    private static bool TryAmount(string? text, out decimal value) =>
-        decimal.TryParse(text, (text ?? "").Contains(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ? System.Globalization.NumberStyles.Number : System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value)
-        || decimal.TryParse((text ?? "").Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value);
 }

@@ -184,7 +184,7 @@ namespace CYVATIX.Views
             if (win.ShowDialog() == true && win.Result != null) portionVariations = win.Result;
         }
 
-        static bool TryDecimalValue(string? text, out decimal value)
+        internal static bool TryDecimalValue(string? text, out decimal value)
         {
             string raw = (text ?? "").Trim();
             // The current culture is tried first. Only if that fails are commas read as decimal
