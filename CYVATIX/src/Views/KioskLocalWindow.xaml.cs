@@ -527,7 +527,7 @@ namespace CYVATIX.Views
             var panel = new StackPanel { Margin = new Thickness(24) };
             panel.Children.Add(new TextBlock { Text = "KİOSK modundan çıkış", FontSize = 22, FontWeight = FontWeights.Bold });
             panel.Children.Add(new TextBlock { Text = "Yetkili şifresini girin.", Margin = new Thickness(0, 8, 0, 8) });
-            var pass = new PasswordBox { Height = 42, FontSize = 20, MaxLength = 4, Padding = new Thickness(8) };
+            var pass = new PasswordBox { Height = 42, FontSize = 20, Padding = new Thickness(8) };
             panel.Children.Add(pass);
             var ok = new Button { Content = "ÇIKIŞ", Height = 42, Margin = new Thickness(0, 12, 0, 0), Background = new SolidColorBrush(Color.FromRgb(185, 28, 28)), Foreground = Brushes.White, FontWeight = FontWeights.Bold, BorderThickness = new Thickness(0) };
             panel.Children.Add(ok);
@@ -536,7 +536,10 @@ namespace CYVATIX.Views
             var passed = false;
             ok.Click += (_, _) =>
             {
-                if (pass.Password == "0000")
+                // The exit password is that of an active Patron or Yönetici user.
+                using var db = new AppDbContext();
+                var hashes = db.Users.Where(u => u.IsActive && (u.Role == "Patron" || u.Role == "Yönetici")).Select(u => u.PasswordHash).ToList();
+                if (hashes.Any(h => PasswordHelper.VerifyPassword(pass.Password, h)))
                 {
                     passed = true;
                     win.DialogResult = true;
