@@ -160,7 +160,8 @@ public sealed class InstallerForm : Form
         // The backup folder is fixed on drive C whatever the install target is. The recovery
         // script and the snapshot depend on this path.
         Directory.CreateDirectory(@"C:\GALRELIX RESTORAN YEDEK");
-        GrantUsersModify(target);
+        // Only the backup folder, where the program writes backups and snapshots as the signed-in
+        // user. The program folder keeps its inherited rights: its scripts are run elevated.
         GrantUsersModify(@"C:\GALRELIX RESTORAN YEDEK");
         using Stream payload = typeof(Program).Assembly.GetManifestResourceStream("GALRELIX.Payload") ?? throw new IOException("Kurulum içeriği bulunamadı.");
         using var zip = new ZipArchive(payload, ZipArchiveMode.Read);

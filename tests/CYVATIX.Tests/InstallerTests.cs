@@ -13,6 +13,7 @@ public sealed class InstallerTests : IDisposable
     readonly string root = Directory.CreateTempSubdirectory("galrelix-installer-").FullName;
     string Target => Path.Combine(root, "target");
     string Registry => Path.Combine(root, "registry");
+    string IcaclsLog => Path.Combine(root, "icacls.log");
 
     static string InstallerExe()
     {
@@ -38,6 +39,11 @@ public sealed class InstallerTests : IDisposable
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
         psi.Environment["MONO_REGISTRY_PATH"] = Registry;
         psi.Environment["LANG"] = "C.UTF-8";
+        // A stand-in icacls.exe on PATH records the folders the installer grants rights on.
+        var bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "icacls.exe"), $"#!/bin/sh\necho \"$1\" >> '{IcaclsLog}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "icacls.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        psi.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEndAsync();
         var error = p.StandardError.ReadToEndAsync();
@@ -72,6 +78,8 @@ public sealed class InstallerTests : IDisposable
         foreach (var name in Launchers) Assert.True(File.Exists(Path.Combine(Target, name)), name);
         Assert.Contains(Target, UninstallEntry);
         Assert.Contains("/uninstall", UninstallEntry);
+        // Users get modify rights on the backup folder only, never on the program folder.
+        Assert.Equal(new[] { @"C:\GALRELIX RESTORAN YEDEK" }, File.ReadAllLines(IcaclsLog));
     }
 
     [Fact]
